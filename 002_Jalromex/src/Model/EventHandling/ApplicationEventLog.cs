@@ -1,0 +1,7 @@
+namespace LE.Model.EventHandling
+{
+    public interface ApplicationEventLog
+    {
+        void log(ApplicationEventDesc desc);
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+
+namespace LE2.Model.Grid {
+    public class FadeoutExpFormula : FadeOutFormula {
+        protected override double computeNextValue(double lastValue, double posInc) {
+            double coef = (110.0 - Math.Abs(LE.Model.Constants.restrainValue(lastValue, 0, 100))) / 100.0;
+            return lastValue - coef * posInc * 250.0;
+        }
+    }
+
+    public class FadeoutSigmoidFormula : FadeOutFormula {
+        protected override double computeNextValue(double lastValue, double posInc) {
+            double diff = (100 - Math.Abs(LE.Model.Constants.restrainValue(lastValue, 0, 100) - 50)) / 100.0;
+            return lastValue - diff * diff * posInc * 210.0;
+        }
+    }
+
+    public class FadeoutLogFormula : FadeOutFormula {
+        protected override double computeNextValue(double lastValue, double posInc) {
+            double coef = (110.0 - Math.Abs(LE.Model.Constants.scaleFromPercentRange(lastValue, 100, 0))) / 100.0;
+            return lastValue - coef * posInc * 250.0;
+        }
+    }
+
+    public class FadeoutLinearFormula : FadeOutFormula {
+        protected override double computeNextValue(double lastValue, double posInc) {
+            return lastValue - posInc * 105.0;
+        }
+    }
+}
