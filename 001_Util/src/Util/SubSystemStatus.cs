@@ -177,11 +177,18 @@ namespace LE.Model
             speech,
             soundRecorder,
             musicPlayer,
-            os2l
+            os2l,
+            // names the tree uses; formula errors of grids, groups and emitters are one class, which StatusControl reads
+            GridFormula = formula, UserErrors = formula, runtime_error = formula, warning = formula,
+            Error, ALERT, CFGERROR, Failed, CONFIG, OSC, Internal, Device, MUSIC, MediaError, Highest, ERROR_CLASS_OSC,
+            ERROR_CLASS_SOUND, OS2L_ERROR, AUDIO_INPUT, ExceptionError, mediaLoadError, UnpluggedAudioInput, RANGE_CHECK,
+            PARSING_ERROR, LIGHTTURTLE_LISTENER_ERROR
         }
         public enum EventLevel
         {
-            info, warning, error, internalError
+            info, warning, error, internalError,
+            // only error and warning events are stored
+            RECOVERABLE = error, WARNING = warning
         }
 
         public class Event

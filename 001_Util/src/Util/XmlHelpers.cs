@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace LE.Model
 {
-    public class XmlHelpers
+    public static class XmlHelpers
     {
         //Functions that create new childs
 
@@ -16,7 +16,7 @@ namespace LE.Model
         /// <param name="parent"></param>
         /// <param name="childName"></param>
         /// <returns></returns>
-        public static XmlNode createChild(XmlNode parent, string childName) {
+        public static XmlNode createChild(this XmlNode parent, string childName) {
             XmlNode newChild;
             if (parent.OwnerDocument != null) {
                 newChild = parent.OwnerDocument.CreateElement(childName);
@@ -38,7 +38,7 @@ namespace LE.Model
         /// <param name="parent">the parent node</param>
         /// <param name="childName">the name of the child</param>
         /// <returns>the child that is returned by this function was already added to the parent node</returns>
-        public static XmlNode getOrCreateChild(XmlNode parent, string childName)
+        public static XmlNode getOrCreateChild(this XmlNode parent, string childName)
         {
             XmlNode child = getChildCaseInsensitive(parent, childName);
             if (child == null)
@@ -64,25 +64,25 @@ namespace LE.Model
         }
 
         //Setter functions
-        public static void setChildValue(XmlNode parent, string childName, byte[] data)
+        public static void setChildValue(this XmlNode parent, string childName, byte[] data)
         {
             XmlNode child = getOrCreateChild(parent, childName);
             child.InnerText = System.Convert.ToBase64String(data);
         }
-        public static void setChildValue(XmlNode parent, string childName, String value)
+        public static void setChildValue(this XmlNode parent, string childName, String value)
         {
             XmlNode child = getOrCreateChild(parent, childName);
 
             child.InnerText = value;
         }
 
-        public static void setChildValue(XmlNode parent, string childName, bool value)
+        public static void setChildValue(this XmlNode parent, string childName, bool value)
         {
             XmlNode child = getOrCreateChild(parent, childName);
             child.InnerText = System.Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
-        public static void setChildValue(XmlNode parent, string childName, Double value)
+        public static void setChildValue(this XmlNode parent, string childName, Double value)
         {
             setChildValue(parent, childName, value.ToString(CultureInfo.InvariantCulture));
         }
@@ -90,7 +90,7 @@ namespace LE.Model
 
         //Getter functions
 
-        public static T getOptionalAttributeAsEnum<T>(System.Xml.XmlNode node, string attributeName, T defaultValue) where T : struct {
+        public static T getOptionalAttributeAsEnum<T>(this System.Xml.XmlNode node, string attributeName, T defaultValue) where T : struct {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null) {
                 return defaultValue;
@@ -114,7 +114,7 @@ namespace LE.Model
         ///<param name="defaultValue">The value of the inner text is returned if the xml child cannot be found</param>
         /// </summary>
         
-        public static string getOptionalChildAsString(XmlNode parent, string childName, string defaultValue)
+        public static string getOptionalChildAsString(this XmlNode parent, string childName, string defaultValue)
         {
             XmlNode child = getChildCaseInsensitive(parent, childName);
             if(child == null) {
@@ -123,7 +123,7 @@ namespace LE.Model
             return child.InnerText;
         }
 
-        public static double getOptionalChildAsDouble(XmlNode parent, string childName, double defaultValue)
+        public static double getOptionalChildAsDouble(this XmlNode parent, string childName, double defaultValue)
         {
             XmlNode child = getChildCaseInsensitive(parent, childName);
             if (child == null)
@@ -140,7 +140,7 @@ namespace LE.Model
             }
         }
 
-        public static byte[] getOptionalChildAsByteArray(System.Xml.XmlNode parent, string childName, byte[] defaultValue) {
+        public static byte[] getOptionalChildAsByteArray(this System.Xml.XmlNode parent, string childName, byte[] defaultValue) {
             XmlNode child = getChildCaseInsensitive(parent, childName);
             if (child == null) {
                 return defaultValue;
@@ -152,7 +152,7 @@ namespace LE.Model
             }
         }
 
-        public static int getOptionalChildAsInt(XmlNode parent, string childName, int defaultValue)
+        public static int getOptionalChildAsInt(this XmlNode parent, string childName, int defaultValue)
         {
             XmlNode child = getChildCaseInsensitive(parent, childName);
             if (child == null)
@@ -169,7 +169,7 @@ namespace LE.Model
             }
         }
 
-        public static bool getOptionalChildAsBool(XmlNode parent, string childName, bool defaultValue)
+        public static bool getOptionalChildAsBool(this XmlNode parent, string childName, bool defaultValue)
         {
             XmlNode child = getChildCaseInsensitive(parent, childName);
             if (child == null)
@@ -191,7 +191,7 @@ namespace LE.Model
         /// </summary>
         /// <param name="parent">The xml node from which to get the child</param>
         /// <param name="childName">The name of the child</param>
-        public static string getMandatoryChildAsString(XmlNode parent, string childName)
+        public static string getMandatoryChildAsString(this XmlNode parent, string childName)
         {
             return getMandatoryChild(parent, childName).InnerText;
         }
@@ -202,7 +202,7 @@ namespace LE.Model
         /// <param name="parent">The node from which the child is returned</param>
         /// <param name="childName">The child name that is returned</param>
         /// <remarks>Double.MaxValue and Double.MinValue is handled correctly</remarks>
-        public static double getMandatoryChildAsDouble(XmlNode parent, string childName)
+        public static double getMandatoryChildAsDouble(this XmlNode parent, string childName)
         {
             XmlNode child = getMandatoryChild(parent, childName);
             try
@@ -227,7 +227,7 @@ namespace LE.Model
             }
         }
 
-        public static bool getMandatoryChildAsBool(XmlNode parent, string childName)
+        public static bool getMandatoryChildAsBool(this XmlNode parent, string childName)
         {
             XmlNode child = getMandatoryChild(parent, childName);
             try
@@ -240,7 +240,7 @@ namespace LE.Model
             }
         }
 
-        public static XmlNode getMandatoryChild(XmlNode node, string childName)
+        public static XmlNode getMandatoryChild(this XmlNode node, string childName)
         {
             XmlNode child = getChildCaseInsensitive(node, childName);
             if (child == null)
@@ -250,12 +250,12 @@ namespace LE.Model
             return child;
         }
 
-        public static XmlNode getOptionalChild(XmlNode node, string childName)
+        public static XmlNode getOptionalChild(this XmlNode node, string childName)
         {
             return getChildCaseInsensitive(node, childName);
         }
 
-        public static XmlNode getChildCaseInsensitive(XmlNode parent, string childName)
+        public static XmlNode getChildCaseInsensitive(this XmlNode parent, string childName)
         {
             XmlNode child = parent[childName];
             if(child!=null) {
@@ -271,7 +271,7 @@ namespace LE.Model
 
         //Attribute handling
 
-        public static double getOptionalAttributeAsDouble(XmlNode node, string attributeName, double defaultValue)
+        public static double getOptionalAttributeAsDouble(this XmlNode node, string attributeName, double defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -288,7 +288,7 @@ namespace LE.Model
             }
         }
 
-        public static int getOptionalAttributeAsInt(XmlNode node, string attributeName, int defaultValue)
+        public static int getOptionalAttributeAsInt(this XmlNode node, string attributeName, int defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -311,7 +311,7 @@ namespace LE.Model
         /// <param name="node">The xml node from which the attribute is read</param>
         /// <param name="attributeName">The attribute name. The comparison is case insensitive</param>
         /// <param name="defaultValue">This value is returned if the attribute is not found or is invalid</param>
-        public static string getOptionalAttributeAsString(XmlNode node, string attributeName, string defaultValue)
+        public static string getOptionalAttributeAsString(this XmlNode node, string attributeName, string defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -328,7 +328,7 @@ namespace LE.Model
             }
         }
 
-        public static bool getOptionalAttributeAsBool(XmlNode node, string attributeName, bool defaultValue)
+        public static bool getOptionalAttributeAsBool(this XmlNode node, string attributeName, bool defaultValue)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -345,7 +345,7 @@ namespace LE.Model
             }
         }
 
-        public static string getMandatoryAttributeAsString(XmlNode node, string attributeName)
+        public static string getMandatoryAttributeAsString(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -367,7 +367,7 @@ namespace LE.Model
         /// </summary>
         /// <param name="node">the node of which the attribute is read</param>
         /// <param name="attributeName">The name of the attribute. The comparison is case insensitive.</param>
-        public static int getMandatoryAttributeAsInt(XmlNode node, string attributeName)
+        public static int getMandatoryAttributeAsInt(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -389,7 +389,7 @@ namespace LE.Model
         /// </summary>
         /// <param name="node">the node of which the attribute is read</param>
         /// <param name="attributeName">The name of the attribute. The comparison is case insensitive.</param>
-        public static bool getMandatoryAttributeAsBool(XmlNode node, string attributeName)
+        public static bool getMandatoryAttributeAsBool(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -406,7 +406,7 @@ namespace LE.Model
             }
         }
 
-        public static double getMandatoryAttributeAsDouble(XmlNode node, string attributeName)
+        public static double getMandatoryAttributeAsDouble(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
             if (attribute == null)
@@ -435,7 +435,7 @@ namespace LE.Model
             }
         }
 
-        public static XmlAttribute getAttributeCaseInsensitive(XmlNode node, string attributeName)
+        public static XmlAttribute getAttributeCaseInsensitive(this XmlNode node, string attributeName)
         {
             XmlAttribute attribute = node.Attributes[attributeName];
             if (attribute != null)
@@ -457,7 +457,7 @@ namespace LE.Model
         /// <summary>
         /// Sets a non-case-sensitive attribute. Creates a new attribute if it does not exist yet
         /// </summary>
-        public static void setAttribute(XmlNode node, String attributeName, String value) {
+        public static void setAttribute(this XmlNode node, String attributeName, String value) {
             bool newAttribute = false;
 
             XmlAttribute attribute = getAttributeCaseInsensitive(node, attributeName);
@@ -474,15 +474,15 @@ namespace LE.Model
             }
         }
 
-        public static void setAttribute(XmlNode node, String attributeName, int value) {
+        public static void setAttribute(this XmlNode node, String attributeName, int value) {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void setAttribute(XmlNode node, String attributeName, bool value) {
+        public static void setAttribute(this XmlNode node, String attributeName, bool value) {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void setAttribute(XmlNode node, String attributeName, double value) {
+        public static void setAttribute(this XmlNode node, String attributeName, double value) {
             setAttribute(node, attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
     }

@@ -149,7 +149,7 @@ namespace LE.Model.EventHandling {
 	public class NullApplicationEventLog : ApplicationEventLog {
 
 		public void log(ApplicationEventDesc desc) {
-			Console.Out.WriteLine(desc.ToString());
+			System.Console.Out.WriteLine(desc.ToString());
 		}
 	}
 }

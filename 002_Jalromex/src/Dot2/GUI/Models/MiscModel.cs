@@ -1,4 +1,3 @@
-using LJ.GUI.MainWindow;
 using System;
 using System.Collections.Generic;
 using System.Windows;
