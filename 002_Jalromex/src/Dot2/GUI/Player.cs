@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using LJ.GUI.MainWindow;
+using LE.Model;
 
 namespace LE
 {
@@ -66,7 +66,7 @@ namespace LE
 			
 			catch (Exception ex)
 			{
-				Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.Error, "Error in the player loop", LJ.GUI.MainWindow.Constants.formatException(ex, " > ") + ". Stack: " + LJ.GUI.MainWindow.Constants.formatStackTrace(ex, " > "));
+				Status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.Error, "Error in the player loop", Constants.formatException(ex, " > ") + ". Stack: " + Constants.formatStackTrace(ex, " > "));
 			}
 
             // Computation time / frequency

@@ -1,8 +1,7 @@
-using LE.Nodes;
 using MTPARSERCOMLib;
 using System;
 
-namespace LE
+namespace LE.Model
 {
     public class ThreadSafeBaseFormula : BaseFormula
     {
