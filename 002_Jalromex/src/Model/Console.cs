@@ -1,12 +1,15 @@
 using System.Collections.Generic;
+using System.Linq;
+using LE.Model.DmxDevice;
 using LE.Model.EventHandling;
+using LE.Model.Fixtures;
 using MTPARSERCOMLib;
 
 namespace LE.Model
 {
     /// <summary>
     /// The program's central model: it makes the formulas (with every formula function), owns the master formulas and
-    /// the Player loop that evaluates a frame at the output rate.
+    /// the Player loop that evaluates a frame at the output rate, the patch and the DMX universes it is written into.
     /// </summary>
     public class Console : IConsole
     {
@@ -21,6 +24,14 @@ namespace LE.Model
         private readonly FormulaSystem m_globalFormulas = new FormulaSystem();
         private readonly BaseFormula m_masterIntensityFormula, m_timeMultiplierFormula;
         private bool m_paused;
+        public const int NB_UNPATCHED_UNIVERSES = 16;
+        private readonly List<DMXUniverse> m_dmxUniverses = new List<DMXUniverse>();
+        private readonly FixtureRegistrar m_registrar;
+        private readonly HashSet<Attribute> m_unusedAttributes = new HashSet<Attribute>();
+
+        public event Constants.OnDMXUniversesChangedHandler OnDMXUniversesChanged;
+        public event UnusedAttributesHandler OnUnusedAttributesAdded;
+        public event UnusedAttributesHandler OnUnusedAttributesRemoved;
 
         public Console(int outputRate, int simulationMultiplier)
         {
@@ -34,8 +45,21 @@ namespace LE.Model
             m_masterIntensityFormula = newMasterFormula("master.intensity", "intensity", 100, 0, 100, "%", "Master intensity of every fixture.");
             m_timeMultiplierFormula = newMasterFormula("master.speed", "speed", 20, 0, 5, "x", "Master speed of time.");
 
+            for (ushort i = 0; i < NB_UNPATCHED_UNIVERSES; i++)
+            {
+                addDMXUniverse(new UnpatchedDmxWriter(i), "unpatched." + (i + 1));
+            }
+            m_registrar = new FixtureRegistrar(this);
+
             m_player = new Player(this);
             m_player.Status.Parent = m_status;
+        }
+
+        private void addDMXUniverse(IDMXWriter writer, string logicalId)
+        {
+            m_dmxUniverses.Add(new DMXUniverse(m_dmxUniverses.Count, logicalId, writer, m_lockObject));
+            writer.Status.Parent = m_dmxStatus;
+            OnDMXUniversesChanged?.Invoke(m_dmxUniverses);
         }
 
         private BaseFormula newMasterFormula(string name, string logicalName, double value, double logicalMin, double logicalMax, string unit, string description)
@@ -102,7 +126,32 @@ namespace LE.Model
         }
 
         public BaseFormula MasterIntensityFormula { get { return m_masterIntensityFormula; } }
+        public double MasterIntensity { get { return m_masterIntensityFormula.Value / 100.0; } }
         public BaseFormula TimeMultiplierFormula { get { return m_timeMultiplierFormula; } }
+
+        #endregion
+
+        #region Patch
+
+        public FixtureRegistrar Registrar { get { return m_registrar; } }
+        public List<DMXUniverse> DMXUniverses { get { return m_dmxUniverses; } }
+
+        public IEnumerable<Attribute> UnusedAttributes
+        {
+            get { lock (m_unusedAttributes) return m_unusedAttributes.ToList(); }
+        }
+
+        public void addUnusedAttributes(List<Attribute> attributes)
+        {
+            lock (m_unusedAttributes) attributes = attributes.Where(m_unusedAttributes.Add).ToList();
+            if (attributes.Count > 0) OnUnusedAttributesAdded?.Invoke(attributes);
+        }
+
+        public void removeUnusedAttributes(List<Attribute> attributes)
+        {
+            lock (m_unusedAttributes) attributes = attributes.Where(m_unusedAttributes.Remove).ToList();
+            if (attributes.Count > 0) OnUnusedAttributesRemoved?.Invoke(attributes);
+        }
 
         #endregion
 
@@ -123,7 +172,10 @@ namespace LE.Model
         {
         }
 
-        /// <summary>One frame: the master formulas, then the formula time moves on by one frame at the master speed.</summary>
+        /// <summary>
+        /// One frame: the master formulas, the attributes' merged values into DMX channels, each universe's frame sent;
+        /// then the formula time moves on by one frame at the master speed.
+        /// </summary>
         public void evaluate()
         {
             if (m_paused) return;
@@ -131,6 +183,12 @@ namespace LE.Model
             {
                 m_masterIntensityFormula.evaluate();
                 m_timeMultiplierFormula.evaluate();
+                foreach (DMXUniverse universe in m_dmxUniverses)
+                {
+                    universe.commit();
+                    universe.evaluate();
+                    universe.sendFrame();
+                }
                 FormulaFunctions.advanceTime(m_timeMultiplierFormula.LogicalValue / m_outputRate);
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -11,6 +12,11 @@ namespace LE.Model
     public static class Constants
     {
         public const string DATA_DIRECTORY_NAME = "Jalromex";
+
+        public delegate void DMXWriterNameChangeHandler(IDMXWriter writer, string name);
+        public delegate void OnDMXUniversesChangedHandler(List<DMXUniverse> universes);
+        public delegate void FixturePositionChangeHanlder(LE.Model.Fixtures.Fixture fixture);
+        public delegate void FixtureGroupChangeHanlder(LE.Model.Fixtures.Fixture fixture);
 
         public static double restrainValue(double value, double min, double max)
         {

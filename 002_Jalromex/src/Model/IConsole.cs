@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using LE.Model.EventHandling;
+using LE.Model.Fixtures;
 
 namespace LE.Model
 {
+    public delegate void UnusedAttributesHandler(List<Attribute> attributes);
+
     /// <summary>The program's central model, as its parts see it.</summary>
     public interface IConsole
     {
@@ -24,6 +27,20 @@ namespace LE.Model
         IEnumerable<IFormula> getGlobalFormulas();
         BaseFormula MasterIntensityFormula { get; }
         BaseFormula TimeMultiplierFormula { get; }
+
+        /// <summary>The master intensity as a factor (0-1) of every intensity-modulated attribute.</summary>
+        double MasterIntensity { get; }
+
+        FixtureRegistrar Registrar { get; }
+        List<DMXUniverse> DMXUniverses { get; }
+        event Constants.OnDMXUniversesChangedHandler OnDMXUniversesChanged;
+
+        /// <summary>Attributes that no grid drives (the patch offers them to new receptors).</summary>
+        IEnumerable<Attribute> UnusedAttributes { get; }
+        event UnusedAttributesHandler OnUnusedAttributesAdded;
+        event UnusedAttributesHandler OnUnusedAttributesRemoved;
+        void addUnusedAttributes(List<Attribute> attributes);
+        void removeUnusedAttributes(List<Attribute> attributes);
 
         void firstInitialization();
         void evaluate();

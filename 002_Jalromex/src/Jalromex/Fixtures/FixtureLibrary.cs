@@ -82,6 +82,9 @@ namespace LE.Model.Fixtures
 
         private string computeFixtureFileName(string fixtureId)
         {
+            FixtureTemplateDescriptor existing;
+            if (m_templatesByIdList.TryGetValue(fixtureId, out existing) && File.Exists(existing.FilePath))
+                return existing.FilePath;
             var directory = getFixtureRootDir();
             var path = Path.Combine(directory, fixtureId + '.' + FIXTURE_FILE_EXT);
             if (!Directory.Exists(directory))

@@ -4,12 +4,11 @@ using System.Windows;
 using System;
 using LE.Model;
 using System.Windows.Input;
-using Microsoft.Windows.Controls;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
-using DataGrid = Microsoft.Windows.Controls.DataGrid;
-using DataGridSortingEventArgs = Microsoft.Windows.Controls.DataGridSortingEventArgs;
+using DataGrid = System.Windows.Controls.DataGrid;
+using DataGridSortingEventArgs = System.Windows.Controls.DataGridSortingEventArgs;
 
 namespace LE.View
 {
@@ -29,7 +28,7 @@ namespace LE.View
         {
             dg.Focus();
             if( dg.SelectedItem != null )
-                dg.CurrentCell = new Microsoft.Windows.Controls.DataGridCellInfo( dg.SelectedItem, dg.Columns[0] );
+                dg.CurrentCell = new System.Windows.Controls.DataGridCellInfo( dg.SelectedItem, dg.Columns[0] );
         }
         /// <returns>false if cancelled</returns>
         public static bool executeNowOrInThread( bool inThread, Action<WorkProgress> action, WorkProgress progress = null )
@@ -235,7 +234,7 @@ namespace LE.View
                 int columnIndex = 0;
                 var sortDirection = System.ComponentModel.ListSortDirection.Ascending;
 
-                foreach( Microsoft.Windows.Controls.DataGridColumn col in grid.Columns )
+                foreach( System.Windows.Controls.DataGridColumn col in grid.Columns )
                 {
                     if( col.SortDirection.HasValue == true )
                     {
@@ -284,7 +283,7 @@ namespace LE.View
                 e.Handled = true;
             }
 
-            private void sortOn( Microsoft.Windows.Controls.DataGridColumn column, System.ComponentModel.ListSortDirection defaultDirection )
+            private void sortOn( System.Windows.Controls.DataGridColumn column, System.ComponentModel.ListSortDirection defaultDirection )
             {
                 System.ComponentModel.ListSortDirection direction = defaultDirection;
                 if( column.SortDirection != null )

@@ -95,6 +95,7 @@ namespace LE.Model.Fixtures
                 }
                 if( !success )
                 {
+                    m_nbUsedChannels -= fixture.NbChannels - (failAddress - address); // the channels that were not filled
                     clearAddresses(fixture);
                     var otherFixtureId = m_addressFixtures[failAddress].Id;
                     throw new ValidationException(string.Format("Address {0} is already assigned to fixture {1}.", failAddress + 1, otherFixtureId), "");
@@ -115,6 +116,7 @@ namespace LE.Model.Fixtures
                         --m_nbUsedChannels;
                     }
                 }
+                if (m_allowOverlap && m_fixtures.Contains(fixture)) m_nbUsedChannels -= fixture.NbChannels; // overlapping fixtures fill no slot
                 m_fixtures.Remove(fixture);
                 ++m_updateCounter;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Xml;
-using LE.Utils.Controller.Types;
 
 namespace LE.Model.Fixtures
 {

@@ -1,10 +1,10 @@
 using LE2.Model.Fixtures.Capabilities;
 using System;
 using System.Windows.Media;
-using LE.Utils.Controller.Types;
 
 namespace LE.Model.Fixtures
 {
+    using Color = System.Windows.Media.Color;
     public class SaturationAttribute : Attribute
     {
         private Output m_dependentOutput;

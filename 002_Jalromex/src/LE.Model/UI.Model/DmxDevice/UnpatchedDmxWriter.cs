@@ -1,5 +1,3 @@
-using LE.Settings;
-using LE2.Model.Utils;
 
 namespace LE.Model.DmxDevice {
 	class UnpatchedDmxWriter : IDMXWriter {

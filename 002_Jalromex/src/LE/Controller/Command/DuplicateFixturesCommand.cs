@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LE.Model;
 using LE.Model.Fixtures;
-using LE.Model.TimeLine;
-using LE.Model.View;
 using LE.View;
 using LE.Controller.SwitchController;
 using LE.Controller.Commands;

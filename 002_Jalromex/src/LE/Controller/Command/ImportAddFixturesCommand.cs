@@ -55,7 +55,7 @@ namespace LE2.Controller.Command
         {
             get
             {
-                return "Delete Fixtures";
+                return "Import fixtures";
             }
         }
     }

@@ -2,11 +2,11 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-using LE.Utils;
 
 
 namespace LE.Model.Fixtures
 {
+    using Color = System.Windows.Media.Color;
 	public class GenericAttribute : Attribute
     {
         public GenericAttribute(LE2.Model.Fixtures.Capabilities.AttributeInfo info) : base(info.formulaName, info.differenciatorIndex)

@@ -354,6 +354,7 @@ namespace LE.Model.Fixtures
             
             // Modes node
             XmlNode modesNode = XmlHelpers.getOrCreateChild(root, XML_MODES_NODE);
+            if (m_defaultMode != null) XmlHelpers.setAttribute(modesNode, "default", m_defaultMode.Id);
             foreach (Mode mode in m_modes)
             {
                 mode.save(modesNode);

@@ -4,11 +4,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
-using LE.Utils;
 
 
 namespace LE.Model.Fixtures
 {
+    using Color = System.Windows.Media.Color;
 	public class HueAttribute : Attribute
     {
         #region Interfaces

@@ -1,5 +1,5 @@
 using LE.Model.Fixtures;
-using LE.Model.Fixtures.Attribute;
+using static LE.Model.Fixtures.Attribute;
 using System;
 using System.Collections.Generic;
 using System.Xml;
