@@ -59,6 +59,11 @@ namespace Jalromex.Tests
         public event UnusedAttributesHandler OnUnusedAttributesRemoved { add { } remove { } }
         public void addUnusedAttributes(List<LE.Model.Fixtures.Attribute> attributes) { }
         public void removeUnusedAttributes(List<LE.Model.Fixtures.Attribute> attributes) { }
+        public LE2.Model.Grid.GridManager GridManager => throw new NotSupportedException();
+        public LE.Model.Board.BoardManager BoardManager => throw new NotSupportedException();
+        public LE2.Model.ColorPalette.ColorPaletteManager ColorPaletteManager => throw new NotSupportedException();
+        public LE2.Model.Media.MediaManager MediaManager => throw new NotSupportedException();
+        public void onGridActiveChange(LE2.Model.Grid.GridSimulation grid) { }
         public void firstInitialization() { }
         public void evaluate() => frame();
         public void start() { }

@@ -1,17 +1,23 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using LE.Model.Board;
 using LE.Model.DmxDevice;
 using LE.Model.EventHandling;
 using LE.Model.Fixtures;
+using LE2.Model.ColorPalette;
+using LE2.Model.Grid;
+using LE2.Model.Media;
 using MTPARSERCOMLib;
 
 namespace LE.Model
 {
     /// <summary>
     /// The program's central model: it makes the formulas (with every formula function), owns the master formulas and
-    /// the Player loop that evaluates a frame at the output rate, the patch and the DMX universes it is written into.
+    /// the Player loop that evaluates a frame at the output rate, the grids, board, palette and media, the patch and the
+    /// DMX universes it is written into.
     /// </summary>
-    public class Console : IConsole
+    public class Console : IConsole, FrameRateLimiter
     {
         private readonly object m_lockObject = new object();
         private readonly SubsystemStatus m_globalStatus = new SubsystemStatus();
@@ -28,6 +34,11 @@ namespace LE.Model
         private readonly List<DMXUniverse> m_dmxUniverses = new List<DMXUniverse>();
         private readonly FixtureRegistrar m_registrar;
         private readonly HashSet<Attribute> m_unusedAttributes = new HashSet<Attribute>();
+        private readonly ColorPaletteManager m_colorPaletteManager = new ColorPaletteManager();
+        private readonly MediaManager m_mediaManager;
+        private readonly BoardManager m_boardManager;
+        private readonly GridManager m_gridManager;
+        private int m_activationCounter;
 
         public event Constants.OnDMXUniversesChangedHandler OnDMXUniversesChanged;
         public event UnusedAttributesHandler OnUnusedAttributesAdded;
@@ -50,6 +61,9 @@ namespace LE.Model
                 addDMXUniverse(new UnpatchedDmxWriter(i), "unpatched." + (i + 1));
             }
             m_registrar = new FixtureRegistrar(this);
+            m_mediaManager = new MediaManager(m_lockObject, this);
+            m_boardManager = new BoardManager(this);
+            m_gridManager = new GridManager(this);
 
             m_player = new Player(this);
             m_player.Status.Parent = m_status;
@@ -119,10 +133,11 @@ namespace LE.Model
             return formula;
         }
 
-        /// <summary>The formulas every grid can read.</summary>
+        /// <summary>The formulas every grid can read: the masters and the board sliders.</summary>
         public IEnumerable<IFormula> getGlobalFormulas()
         {
-            return m_globalFormulas.getAllFormulas();
+            IEnumerable<IFormula> formulas = m_globalFormulas.getAllFormulas();
+            return m_boardManager == null ? formulas : formulas.Concat(m_boardManager.Users).ToList();
         }
 
         public BaseFormula MasterIntensityFormula { get { return m_masterIntensityFormula; } }
@@ -155,10 +170,28 @@ namespace LE.Model
 
         #endregion
 
+        #region Grids, board, palette, media
+
+        public GridManager GridManager { get { return m_gridManager; } }
+        public BoardManager BoardManager { get { return m_boardManager; } }
+        public ColorPaletteManager ColorPaletteManager { get { return m_colorPaletteManager; } }
+        public MediaManager MediaManager { get { return m_mediaManager; } }
+
+        public void onGridActiveChange(GridSimulation grid)
+        {
+            grid.ActivationOrder = Interlocked.Increment(ref m_activationCounter);
+        }
+
+        /// <summary>Media play at most at the output rate.</summary>
+        public int MaxFrameRate { get { return m_outputRate; } }
+
+        #endregion
+
         #region Frame loop
 
         public void start()
         {
+            m_gridManager.start();
             m_player.FramesPerSecond = m_outputRate;
             m_player.start();
         }
@@ -166,6 +199,9 @@ namespace LE.Model
         public void stop()
         {
             m_player.stop();
+            m_gridManager.stop();
+            m_mediaManager.stop();
+            foreach (DMXUniverse universe in m_dmxUniverses) universe.stop();
         }
 
         public void firstInitialization()
@@ -173,8 +209,9 @@ namespace LE.Model
         }
 
         /// <summary>
-        /// One frame: the master formulas, the attributes' merged values into DMX channels, each universe's frame sent;
-        /// then the formula time moves on by one frame at the master speed.
+        /// One frame: the master formulas and board sliders; the grids, stepped SimulationFramesPerSecondMultiplier times
+        /// at the master speed, the last step committing to the attributes; the attributes' merged values into DMX
+        /// channels and each universe's frame sent; then the formula time moves on by one frame at the master speed.
         /// </summary>
         public void evaluate()
         {
@@ -183,6 +220,12 @@ namespace LE.Model
             {
                 m_masterIntensityFormula.evaluate();
                 m_timeMultiplierFormula.evaluate();
+                m_boardManager.evaluate(true);
+                double speed = m_timeMultiplierFormula.LogicalValue;
+                for (int step = 0; step < m_simulationMultiplier; step++)
+                {
+                    m_gridManager.evaluate(1.0, speed / SimulationFramesPerSecond, speed, step == m_simulationMultiplier - 1);
+                }
                 foreach (DMXUniverse universe in m_dmxUniverses)
                 {
                     universe.commit();

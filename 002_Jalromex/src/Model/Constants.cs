@@ -17,6 +17,8 @@ namespace LE.Model
         public delegate void OnDMXUniversesChangedHandler(List<DMXUniverse> universes);
         public delegate void FixturePositionChangeHanlder(LE.Model.Fixtures.Fixture fixture);
         public delegate void FixtureGroupChangeHanlder(LE.Model.Fixtures.Fixture fixture);
+        public delegate void GridAddedHandler(LE2.Model.Grid.GridSimulation grid);
+        public delegate void GridDeletedHandler(LE2.Model.Grid.GridSimulation grid);
 
         public static double restrainValue(double value, double min, double max)
         {

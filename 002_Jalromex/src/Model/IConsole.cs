@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using LE.Model.EventHandling;
+using LE.Model.Board;
 using LE.Model.Fixtures;
+using LE2.Model.ColorPalette;
+using LE2.Model.Grid;
+using LE2.Model.Media;
 
 namespace LE.Model
 {
@@ -41,6 +45,13 @@ namespace LE.Model
         event UnusedAttributesHandler OnUnusedAttributesRemoved;
         void addUnusedAttributes(List<Attribute> attributes);
         void removeUnusedAttributes(List<Attribute> attributes);
+
+        GridManager GridManager { get; }
+        BoardManager BoardManager { get; }
+        ColorPaletteManager ColorPaletteManager { get; }
+        MediaManager MediaManager { get; }
+        /// <summary>A grid became active: it gets the latest activation order (the last activated wins LTP merges).</summary>
+        void onGridActiveChange(GridSimulation grid);
 
         void firstInitialization();
         void evaluate();

@@ -164,5 +164,15 @@ namespace LE.Model
         {
             get { return m_formulaExpression; }
         }
+
+        /// <summary>Gives the formulas this mode and its expression (without undo).</summary>
+        public void apply()
+        {
+            foreach (BaseFormula f in m_formulas)
+            {
+                f.InputModeData = m_data.clone();
+                f.Formula = m_formulaExpression;
+            }
+        }
     }
 }

@@ -1,5 +1,3 @@
-using GongSolutions.Wpf.DragDrop;
-using GongSolutions.Wpf.DragDrop.Utilities;
 using LE.Model;
 using System;
 using System.Collections.Generic;

@@ -116,7 +116,7 @@ namespace LE2.Model.Grid
 
 		public void evaluateInactiveAndFadingIn()
 		{
-			double fadeInPosInci = m_fadeInDelay > 0 && m_fadeInMode != GridSimulation.EFadeMode.none ? m_simulation.TimeMultiplier / m_fadePosInc / m_fadeInDelay : 0;
+			double fadeInPosInci = m_fadeInDelay > 0 && m_fadeInMode != GridSimulation.EFadeMode.none ? m_fadePosInc * m_simulation.TimeMultiplier / m_fadeInDelay : 0;
 			m_fadeInFormula.evaluate(fadeInPosInci, 0);
 		}
 

@@ -3,3 +3,4 @@ namespace LE.Controller.SwitchController { }
 namespace LE.Controller.Commands { }
 namespace LE.Controller.Commands.SelectionCommands { }
 namespace LE.Controller.Command { }
+namespace LE2.Model.Macro { }

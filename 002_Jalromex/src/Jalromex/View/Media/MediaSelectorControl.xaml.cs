@@ -153,7 +153,7 @@ namespace LE2.View.Media {
                     return "MediaVideoBrush";
                 }
                 else if (source.Type == MediaSourceType.live) {
-                    if (source.SubType == MediaSourceSubType.hdmi) {
+                    if (source.SubType == MediaSourceSubType.capture) {
                         return "MediaCaptureBrush";
                     }
                     else if (source.SubType == MediaSourceSubType.screenCapture) {

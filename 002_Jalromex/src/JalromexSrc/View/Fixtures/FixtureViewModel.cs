@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using LE.Model;
-using LE.Model.Constants;
 using LE2.Controller.Command;
 
 namespace LE2.View.Fixtures

@@ -62,7 +62,7 @@ namespace LE2.Controller.Command
 
         private void enumerateReceptorsLinkedToActivableAttributes(GridSimulation grid)
         {
-            List<Attribute> foundAttributes = m_manager.getAttributesForActivableItem(grid);
+            List<Attribute> foundAttributes = new List<Attribute>(m_manager.getAttributesForActivableItem(grid));
             foreach (var attribute in foundAttributes)
             {
                 foreach (var theGrid in m_manager.MasterGrids)

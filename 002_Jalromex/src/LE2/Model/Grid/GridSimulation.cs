@@ -1891,7 +1891,7 @@ namespace LE2.Model.Grid
 			{
 				MediaSlot slot = m_simulation.Console.MediaManager.getSlot((int)mediaId-1);
 				component--;
-				MediaSlotOutput.OutputType outputType = component >= 0 && component < 3 ? (MediaSlotOutput.OutputType)component : MediaSlotOutput.OutputType.value;
+				MediaSlotOutput.OutputType outputType = component >= 0 && component < 3 ? (MediaSlotOutput.OutputType)component : MediaSlotOutput.OutputType.intensities;
 
 				if(slot != m_simulation.Background?.Slot || m_simulation.Background?.OutputType != outputType){
 					var background = new GridBackground(slot, outputType);

@@ -248,7 +248,7 @@ namespace LE2.Model.Grid
             }
 
             double emitterSpeedTimesFPS = emitterSpeed * this.m_console.SimulationFramesPerSecond;
-            if (shaderMode && this.m_emitter.Formula.InputModeData.Mode != Parser.EInputMode.DefaultMode)
+            if (shaderMode && this.m_emitter.Formula.InputModeData.Mode != FormulaInputModeType.manual)
             {
                 if (this.m_emitter.Formula.Error == null)
                 {

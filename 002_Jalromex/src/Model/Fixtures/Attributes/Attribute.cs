@@ -50,6 +50,8 @@ namespace LE.Model.Fixtures
 			itemSpeed,
 			effectDimmable,
 			slider,
+			fade,
+			fadeAndFlash,
         }
 
         protected class AttributeTypeInfo

@@ -1,8 +1,6 @@
 using System.Xml;
 
-using LE.Animations;
 using LE.Model;
-using LE.Utils;
 
 using LE2.Model.Media;
 

@@ -1,8 +1,6 @@
 using System;
 
-using LE.Animations;
 using LE.Model;
-using LE.Utils;
 
 namespace LE2.Model.Grid
 {

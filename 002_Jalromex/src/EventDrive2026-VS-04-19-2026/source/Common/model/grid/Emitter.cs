@@ -90,7 +90,11 @@ namespace LE2.Model.Grid
 			up_right = 0x20,
 			down_left = 0x40,
 			down_right = 0x80,
-			all = 0xFF
+			all = 0xFF,
+			// the names the simulation (compass) and the emitter panel (3x3 buttons) use
+			N = up, S = down, W = left, E = right, NW = up_left, NE = up_right, SW = down_left, SE = down_right,
+			top_left = up_left, top_mid = up, top_right = up_right, mid_left = left, mid_right = right,
+			bot_left = down_left, bot_mid = down, bot_right = down_right
 		}
 
 		private ERangeShape m_rangeShape;

@@ -5,12 +5,11 @@ using System.Windows;
 using System.Windows.Forms;
 
 using LE.Model;
-using LE.Model.Constants;
+using static LE.Model.Constants;
 using LE.View;
 using LE2.Controller.Command;
 using LE2.Model.Grid;
 using LE2.View.Grid;
-using LE2.View.WPF;
 
 namespace LE2.View.Console
 {
