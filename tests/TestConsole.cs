@@ -64,6 +64,13 @@ namespace Jalromex.Tests
         public LE2.Model.ColorPalette.ColorPaletteManager ColorPaletteManager => throw new NotSupportedException();
         public LE2.Model.Media.MediaManager MediaManager => throw new NotSupportedException();
         public void onGridActiveChange(LE2.Model.Grid.GridSimulation grid) { }
+        public void newProject() => throw new NotSupportedException();
+        public void save(System.Xml.XmlNode model) => throw new NotSupportedException();
+        public void load(System.Xml.XmlNode model, WorkProgress progress) => throw new NotSupportedException();
+        public System.Xml.XmlNode getGridsNode(System.Xml.XmlNode model) => throw new NotSupportedException();
+        public System.Xml.XmlNode getRegistrarNode(System.Xml.XmlNode model) => throw new NotSupportedException();
+        public System.Xml.XmlNode getColorsNode(System.Xml.XmlNode model) => throw new NotSupportedException();
+        public event EventHandler OnReset { add { } remove { } }
         public void firstInitialization() { }
         public void evaluate() => frame();
         public void start() { }

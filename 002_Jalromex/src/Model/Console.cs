@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Xml;
+using Attribute = LE.Model.Fixtures.Attribute;
 using LE.Model.Board;
 using LE.Model.DmxDevice;
 using LE.Model.EventHandling;
@@ -184,6 +187,95 @@ namespace LE.Model
 
         /// <summary>Media play at most at the output rate.</summary>
         public int MaxFrameRate { get { return m_outputRate; } }
+
+        #endregion
+
+        #region Project
+
+        /// <summary>The version of the model in project files; a project of another version can't be opened.</summary>
+        public const string MODEL_VERSION = "2";
+
+        /// <summary>A project file of a model version this program can't read.</summary>
+        public class IncompatibleVersionException : Exception
+        {
+            public readonly string version, properVersion;
+
+            public IncompatibleVersionException(string version, string properVersion)
+                : base("Incompatible project version " + version + ", should be " + properVersion)
+            {
+                this.version = version;
+                this.properVersion = properVersion;
+            }
+        }
+
+        public event EventHandler OnReset;
+
+        public void newProject()
+        {
+            lock (m_lockObject)
+            {
+                reset();
+                m_gridManager.newGrid("fx01", 25, 20, m_gridManager.RootGroup);
+            }
+            OnReset?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void reset()
+        {
+            m_gridManager.reset();
+            m_registrar.reset();
+            m_boardManager.reset();
+            m_mediaManager.clearSlots();
+            m_colorPaletteManager.reset();
+            m_masterIntensityFormula.Formula = "";
+            m_masterIntensityFormula.Value = 100;
+            m_timeMultiplierFormula.Formula = "";
+            m_timeMultiplierFormula.Value = 20;
+        }
+
+        public void save(XmlNode model)
+        {
+            lock (m_lockObject)
+            {
+                model.setAttribute("version", MODEL_VERSION);
+                m_masterIntensityFormula.save(model.createChild("masterIntensity"));
+                m_timeMultiplierFormula.save(model.createChild("masterSpeed"));
+                m_colorPaletteManager.save(model.createChild("colorPalette"));
+                m_mediaManager.save(model.createChild("medias"));
+                m_registrar.save(model.createChild("registrar"));
+                m_boardManager.save(model.createChild("board"));
+                m_gridManager.save(model.createChild("grids"));
+            }
+        }
+
+        /// <summary>Loads in the order the parts refer to each other: colours, media and patch before the grids that use them.</summary>
+        public void load(XmlNode model, WorkProgress progress)
+        {
+            string version = model.getOptionalAttributeAsString("version", MODEL_VERSION);
+            if (version != MODEL_VERSION) throw new IncompatibleVersionException(version, MODEL_VERSION);
+            lock (m_lockObject)
+            {
+                reset();
+                XmlNode node = model.getOptionalChild("masterIntensity");
+                if (node != null) m_masterIntensityFormula.load(node);
+                node = model.getOptionalChild("masterSpeed");
+                if (node != null) m_timeMultiplierFormula.load(node);
+                node = getColorsNode(model);
+                if (node != null) m_colorPaletteManager.load(node);
+                node = model.getOptionalChild("medias");
+                if (node != null) m_mediaManager.load(node, progress);
+                node = getRegistrarNode(model);
+                if (node != null) m_registrar.load(node, progress);
+                node = model.getOptionalChild("board");
+                if (node != null) m_boardManager.load(node);
+                m_gridManager.load(getGridsNode(model), progress);
+            }
+            OnReset?.Invoke(this, EventArgs.Empty);
+        }
+
+        public XmlNode getGridsNode(XmlNode model) { return model.getMandatoryChild("grids"); }
+        public XmlNode getRegistrarNode(XmlNode model) { return model.getOptionalChild("registrar"); }
+        public XmlNode getColorsNode(XmlNode model) { return model.getOptionalChild("colorPalette"); }
 
         #endregion
 

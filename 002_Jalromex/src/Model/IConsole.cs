@@ -1,3 +1,6 @@
+using System;
+using System.Xml;
+using Attribute = LE.Model.Fixtures.Attribute;
 using System.Collections.Generic;
 using LE.Model.EventHandling;
 using LE.Model.Board;
@@ -52,6 +55,17 @@ namespace LE.Model
         MediaManager MediaManager { get; }
         /// <summary>A grid became active: it gets the latest activation order (the last activated wins LTP merges).</summary>
         void onGridActiveChange(GridSimulation grid);
+
+        /// <summary>Model of a new project: no fixture, one empty grid, default palette, media, sliders and masters.</summary>
+        void newProject();
+        /// <summary>Writes the model into the project's &lt;model&gt; node.</summary>
+        void save(XmlNode model);
+        /// <summary>Reads the model from a project's &lt;model&gt; node.</summary>
+        void load(XmlNode model, WorkProgress progress);
+        XmlNode getGridsNode(XmlNode model);
+        XmlNode getRegistrarNode(XmlNode model);
+        XmlNode getColorsNode(XmlNode model);
+        event EventHandler OnReset;
 
         void firstInitialization();
         void evaluate();
