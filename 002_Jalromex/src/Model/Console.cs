@@ -20,7 +20,7 @@ namespace LE.Model
     /// the Player loop that evaluates a frame at the output rate, the grids, board, palette and media, the patch and the
     /// DMX universes it is written into.
     /// </summary>
-    public class Console : IConsole, FrameRateLimiter
+    public partial class Console : IConsole, FrameRateLimiter
     {
         private readonly object m_lockObject = new object();
         private readonly SubsystemStatus m_globalStatus = new SubsystemStatus();
@@ -56,15 +56,19 @@ namespace LE.Model
 
             FormulaFunctions.defineAll(m_templateParser);
 
-            m_masterIntensityFormula = newMasterFormula("master.intensity", "intensity", 100, 0, 100, "%", "Master intensity of every fixture.");
-            m_timeMultiplierFormula = newMasterFormula("master.speed", "speed", 20, 0, 5, "x", "Master speed of time.");
-
             for (ushort i = 0; i < NB_UNPATCHED_UNIVERSES; i++)
             {
                 addDMXUniverse(new UnpatchedDmxWriter(i), "unpatched." + (i + 1));
             }
             m_registrar = new FixtureRegistrar(this);
             m_mediaManager = new MediaManager(m_lockObject, this);
+            // the input and output managers come before the formulas, which get their functions
+            initDmx();
+            initOsc();
+            initMidi();
+
+            m_masterIntensityFormula = newMasterFormula("master.intensity", "intensity", 100, 0, 100, "%", "Master intensity of every fixture.");
+            m_timeMultiplierFormula = newMasterFormula("master.speed", "speed", 20, 0, 5, "x", "Master speed of time.");
             m_boardManager = new BoardManager(this);
             m_gridManager = new GridManager(this);
 
@@ -120,6 +124,7 @@ namespace LE.Model
         {
             MTParser parser = new MTParser();
             parser.copyShallow(m_templateParser);
+            defineManagerFunctions(parser);
             if (extraFunctions != null)
             {
                 foreach (IMTFunction f in extraFunctions) parser.defineFunc(f);
@@ -127,6 +132,27 @@ namespace LE.Model
             BaseFormula formula = new ThreadSafeBaseFormula(parser, m_lockObject);
             if (!string.IsNullOrEmpty(name)) formula.Name = name;
             return formula;
+        }
+
+        /// <summary>The functions of the managers (media, inputs, outputs) that every formula can call.</summary>
+        private void defineManagerFunctions(MTParser parser)
+        {
+            if (m_mediaManager != null)
+            {
+                foreach (IMTFunction f in new IMTFunction[] {
+                    new MediaManager.GetMediaHueFunction(m_mediaManager), new MediaManager.GetMediaSaturationFunction(m_mediaManager),
+                    new MediaManager.GetMediaIntensityFunction(m_mediaManager), new MediaManager.GetOverallMediaHueFunction(m_mediaManager),
+                    new MediaManager.GetOverallMediaSaturationFunction(m_mediaManager), new MediaManager.GetOverallMediaIntensityFunction(m_mediaManager),
+                    new MediaManager.GetMediaPositionFunction(m_mediaManager), new MediaManager.GetMediaTimeFunction(m_mediaManager),
+                    new MediaManager.SetMediaTimeFunction(m_mediaManager), new MediaManager.SetMediaModeFunction(m_mediaManager),
+                    new MediaManager.GetMediaLengthFunction(m_mediaManager) })
+                {
+                    parser.defineFunc(f);
+                }
+            }
+            defineDmxFunctions(parser);
+            defineOscFunctions(parser);
+            defineMidiFunctions(parser);
         }
 
         public BaseFormula newGlobalHiddenFormula()
@@ -139,8 +165,11 @@ namespace LE.Model
         /// <summary>The formulas every grid can read: the masters and the board sliders.</summary>
         public IEnumerable<IFormula> getGlobalFormulas()
         {
-            IEnumerable<IFormula> formulas = m_globalFormulas.getAllFormulas();
-            return m_boardManager == null ? formulas : formulas.Concat(m_boardManager.Users).ToList();
+            List<IFormula> formulas = m_globalFormulas.getAllFormulas().ToList();
+            if (m_boardManager != null) formulas.AddRange(m_boardManager.Users);
+            addOscGlobalFormulas(formulas);
+            addMidiGlobalFormulas(formulas);
+            return formulas;
         }
 
         public BaseFormula MasterIntensityFormula { get { return m_masterIntensityFormula; } }
@@ -231,6 +260,9 @@ namespace LE.Model
             m_masterIntensityFormula.Value = 100;
             m_timeMultiplierFormula.Formula = "";
             m_timeMultiplierFormula.Value = 20;
+            resetDmx();
+            resetOsc();
+            resetMidi();
         }
 
         public void save(XmlNode model)
@@ -245,6 +277,9 @@ namespace LE.Model
                 m_registrar.save(model.createChild("registrar"));
                 m_boardManager.save(model.createChild("board"));
                 m_gridManager.save(model.createChild("grids"));
+                saveDmx(model);
+                saveOsc(model);
+                saveMidi(model);
             }
         }
 
@@ -266,6 +301,9 @@ namespace LE.Model
                 if (node != null) m_mediaManager.load(node, progress);
                 node = getRegistrarNode(model);
                 if (node != null) m_registrar.load(node, progress);
+                loadDmx(model, progress);
+                loadOsc(model, progress);
+                loadMidi(model, progress);
                 node = model.getOptionalChild("board");
                 if (node != null) m_boardManager.load(node);
                 m_gridManager.load(getGridsNode(model), progress);
@@ -283,6 +321,9 @@ namespace LE.Model
 
         public void start()
         {
+            startDmx();
+            startOsc();
+            startMidi();
             m_gridManager.start();
             m_player.FramesPerSecond = m_outputRate;
             m_player.start();
@@ -294,10 +335,29 @@ namespace LE.Model
             m_gridManager.stop();
             m_mediaManager.stop();
             foreach (DMXUniverse universe in m_dmxUniverses) universe.stop();
+            stopDmx();
+            stopOsc();
+            stopMidi();
         }
 
         public void firstInitialization()
         {
+            firstInitializationMidi();
+        }
+
+        /// <summary>The settings of the inputs and outputs that belong to this computer, not to a project.</summary>
+        public void savePreferences(XmlNode model)
+        {
+            savePreferencesDmx(model);
+            savePreferencesOsc(model);
+            savePreferencesMidi(model);
+        }
+
+        public void loadPreferences(XmlNode model)
+        {
+            loadPreferencesDmx(model);
+            loadPreferencesOsc(model);
+            loadPreferencesMidi(model);
         }
 
         /// <summary>
@@ -310,6 +370,8 @@ namespace LE.Model
             if (m_paused) return;
             lock (m_lockObject)
             {
+                evaluateOsc();
+                evaluateMidi();
                 m_masterIntensityFormula.evaluate();
                 m_timeMultiplierFormula.evaluate();
                 m_boardManager.evaluate(true);
@@ -324,6 +386,7 @@ namespace LE.Model
                     universe.evaluate();
                     universe.sendFrame();
                 }
+                evaluateDmx();
                 FormulaFunctions.advanceTime(m_timeMultiplierFormula.LogicalValue / m_outputRate);
             }
         }

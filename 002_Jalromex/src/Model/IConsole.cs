@@ -14,7 +14,7 @@ namespace LE.Model
     public delegate void UnusedAttributesHandler(List<Attribute> attributes);
 
     /// <summary>The program's central model, as its parts see it.</summary>
-    public interface IConsole
+    public partial interface IConsole
     {
         /// <summary>Locked while a frame is evaluated and while the model is changed.</summary>
         object LockObject { get; }
@@ -66,6 +66,8 @@ namespace LE.Model
         XmlNode getRegistrarNode(XmlNode model);
         XmlNode getColorsNode(XmlNode model);
         event EventHandler OnReset;
+        void savePreferences(XmlNode model);
+        void loadPreferences(XmlNode model);
 
         void firstInitialization();
         void evaluate();
