@@ -12,7 +12,7 @@ namespace Jalromex.Tests
     /// The parts of the Console that the patch uses, for tests: the real Console can't be built here (its status tree
     /// needs the WPF dispatcher). Universes are real DMXUniverses whose frames are kept by a FrameWriter.
     /// </summary>
-    public class TestConsole : IConsole
+    public partial class TestConsole : IConsole
     {
         private readonly List<DMXUniverse> m_universes = new List<DMXUniverse>();
         public readonly List<FrameWriter> Writers = new List<FrameWriter>();
