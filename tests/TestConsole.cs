@@ -71,6 +71,8 @@ namespace Jalromex.Tests
         public System.Xml.XmlNode getRegistrarNode(System.Xml.XmlNode model) => throw new NotSupportedException();
         public System.Xml.XmlNode getColorsNode(System.Xml.XmlNode model) => throw new NotSupportedException();
         public event EventHandler OnReset { add { } remove { } }
+        public LE2.Model.SystemInfo SystemInfo { get; } = new LE2.Model.SystemInfo();
+        public LE2.Model.Licence.LicenceManager LicenceManager { get; set; }
         public void savePreferences(System.Xml.XmlNode model) => throw new NotSupportedException();
         public void loadPreferences(System.Xml.XmlNode model) => throw new NotSupportedException();
         public void firstInitialization() { }

@@ -8,8 +8,10 @@ using LE.Model.Board;
 using LE.Model.DmxDevice;
 using LE.Model.EventHandling;
 using LE.Model.Fixtures;
+using LE2.Model;
 using LE2.Model.ColorPalette;
 using LE2.Model.Grid;
+using LE2.Model.Licence;
 using LE2.Model.Media;
 using MTPARSERCOMLib;
 
@@ -61,6 +63,8 @@ namespace LE.Model
                 addDMXUniverse(new UnpatchedDmxWriter(i), "unpatched." + (i + 1));
             }
             m_registrar = new FixtureRegistrar(this);
+            m_registrar.OnFixturesAdded += fixtures => updateNbUsedChannels();
+            m_registrar.OnFixturesDeleted += fixtures => updateNbUsedChannels();
             m_mediaManager = new MediaManager(m_lockObject, this);
             // the input and output managers come before the formulas, which get their functions
             initDmx();
@@ -216,6 +220,37 @@ namespace LE.Model
 
         /// <summary>Media play at most at the output rate.</summary>
         public int MaxFrameRate { get { return m_outputRate; } }
+
+        #endregion
+
+        #region Licence
+
+        private readonly SystemInfo m_systemInfo = new SystemInfo();
+        private LicenceManager m_licenceManager;
+
+        /// <summary>Thrown when a native runtime the program needs is not installed (the managed formula parser needs none).</summary>
+        public class MissingVCRedistException : Exception
+        {
+        }
+
+        public SystemInfo SystemInfo { get { return m_systemInfo; } }
+
+        /// <summary>The licence in force; the Console keeps it told how many DMX channels the patch uses.</summary>
+        public LicenceManager LicenceManager
+        {
+            get { return m_licenceManager; }
+            set
+            {
+                m_licenceManager = value;
+                updateNbUsedChannels();
+            }
+        }
+
+        private void updateNbUsedChannels()
+        {
+            if (m_licenceManager == null) return;
+            m_licenceManager.NbUsedChannels = m_dmxUniverses.Where(u => u.IncludeInUsedChannelsCount).Sum(u => u.AddressSpace.NbUsedChannels);
+        }
 
         #endregion
 

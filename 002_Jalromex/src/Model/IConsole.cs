@@ -66,6 +66,8 @@ namespace LE.Model
         XmlNode getRegistrarNode(XmlNode model);
         XmlNode getColorsNode(XmlNode model);
         event EventHandler OnReset;
+        LE2.Model.SystemInfo SystemInfo { get; }
+        LE2.Model.Licence.LicenceManager LicenceManager { get; set; }
         void savePreferences(XmlNode model);
         void loadPreferences(XmlNode model);
 
