@@ -8,14 +8,12 @@ using System.Security.Principal;
 using System.Windows;
 using System.Windows.Threading;
 using System.Xml;
-using GongSolutions.Wpf.DragDrop;
 using LE.Model;
 using LE.Model.Fixtures;
 using LE2.Controller.Command;
 using LE2.Model;
 using LE2.Model.Grid;
 using LE2.Model.Licence;
-using LE2.Model.Preferences;
 using LE2.Properties;
 using LE2.View;
 using LE2.View.Console;
@@ -719,7 +717,7 @@ namespace LE.View
 								progress_.Title = "Importing patch from " + path;
 								progress = progress_;
 								progress.IsErrorTolerant = true;
-								var strategy = skipExisting ? FixtureRegistrar.ELoadConflictStrategy.NeverKeep : FixtureRegistrar.ELoadConflictStrategy.Rename;
+								var strategy = skipExisting ? FixtureRegistrar.ELoadConflictStrategy.skip : FixtureRegistrar.ELoadConflictStrategy.findNewId;
 								newFixtures = Console.Registrar.load( node, progress_, strategy );
 								if ( !progress.IsCancelled )
 								{
@@ -1524,7 +1522,7 @@ namespace LE.View
 		private void setDirectoryAccesToEveryone( string directory )
 		{
 			// Set the rule so that it inherit settings
-			DirectorySecurity security = Directory.GetAccessControl( directory );
+			DirectorySecurity security = new DirectoryInfo( directory ).GetAccessControl();
 			FileSystemAccessRule accessRule = new FileSystemAccessRule(
 									getEveryoneIdentity(),
 									FileSystemRights.FullControl,
@@ -1532,7 +1530,7 @@ namespace LE.View
 									PropagationFlags.InheritOnly,
 									AccessControlType.Allow );
 			security.AddAccessRule( accessRule );
-			Directory.SetAccessControl( directory, security );
+			new DirectoryInfo( directory ).SetAccessControl( security );
 		}
 
 		private string getEveryoneIdentity()

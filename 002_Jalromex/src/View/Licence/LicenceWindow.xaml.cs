@@ -1,7 +1,6 @@
 using LE.View;
 using LE2.Model.Licence;
 using LE2.Model.Media;
-using LE2Resource;
 using QRCoder;
 using System;
 using System.Windows;

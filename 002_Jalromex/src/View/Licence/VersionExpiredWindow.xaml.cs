@@ -1,4 +1,3 @@
-using LE2Resource;
 using System.Windows;
 
 namespace LE2.View.Licence
