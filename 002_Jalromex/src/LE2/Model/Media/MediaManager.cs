@@ -762,7 +762,7 @@ namespace LE2.Model.Media
                 }
 
                 MediaSource source = m_manager.getSlot((int)slotId).Source;
-                if (source != null)
+                if (source != null && source.DurationMs > 0)
                 {
                     return ((double)source.PositionMs / (double)source.DurationMs) * 100;
                 }

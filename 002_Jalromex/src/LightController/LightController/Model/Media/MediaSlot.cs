@@ -281,7 +281,7 @@ namespace LE2.Model.Media
             lock (m_outputs)
             {
                 string key = keyForOutput(output.Width, output.Height);
-                MediaSlotOutputInfo mediaSlotOutputInfo = m_outputs[key];
+                m_outputs.TryGetValue(key, out MediaSlotOutputInfo mediaSlotOutputInfo);
                 if (mediaSlotOutputInfo != null)
                 {
                     mediaSlotOutputInfo.references--;
@@ -384,7 +384,7 @@ namespace LE2.Model.Media
             string[] fszSplit = filter.Split('|');
             string last = fszSplit.Last();
             string[] splitExtensions = last.Split(';');
-            List<string> extensions = splitExtensions.Select((f) => f.Replace("*.","").ToLower()).ToList<string>();
+            List<string> extensions = splitExtensions.Select((f) => f.Trim().Replace("*.","").ToLower()).ToList<string>();
 
             string extension = System.IO.Path.GetExtension(path).ToLower().Replace(".", "");
 
