@@ -67,19 +67,6 @@ namespace LE.Model.Midi
                     m_manager.setBeatPosition(0, m_clockId);
                 }
             }
-
-            if (m_device != null)
-            {
-                if (m_device.ReceivedMoreDataMessages)
-                {
-                    Status.Warning = new SubsystemStatus.Event(SubsystemStatus.EventClass.Device, "Overload!", "We can't keep up with the number of MIDI messages!");
-                    m_device.ReceivedMoreDataMessages = false;
-                }
-                else
-                {
-                    Status.clearWarning();
-                }
-            }
         }
 
         public override bool IsConnected { get { return m_device != null; } }
@@ -158,8 +145,6 @@ namespace LE.Model.Midi
                     int deviceId = m_midiDeviceIndex;
                     m_device = new MidiIn(deviceId);
                     m_device.MessageReceived += m_device_MessageReceived;
-                    m_device.Closed += m_device_Closed;
-                    m_device.ExceptionReceived += M_device_ExceptionReceived;
                     m_device.Reset();
                     m_device.Start();
                 }
@@ -217,8 +202,6 @@ namespace LE.Model.Midi
             if (m_device != null)
             {
                 m_device.MessageReceived -= m_device_MessageReceived;
-                m_device.Closed -= m_device_Closed;
-                m_device.ExceptionReceived -= M_device_ExceptionReceived;
             }
         }
 

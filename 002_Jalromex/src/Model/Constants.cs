@@ -19,6 +19,8 @@ namespace LE.Model
         public delegate void FixtureGroupChangeHanlder(LE.Model.Fixtures.Fixture fixture);
         public delegate void GridAddedHandler(LE2.Model.Grid.GridSimulation grid);
         public delegate void GridDeletedHandler(LE2.Model.Grid.GridSimulation grid);
+        public delegate void UserIndexChangeHandler(ISoundAnalyser analyser, int index);
+        public delegate void SoundAnalyserStateChangeHandler();
 
         public static double restrainValue(double value, double min, double max)
         {

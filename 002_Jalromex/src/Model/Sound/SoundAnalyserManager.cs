@@ -464,9 +464,9 @@ namespace LE2.Model.Sound
 		{
 			List<NAudio.Wave.WaveInCapabilities> devices = new List<NAudio.Wave.WaveInCapabilities>();
 
-			for (int i = 0; i < NAudio.Wave.WaveIn.DeviceCount; i++)
+			for (int i = 0; i < NAudio.Wave.WaveInEvent.DeviceCount; i++)
 			{
-				NAudio.Wave.WaveInCapabilities cap = NAudio.Wave.WaveIn.GetCapabilities(i);
+				NAudio.Wave.WaveInCapabilities cap = NAudio.Wave.WaveInEvent.GetCapabilities(i);
 				devices.Add(cap);
 			}
 			return devices;

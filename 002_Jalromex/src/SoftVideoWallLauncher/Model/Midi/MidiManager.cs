@@ -292,16 +292,16 @@ namespace LE.Model.Midi
 
 		public void sendNote(int channel, int note, int intensity)
 		{
-			sendMessageToOutputDevices(MidiMessage.StartNote(note, intensity, channel));
+			sendMessageToOutputDevices(MidiMessage.StartNote(note, intensity, channel + 1));
 			if (intensity == 0)
 			{
-				sendMessageToOutputDevices(MidiMessage.StopNote(note, intensity, channel));
+				sendMessageToOutputDevices(MidiMessage.StopNote(note, intensity, channel + 1));
 			}
 		}
 
 		public void sendCC(int channel, int action, int intensity)
 		{
-			sendMessageToOutputDevices(MidiMessage.ControlChange(action, intensity, channel));
+			sendMessageToOutputDevices(MidiMessage.ChangeControl(action, intensity, channel + 1));
 		}
 
 		private void sendMessageToOutputDevices(MidiMessage message)
@@ -467,6 +467,7 @@ namespace LE.Model.Midi
 		private void removeDevice(MidiDevice device)
 		{
 			device.EnabledChange -= intputDevice_EnabledChange;
+			device.EnabledChange -= outputDevice_EnabledChange;
 			device.remove();
 
 			if(device.ClockId != -1)
@@ -853,8 +854,7 @@ namespace LE.Model.Midi
 		public void stop()
 		{
 			m_end = true;
-			m_refreshThread.Abort();
-			m_refreshThread.Join(5000);
+			m_refreshThread?.Join(5000);
 			
 			Thread stopThread = new Thread(new ThreadStart(() =>
 			{
@@ -877,7 +877,7 @@ namespace LE.Model.Midi
 			stopThread.Join(5000);
 			if(stopThread.IsAlive)
 			{
-				stopThread.Abort();
+				// Thread.Abort is not supported on .NET 10: the stop thread is a background thread
 			}
 		}
 

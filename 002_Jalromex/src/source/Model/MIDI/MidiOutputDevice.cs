@@ -127,7 +127,6 @@ namespace LE.Model.Midi
                     m_device = new NAudio.Midi.MidiOut(m_midiDeviceIndex);
 
                     // Events
-                    m_device.Closed += m_device_Closed;
 
                     m_device.Reset();
 
@@ -186,7 +185,6 @@ namespace LE.Model.Midi
         {
             if(m_device != null)
             {
-                m_device.Closed -= m_device_Closed;
             }
         }
 

@@ -49,7 +49,7 @@ namespace LE2.Model.Sound
                 waveIn.DeviceNumber = m_deviceNumber;
 
            
-                WaveInCapabilities cap      = WaveIn.GetCapabilities(m_deviceNumber);
+                WaveInCapabilities cap      = WaveInEvent.GetCapabilities(m_deviceNumber);
                 var (sampleRate, channels)  = getCompatibleSampleRate(cap);
                 if (sampleRate == -1) {
                     throw new Exception("Unable to find a suitable sound format");
@@ -146,7 +146,7 @@ namespace LE2.Model.Sound
                 return;
             }
             try {
-                WaveInCapabilities cap = WaveIn.GetCapabilities(m_deviceNumber);
+                WaveInCapabilities cap = WaveInEvent.GetCapabilities(m_deviceNumber);
                 if(m_name==cap.ProductName) {
                     start(0);
                 }
