@@ -118,6 +118,29 @@ namespace Jalromex.Tests
             Assert.True(eval("midi.note(2, 11)") > 70);
         }
 
+        [Fact]
+        public void TheMidiInputModeReadsTheChosenNote()
+        {
+            var device = new MidiInputDevice(0, m_console.MidiManager);
+            receive(device, (raw(0x91, 64, 127), 0));
+            var mode = new FormulaMidiInputMode();
+            mode.set(FormulaMidiInputMode.EMessageType.note, 1, 64);
+            Assert.Equal("midi.note(2,65)", mode.FormulaExpression);
+            mode.Inverted = true;
+            Assert.Equal(0, eval(mode.FormulaExpression));
+        }
+
+        [Fact]
+        public void TheSoundInputModeReadsTheOverviewVariables()
+        {
+            var mode = new FormulaSoundInputMode();
+            mode.set(1, new[] { 2 }, true, FormulaSoundInputMode.EValueMode.avg);
+            Assert.Equal("music.2.mid.avg", mode.FormulaExpression);
+            mode.set(0, new[] { 0, 1 }, true, FormulaSoundInputMode.EValueMode.cleanedBeat);
+            Assert.Equal("onbeat(max(music.1.beat,music.1.low.beat))", mode.FormulaExpression);
+            Assert.Equal(new[] { 0, 1 }, mode.Bands);
+        }
+
         /// <summary>A recorder that hands out the samples a test gives it, as a sound card's recorder does.</summary>
         private class SamplesRecorder : Recorder
         {
