@@ -14,6 +14,7 @@ namespace LE.Model
         public byte[] maskBytes;
         public string broadcastIp;
         public bool connected = true;
+        public const string ANY_ADAPTER_IP = "0.0.0.0";
         public System.Net.NetworkInformation.NetworkInterfaceType type;
 
         public override string ToString()

@@ -70,7 +70,6 @@ namespace LE2.Model.OS2L
 			try
 			{
 				m_listener?.Stop();
-				m_listenThread?.Abort();
 				m_listenThread?.Join(5000);
 			}
 			catch (Exception) { }
@@ -107,7 +106,7 @@ namespace LE2.Model.OS2L
 				catch (ThreadAbortException) { }
 				catch (Exception ex)
 				{
-					Status.Warning = new SubsystemStatus.Event(SubsystemStatus.EventClass.OS2L_ERROR, "Error accepting incoming connection", ex);
+					if (!m_end) Status.Warning = new SubsystemStatus.Event(SubsystemStatus.EventClass.OS2L_ERROR, "Error accepting incoming connection", ex);
 				}
 			}
 

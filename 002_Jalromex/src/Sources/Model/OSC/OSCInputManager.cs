@@ -499,7 +499,6 @@ namespace LE2.Model.OSC
                 {
                     m_receiver.Close();
 
-                    m_thread.Abort();
                     m_thread.Join(5000);
                     m_thread = null;
 

@@ -14,6 +14,7 @@ namespace LE2.Model.OSC
 	{
         public const int NB_EXTRA_OUTPUTS = 512;
         public const int MAX_OUTPUT_VALUES = 16;
+        public const int NB_VALUES = NB_EXTRA_OUTPUTS;
 
         private bool                        m_isExtraOutputValuesModified;
         private OSCManager                  m_manager;
