@@ -21,9 +21,9 @@ namespace LE2.View.Config.OSC
             InitializeComponent();
 
             refreshBtn.Click += refreshBtn_Click;
-            grid.SelectionMode = Microsoft.Windows.Controls.DataGridSelectionMode.Extended;
+            grid.SelectionMode = System.Windows.Controls.DataGridSelectionMode.Extended;
             grid.SelectionChanged += grid_SelectionChanged;
-            grid.HeadersVisibility = Microsoft.Windows.Controls.DataGridHeadersVisibility.Column;
+            grid.HeadersVisibility = System.Windows.Controls.DataGridHeadersVisibility.Column;
             grid.ItemsSource = m_ignoredMessages;
             grid.CanUserAddRows = false;
             grid.CanUserDeleteRows = false;
