@@ -18,5 +18,6 @@ namespace Jalromex.Tests
         public AbletonLinkManager AbletonLinkManager => throw new NotSupportedException();
         public SpeechRecognitionManager SpeechRecognitionManager => throw new NotSupportedException();
         public DateTimeManager DateTimeManager => throw new NotSupportedException();
+        public LE2.Model.MP.MusicPlayerManager MusicPlayerManager => throw new NotSupportedException();
     }
 }

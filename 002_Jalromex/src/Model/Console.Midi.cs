@@ -32,6 +32,7 @@ namespace LE.Model
             m_soundManager = new SoundAnalyserManager();
             m_soundManager.Status.Parent = m_status;
             m_soundManager.setup();
+            initMusicPlayer();
 
             m_wiiManager = new WiiManager();
             m_wiiManager.Status.Parent = m_status;
@@ -53,6 +54,7 @@ namespace LE.Model
                 }
             }
             if (m_soundManager != null) parser.defineFunc(new SoundAnalyserManager.ChangeVolumeFunction(m_soundManager));
+            defineMusicPlayerFunctions(parser);
         }
 
         /// <summary>The sound variables (music.N...) and the Wii remotes' (wii.remoteN...).</summary>
@@ -60,6 +62,7 @@ namespace LE.Model
         {
             if (m_soundManager != null) formulas.AddRange(m_soundManager.Formulas);
             if (m_wiiManager != null) formulas.AddRange(m_wiiManager.Formulas);
+            if (m_musicPlayerManager != null) formulas.AddRange(m_musicPlayerManager.Formulas);
         }
 
         /// <summary>The device scans start with the Player's first frame; a computer without MIDI, sound card or
@@ -69,6 +72,7 @@ namespace LE.Model
             m_midiManager.firstInitialization();
             m_soundManager.firstInitialization();
             m_wiiManager.firstInitialization();
+            startMusicPlayer();
         }
 
         /// <summary>The MIDI notes and controls received since the previous frame are what this frame's formulas read.</summary>
@@ -78,6 +82,8 @@ namespace LE.Model
             m_midiManager.evaluate();
             m_soundManager.evaluate();
             m_wiiManager.evaluate();
+            m_musicPlayerManager.afterEvaluate();
+            m_musicPlayerManager.evaluate();
         }
 
         partial void stopMidi()
@@ -85,6 +91,7 @@ namespace LE.Model
             m_midiManager.stop();
             m_soundManager.stop();
             m_wiiManager.stop();
+            m_musicPlayerManager.stop();
         }
 
         partial void saveMidi(XmlNode model)
@@ -105,6 +112,7 @@ namespace LE.Model
         {
             m_midiManager.savePreferences(model.createChild("midi"));
             m_soundManager.savePreferences(model.createChild("sound"));
+            savePreferencesMusicPlayer(model);
         }
 
         partial void loadPreferencesMidi(XmlNode model)
@@ -113,6 +121,7 @@ namespace LE.Model
             if (node != null) m_midiManager.loadPreferences(node);
             node = model.getOptionalChild("sound");
             if (node != null) m_soundManager.loadPreferences(node);
+            loadPreferencesMusicPlayer(model);
         }
     }
 }

@@ -17,5 +17,6 @@ namespace LE.Model
         AbletonLinkManager AbletonLinkManager { get; }
         SpeechRecognitionManager SpeechRecognitionManager { get; }
         DateTimeManager DateTimeManager { get; }
+        LE2.Model.MP.MusicPlayerManager MusicPlayerManager { get; }
     }
 }

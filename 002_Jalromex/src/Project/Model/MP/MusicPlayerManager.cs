@@ -124,7 +124,6 @@ namespace LE2.Model.MP
                 if (m_receiver != null)
                 {
                     m_receiver.Close();
-                    m_thread.Abort();
                     m_thread.Join(5000);
                     m_transmitter.Close();
                     m_thread = null;
