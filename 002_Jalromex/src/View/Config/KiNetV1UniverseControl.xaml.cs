@@ -7,7 +7,6 @@ using System.Windows.Input;
 using LE.Model;
 using LE.View;
 using LE2.Model.KiNet;
-using LE2.Model.Firmware;
 using System.Net;
 
 namespace LE2.View.Config

@@ -1,4 +1,3 @@
-using LE.Controllers.Network;
 using LE.Model;
 using LE2.Model.KiNet;
 using System.Collections.Generic;

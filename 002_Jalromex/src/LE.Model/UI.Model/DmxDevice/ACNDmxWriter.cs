@@ -1,7 +1,5 @@
 using LE2.Model.ACN;
-using LE2.Model.Utils;
 using System;
-using LE.Settings;
 
 namespace LE.Model.DmxDevice {
 	class ACNDmxWriter : IDMXWriter {

@@ -1,9 +1,7 @@
 using LE2.Model.Artnet;
-using LE2.Model.Utils;
 using System;
 using System.Diagnostics;
 using System.Threading;
-using LE.Settings;
 
 namespace LE.Model.DmxDevice {
 	class ArtnetDmxWriter : IDMXWriter {
@@ -158,7 +156,7 @@ namespace LE.Model.DmxDevice {
 		public void stop() {
 			m_needToTestSend = false;
 			if(m_testSendThread != null) {
-				m_testSendThread.Abort();
+				// Thread.Abort throws on .NET 5+: m_needToTestSend ends the loop
 				m_testSendThread.Join(5000);
 				m_testSendThread = null;
 			}

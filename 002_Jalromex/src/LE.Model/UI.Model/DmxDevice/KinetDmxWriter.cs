@@ -1,8 +1,6 @@
 using LE2.Model.KiNet;
-using LE2.Model.Utils;
 using System;
 using System.Linq;
-using LE.Settings;
 
 namespace LE.Model.DmxDevice {
 	class KinetV1DmxWriter : IDMXWriter {

@@ -580,7 +580,7 @@ namespace LE.Model.DmxDevice
                 try
                 {
                     m_needToOpen = false;
-                    m_openThread.Abort();
+                    // Thread.Abort throws on .NET 5+: m_needToOpen ends the loop
                     m_openThread.Join(5000);
                 }
                 catch

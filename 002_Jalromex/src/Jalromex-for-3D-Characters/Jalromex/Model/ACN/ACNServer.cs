@@ -1,5 +1,4 @@
 using Acn;
-using Acn.PDUs;
 using Acn.Packets.sAcn;
 using Acn.Sockets;
 

@@ -11,7 +11,6 @@ using System.Collections.Concurrent;
 using System.Xml;
 
 using LE;
-using LE.Animations;
 using LE.Model;
 
 namespace LE2.Model.KiNet
