@@ -56,6 +56,7 @@ namespace Acn.Sockets
         private readonly Dictionary<int, byte> m_sequences = new Dictionary<int, byte>();
         private IPAddress m_adapterIp;
         private volatile bool m_closed;
+        private Thread m_receiveThread;
 
         public event UnhandledExceptionEventHandler UnhandledException;
         public event EventHandler<NewPacketEventArgs<DmxPacket>> NewPacket;
@@ -78,7 +79,9 @@ namespace Acn.Sockets
             Bind(new IPEndPoint(IPAddress.IsLoopback(adapterIp) ? adapterIp : IPAddress.Any, PORT));
             if (!adapterIp.Equals(IPAddress.Any))
                 SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, adapterIp.GetAddressBytes());
-            if (receive) new Thread(receiveLoop) { IsBackground = true, Name = "sACN receive" }.Start();
+            if (!receive) return;
+            m_receiveThread = new Thread(receiveLoop) { IsBackground = true, Name = "sACN receive" };
+            m_receiveThread.Start();
         }
 
         public static IPAddress getUniverseAddress(int universe)
@@ -202,6 +205,8 @@ namespace Acn.Sockets
         {
             m_closed = true;
             base.Dispose(disposing);
+            // the port is free once the receiving thread has left the socket
+            if (m_receiveThread != null && m_receiveThread != Thread.CurrentThread) m_receiveThread.Join(1000);
         }
     }
 }

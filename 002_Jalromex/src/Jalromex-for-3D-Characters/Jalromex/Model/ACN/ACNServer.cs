@@ -446,7 +446,6 @@ namespace LE2.Model.ACN
                     {
                         m_streamerSocket.UnhandledException -= M_streamerSocket_UnhandledException;
                         m_streamerSocket.NewPacket -= m_streamerSocket_NewPacket;
-                        m_streamerSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                         m_streamerSocket.Close(500 /* time out in milliseconds */);
                     }
                     catch (Exception) { }

@@ -229,7 +229,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                     }
 
@@ -434,7 +433,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                         m_socket = null;
                     }

@@ -222,7 +222,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                     }
 
@@ -392,7 +391,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                         m_socket = null;
                     }
