@@ -135,9 +135,9 @@ namespace LE.Model.DmxDevice
                 {
                     return false;
                 }
-                bool bothSerialEmpty = serial != "" || other.serial != "";
+                bool bothSerialEmpty = serial == "" && other.serial == "";
                 return description == other.description &&
-                       (serial == other.serial || (!bothSerialEmpty && index == other.index));
+                       (bothSerialEmpty ? index == other.index : serial == other.serial);
             }
 
             public override string ToString()

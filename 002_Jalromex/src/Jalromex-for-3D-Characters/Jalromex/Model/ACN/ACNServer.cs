@@ -575,7 +575,7 @@ namespace LE2.Model.ACN
             {
                 if (isInputUniverseSubscribed(i))
                 {
-                    m_streamerSocket.DropDmxUniverse(i + 1 + m_inputUniverseOffset);
+                    m_streamerSocket?.DropDmxUniverse(i + 1 + m_inputUniverseOffset);
                 }
             }
         }
@@ -586,7 +586,7 @@ namespace LE2.Model.ACN
             {
                 if (isInputUniverseSubscribed(i))
                 {
-                    m_streamerSocket.JoinDmxUniverse(i + 1 + m_inputUniverseOffset);
+                    m_streamerSocket?.JoinDmxUniverse(i + 1 + m_inputUniverseOffset);
                 }
             }
         }
