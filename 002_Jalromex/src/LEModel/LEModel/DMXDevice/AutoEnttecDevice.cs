@@ -135,9 +135,9 @@ namespace LE.Model.DmxDevice
                 {
                     return false;
                 }
-                bool bothSerialEmpty = serial != "" || other.serial != "";
+                bool bothSerialEmpty = serial == "" && other.serial == "";
                 return description == other.description &&
-                       (serial == other.serial || (!bothSerialEmpty && index == other.index));
+                       (bothSerialEmpty ? index == other.index : serial == other.serial);
             }
 
             public override string ToString()
@@ -580,7 +580,7 @@ namespace LE.Model.DmxDevice
                 try
                 {
                     m_needToOpen = false;
-                    m_openThread.Abort();
+                    // Thread.Abort throws on .NET 5+: m_needToOpen ends the loop
                     m_openThread.Join(5000);
                 }
                 catch

@@ -1,5 +1,4 @@
 using Acn;
-using Acn.PDUs;
 using Acn.Packets.sAcn;
 using Acn.Sockets;
 
@@ -447,7 +446,6 @@ namespace LE2.Model.ACN
                     {
                         m_streamerSocket.UnhandledException -= M_streamerSocket_UnhandledException;
                         m_streamerSocket.NewPacket -= m_streamerSocket_NewPacket;
-                        m_streamerSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                         m_streamerSocket.Close(500 /* time out in milliseconds */);
                     }
                     catch (Exception) { }
@@ -577,7 +575,7 @@ namespace LE2.Model.ACN
             {
                 if (isInputUniverseSubscribed(i))
                 {
-                    m_streamerSocket.DropDmxUniverse(i + 1 + m_inputUniverseOffset);
+                    m_streamerSocket?.DropDmxUniverse(i + 1 + m_inputUniverseOffset);
                 }
             }
         }
@@ -588,7 +586,7 @@ namespace LE2.Model.ACN
             {
                 if (isInputUniverseSubscribed(i))
                 {
-                    m_streamerSocket.JoinDmxUniverse(i + 1 + m_inputUniverseOffset);
+                    m_streamerSocket?.JoinDmxUniverse(i + 1 + m_inputUniverseOffset);
                 }
             }
         }

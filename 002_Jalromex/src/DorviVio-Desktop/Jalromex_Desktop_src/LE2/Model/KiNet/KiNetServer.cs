@@ -11,7 +11,6 @@ using System.Collections.Concurrent;
 using System.Xml;
 
 using LE;
-using LE.Animations;
 using LE.Model;
 
 namespace LE2.Model.KiNet
@@ -230,7 +229,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                     }
 
@@ -435,7 +433,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                         m_socket = null;
                     }

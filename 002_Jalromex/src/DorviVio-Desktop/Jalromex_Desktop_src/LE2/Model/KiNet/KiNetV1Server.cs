@@ -11,7 +11,6 @@ using System.Collections.Concurrent;
 using System.Xml;
 
 using LE;
-using LE.Animations;
 using LE.Model;
 
 namespace LE2.Model.KiNet
@@ -223,7 +222,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                     }
 
@@ -393,7 +391,6 @@ namespace LE2.Model.KiNet
                 {
                     if (m_socket != null)
                     {
-                        m_socket.Client.Shutdown(SocketShutdown.Both);
                         m_socket.Close();
                         m_socket = null;
                     }
