@@ -1,6 +1,5 @@
 using LE.View;
 using LE2.Model;
-using ScintillaNet;
 using System;
 using System.Windows.Controls;
 

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using LE2.View.Colors;
-using LE2.View.Colors.Picker;
 using LE.View;
 using LE.Model;
-using LE2.Model.Visualizer;
 
 namespace LE2.View.Grid
 {

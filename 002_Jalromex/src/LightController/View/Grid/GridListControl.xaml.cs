@@ -10,7 +10,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using LE.View.ViewConstants;
+using static LE.View.ViewConstants;
 using System.Collections.ObjectModel;
 
 namespace LE2.View.Grid

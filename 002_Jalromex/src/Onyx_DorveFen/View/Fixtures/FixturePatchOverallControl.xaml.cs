@@ -100,7 +100,7 @@ public partial class FixturePatchOverallControl : UserControl
       }
       cfg.width = (int) this.createMatrixControl.Dimensions.Width;
       cfg.height = (int) this.createMatrixControl.Dimensions.Height;
-      cfg.orientation = this.createMatrixControl.IsHorizontal ? NewFixturesMatrixConfiguration.Orientation.Horizontal : NewFixturesMatrixConfiguration.Orientation.Vertical;
+      cfg.orientation = this.createMatrixControl.IsHorizontal ? NewFixturesMatrixConfiguration.Orientation.horizontal : NewFixturesMatrixConfiguration.Orientation.vertical;
       cfg.startCorner = (NewFixturesMatrixConfiguration.StartCorner) this.createMatrixControl.StartCorner;
       cfg.snake = this.createMatrixControl.Snake;
       try

@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using LE.Model;
 using System.Windows.Input;
 using LE2.Controller.Command;
-using LE2.View.Model;
 using LE2.View.Grid.GridList;
 using LE2.Model.Grid;
 

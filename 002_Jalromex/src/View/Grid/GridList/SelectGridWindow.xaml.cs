@@ -1,8 +1,3 @@
-using LE.Model.RemoteAction;
-using LE2.Controller.Script.Compiler;
-using LE2.Model.Project.Path;
-using LE2.Model.Remote;
-using LE2.View.Cue;
 using System;
 using System.Windows;
 using System.Windows.Controls;

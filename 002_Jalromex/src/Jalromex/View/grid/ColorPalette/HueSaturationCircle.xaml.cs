@@ -467,13 +467,6 @@ namespace LE2.View.Grid.ColorPalette
             
             var img = ViewConstants.createBitmap(width, height, drawingContext => drawBackground(drawingContext, width, height));
             img.Freeze();
-            
-            using (var stream = new FileStream(@"C:\Projects\LE2\LE2\Art\colorwheel.png", FileMode.Create))
-            {
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(img));
-                encoder.Save(stream);
-            }
 
             var brush = new ImageBrush(img);
             brush.Stretch = Stretch.Uniform;

@@ -2,9 +2,6 @@ using LE.Model;
 using System.Windows;
 using System.Windows.Controls;
 using LE2.Model.Grid;
-using LE2.Model.Chain;
-using LE2.Controller.Chain;
-using LE2.View.StepPanel;
 using System.Windows.Markup;
 
 namespace LE2.View.Grid.GridList

@@ -7,7 +7,7 @@ using System.Windows.Input;
 using LE.View;
 using LE2.Model.Grid;
 using LE2.Model;
-using LE.Model.DMXUniverse;
+using static LE.Model.DMXUniverse;
 using System.Xml;
 using LE.Model;
 

@@ -11,7 +11,7 @@ using System.ComponentModel;
 using WPF.JoshSmith.ServiceProviders.UI;
 using System.Windows.Forms;
 using ColorDialog = System.Windows.Forms.ColorDialog;
-using LE.Model.Fixtures.Attribute;
+using static LE.Model.Fixtures.Attribute;
 
 namespace LE2.View.Fixtures.Editor
 {

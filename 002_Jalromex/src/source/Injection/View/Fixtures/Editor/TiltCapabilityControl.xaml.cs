@@ -2,7 +2,6 @@ using System.Windows.Controls;
 
 using LE2.Controller.Command;
 using LE2.Model.Fixtures.Capabilities;
-using LE2.Model.Values;
 
 namespace LE2.View.Fixtures.Editor
 {
@@ -68,7 +67,7 @@ namespace LE2.View.Fixtures.Editor
             modeControl.setContainer(container);
         }
 
-        public Model.Fixtures.Capabilities.FixtureCapability Capability
+        public LE2.Model.Fixtures.Capabilities.FixtureCapability Capability
         {
             get
             {
