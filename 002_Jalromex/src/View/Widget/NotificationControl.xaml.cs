@@ -90,7 +90,7 @@ namespace LE2.View.Grid
             warningImg.Visibility = Visibility.Hidden;
             infoImg.Visibility = Visibility.Hidden;
 
-            if (Event.Level == ApplicationEventDesc.LevelType.INFO)
+            if (Event.Level == ApplicationEventDesc.EventLevel.Info)
             {
                 infoImg.Visibility = Visibility.Visible;
                 m_hideTimer.Start();
