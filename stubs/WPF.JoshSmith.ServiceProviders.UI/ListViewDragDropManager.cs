@@ -1,10 +1,12 @@
 // Stand-in for Josh Smith's ListViewDragDropManager (WPF.JoshSmith.ServiceProviders.UI, CodeProject source, no package):
-// drags an item of a ListBox/ListView to another position. With a ProcessDrop handler the handler moves the data;
-// without one the manager moves the item in Items (or in an IList ItemsSource).
+// reorders the items of a ListBox or ListView by dragging one with the mouse. On drop, ProcessDrop is raised with the
+// old and new index (the handler moves the item); without a handler, the item is moved in the ItemsSource
+// (ObservableCollection<T>) or in Items. The drag adorner is not drawn (ShowDragAdorner/DragAdornerOpacity are kept).
 using System;
-using System.Collections;
+using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -12,7 +14,8 @@ namespace WPF.JoshSmith.ServiceProviders.UI
 {
     public class ProcessDropEventArgs<ItemType> : EventArgs where ItemType : class
     {
-        public ProcessDropEventArgs(IList itemsSource, ItemType dataItem, int oldIndex, int newIndex, DragDropEffects allowedEffects)
+        public ProcessDropEventArgs(ObservableCollection<ItemType> itemsSource, ItemType dataItem, int oldIndex, int newIndex,
+            DragDropEffects allowedEffects)
         {
             ItemsSource = itemsSource;
             DataItem = dataItem;
@@ -21,109 +24,112 @@ namespace WPF.JoshSmith.ServiceProviders.UI
             AllowedEffects = allowedEffects;
         }
 
-        public IList ItemsSource { get; private set; }
+        public ObservableCollection<ItemType> ItemsSource { get; private set; }
         public ItemType DataItem { get; private set; }
         public int OldIndex { get; private set; }
         public int NewIndex { get; private set; }
         public DragDropEffects AllowedEffects { get; private set; }
-        public DragDropEffects Effects { get; set; }
+        public DragDropEffects Effects { get; set; } = DragDropEffects.None;
     }
 
     public class ListViewDragDropManager<ItemType> where ItemType : class
     {
-        private readonly ListBox m_listBox;
-        private Point? m_dragStart;
+        private readonly ListBox m_list;
+        private Point m_start;
         private int m_dragIndex = -1;
+
+        public ListViewDragDropManager(ListBox list)
+        {
+            m_list = list;
+            m_list.AllowDrop = true;
+            m_list.PreviewMouseLeftButtonDown += list_PreviewMouseLeftButtonDown;
+            m_list.PreviewMouseMove += list_PreviewMouseMove;
+            m_list.DragOver += list_DragOver;
+            m_list.Drop += list_Drop;
+        }
+
+        public bool ShowDragAdorner { get; set; } = true;
+        public double DragAdornerOpacity { get; set; } = 0.7;
+        public bool IgnoreButtons { get; set; } = true;
+        public bool IgnoreFocusableElements { get; set; } = true;
 
         public event EventHandler<ProcessDropEventArgs<ItemType>> ProcessDrop;
 
-        public ListViewDragDropManager(ListBox listBox)
+        private int indexUnder(DependencyObject element)
         {
-            m_listBox = listBox;
-            m_listBox.AllowDrop = true;
-            m_listBox.PreviewMouseLeftButtonDown += onPreviewMouseLeftButtonDown;
-            m_listBox.PreviewMouseMove += onPreviewMouseMove;
-            m_listBox.DragOver += onDragOver;
-            m_listBox.Drop += onDrop;
+            DependencyObject container = m_list.ContainerFromElement(element);
+            return container == null ? -1 : m_list.ItemContainerGenerator.IndexFromContainer(container);
         }
 
-        public bool ShowDragAdorner { get; set; }
-
-        public double DragAdornerOpacity { get; set; }
-
-        private static DependencyObject parentOf(DependencyObject o)
+        private bool isIgnored(DependencyObject element)
         {
-            return o is Visual ? VisualTreeHelper.GetParent(o) : LogicalTreeHelper.GetParent(o);
-        }
-
-        private int indexUnder(Point position)
-        {
-            DependencyObject hit = m_listBox.InputHitTest(position) as DependencyObject;
-            while (hit != null && !(hit is ListBoxItem))
+            for (DependencyObject d = element; d != null && d != m_list; d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
             {
-                hit = parentOf(hit);
+                if (IgnoreButtons && d is ButtonBase) return true;
+                if (IgnoreFocusableElements && d is UIElement && ((UIElement)d).Focusable && !(d is ListBoxItem)) return true;
             }
-            return hit == null ? -1 : m_listBox.ItemContainerGenerator.IndexFromContainer(hit);
+            return false;
         }
 
-        private void onPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void list_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // controls inside an item (buttons, text boxes) keep their clicks
-            for (DependencyObject o = e.OriginalSource as DependencyObject; o != null && !(o is ListBoxItem); o = parentOf(o))
-            {
-                if (o is System.Windows.Controls.Primitives.ButtonBase || o is System.Windows.Controls.Primitives.TextBoxBase)
-                {
-                    m_dragStart = null;
-                    return;
-                }
-            }
-            m_dragStart = e.GetPosition(m_listBox);
-            m_dragIndex = indexUnder(m_dragStart.Value);
+            DependencyObject source = e.OriginalSource as DependencyObject;
+            m_dragIndex = source == null || isIgnored(source) ? -1 : indexUnder(source);
+            m_start = e.GetPosition(m_list);
         }
 
-        private void onPreviewMouseMove(object sender, MouseEventArgs e)
+        private void list_PreviewMouseMove(object sender, MouseEventArgs e)
         {
-            if (e.LeftButton != MouseButtonState.Pressed || !m_dragStart.HasValue || m_dragIndex < 0)
+            if (m_dragIndex < 0 || e.LeftButton != MouseButtonState.Pressed) return;
+
+            Vector moved = e.GetPosition(m_list) - m_start;
+            if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance &&
+                Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance)
             {
                 return;
             }
-            Vector moved = e.GetPosition(m_listBox) - m_dragStart.Value;
-            if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance)
-            {
-                return;
-            }
-            object item = m_listBox.Items[m_dragIndex];
-            m_dragStart = null;
-            DragDrop.DoDragDrop(m_listBox, new DataObject(typeof(ItemType), item), DragDropEffects.Move);
+
+            ItemType item = m_list.Items[m_dragIndex] as ItemType;
+            int index = m_dragIndex;
+            m_dragIndex = -1;
+            if (item == null) return;
+
+            DataObject data = new DataObject(typeof(ItemType), item);
+            data.SetData("ListViewDragDropManager.OldIndex", index);
+            System.Windows.DragDrop.DoDragDrop(m_list, data, DragDropEffects.Move);
         }
 
-        private void onDragOver(object sender, DragEventArgs e)
+        private void list_DragOver(object sender, DragEventArgs e)
         {
             e.Effects = e.Data.GetDataPresent(typeof(ItemType)) ? DragDropEffects.Move : DragDropEffects.None;
             e.Handled = true;
         }
 
-        private void onDrop(object sender, DragEventArgs e)
+        private void list_Drop(object sender, DragEventArgs e)
         {
-            ItemType item = e.Data.GetData(typeof(ItemType)) as ItemType;
-            int oldIndex = item == null ? -1 : m_listBox.Items.IndexOf(item);
-            int newIndex = indexUnder(e.GetPosition(m_listBox));
-            if (oldIndex < 0 || newIndex < 0 || oldIndex == newIndex)
-            {
-                return;
-            }
-            IList list = m_listBox.ItemsSource as IList ?? m_listBox.Items;
+            if (!e.Data.GetDataPresent(typeof(ItemType))) return;
+            e.Handled = true;
+
+            ItemType item = (ItemType)e.Data.GetData(typeof(ItemType));
+            int oldIndex = (int)e.Data.GetData("ListViewDragDropManager.OldIndex");
+            int newIndex = indexUnder(e.OriginalSource as DependencyObject);
+            if (newIndex < 0) newIndex = m_list.Items.Count - 1;
+            if (newIndex == oldIndex) return;
+
+            ObservableCollection<ItemType> source = m_list.ItemsSource as ObservableCollection<ItemType>;
             if (ProcessDrop != null)
             {
-                ProcessDrop(this, new ProcessDropEventArgs<ItemType>(list, item, oldIndex, newIndex, DragDropEffects.Move));
+                ProcessDrop(this, new ProcessDropEventArgs<ItemType>(source, item, oldIndex, newIndex, DragDropEffects.Move));
             }
-            else
+            else if (source != null)
             {
-                list.RemoveAt(oldIndex);
-                list.Insert(newIndex, item);
+                source.Move(oldIndex, newIndex);
             }
-            e.Effects = DragDropEffects.Move;
-            e.Handled = true;
+            else if (m_list.ItemsSource == null)
+            {
+                m_list.Items.RemoveAt(oldIndex);
+                m_list.Items.Insert(newIndex, item);
+            }
         }
     }
 }
