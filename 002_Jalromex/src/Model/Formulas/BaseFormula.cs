@@ -19,8 +19,6 @@ namespace LE.Model
         public event LogicalNameChangedHandler LogicalNameChanged;
         public event IsOverridenChangedHandler IsOverridenChanged;
 
-        public const int HISTORY_SIZE = 200;
-
         private readonly MTParser m_parser;
         private readonly List<FormulaSystem> m_systems = new List<FormulaSystem>();
         private MTDouble m_variable;
@@ -32,8 +30,6 @@ namespace LE.Model
         private string m_logicalName = "";
         private double? m_logicalMinimum, m_logicalMaximum;
         private FormulaInputModeData m_inputModeData = new FormulaInputModeData();
-        private readonly double[] m_history = new double[HISTORY_SIZE];
-        private int m_historyFirstIndex;
 
         public BaseFormula() : this(new MTParser())
         {
@@ -100,13 +96,8 @@ namespace LE.Model
                     fireFormulaError();
                 }
             }
-            m_history[m_historyFirstIndex] = m_value;
-            m_historyFirstIndex = (m_historyFirstIndex + 1) % HISTORY_SIZE;
+            recordHistory(m_value);
         }
-
-        /// <summary>The last values, oldest at HistoryFirstIndex.</summary>
-        public double[] History { get { return m_history; } }
-        public int HistoryFirstIndex { get { return m_historyFirstIndex; } }
 
         public override double Value
         {

@@ -51,6 +51,20 @@ namespace LE.Model
             m_maximum = max;
         }
 
+        public const int HISTORY_SIZE = 200;
+        private readonly double[] m_history = new double[HISTORY_SIZE];
+        private int m_historyFirstIndex;
+
+        /// <summary>The last values, one per evaluation, oldest at HistoryFirstIndex.</summary>
+        public double[] History { get { return m_history; } }
+        public int HistoryFirstIndex { get { return m_historyFirstIndex; } }
+
+        protected void recordHistory(double value)
+        {
+            m_history[m_historyFirstIndex] = value;
+            m_historyFirstIndex = (m_historyFirstIndex + 1) % HISTORY_SIZE;
+        }
+
         protected void onRenamed(string lastName)
         {
             Renamed?.Invoke(this, lastName);
