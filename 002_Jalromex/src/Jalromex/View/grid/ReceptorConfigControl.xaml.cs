@@ -260,7 +260,7 @@ namespace LE2.View.Grid
             attributeList.SelectionChanged += attributeList_SelectionChanged;
             attributeList.MouseDoubleClick += attributeList_MouseDoubleClick;
             attributeList.PreviewMouseRightButtonUp += AttributeList_PreviewMouseRightButtonUp;
-            attributeList.HeadersVisibility = Microsoft.Windows.Controls.DataGridHeadersVisibility.Column;
+            attributeList.HeadersVisibility = System.Windows.Controls.DataGridHeadersVisibility.Column;
 
             filterBox.FilterChanged += filterBox_FilterChanged;
 
@@ -295,7 +295,7 @@ namespace LE2.View.Grid
             ToolTipService.SetPlacement(attributeList, PlacementMode.Left);
 
             attributeList.MouseLeave += attributeList_MouseLeave;
-            attributeList.SelectionMode = Microsoft.Windows.Controls.DataGridSelectionMode.Extended;
+            attributeList.SelectionMode = System.Windows.Controls.DataGridSelectionMode.Extended;
 
             selectAllBtn.Click += selectAllBtn_Click;
             deselectAllBtn.Click += deselectAllBtn_Click;

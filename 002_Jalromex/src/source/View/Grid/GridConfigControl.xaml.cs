@@ -217,7 +217,7 @@ namespace LE2.View.Grid
                     Grid.Console.EventHandler.onError("Error configuring grid", ex);
                 }
             }
-            fadeOutUpDownBtn.IsEnabled = Grid.FadeOutMode != GridSimulation.EFadeMode.NONE;
+            fadeOutUpDownBtn.IsEnabled = Grid.FadeOutMode != GridSimulation.EFadeMode.none;
         }
 
         private void fadeInBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -233,7 +233,7 @@ namespace LE2.View.Grid
                     Grid.Console.EventHandler.onError("Error configuring grid", ex);
                 }
             }
-            fadeInUpDownBtn.IsEnabled = Grid.FadeInMode != GridSimulation.EFadeMode.NONE;
+            fadeInUpDownBtn.IsEnabled = Grid.FadeInMode != GridSimulation.EFadeMode.none;
         }
 
         void m_grid_FadeOutModeChange(GridSimulation grid)

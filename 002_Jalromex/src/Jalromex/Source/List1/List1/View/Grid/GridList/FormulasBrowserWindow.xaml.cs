@@ -31,7 +31,7 @@ namespace LE2.View.Grid.GridList
 			m_populateDeferredAction = SnappyFiltering.DeferredAction.Create(() => { populate(); });
 			
 			populate();
-			formulaList.HeadersVisibility = Microsoft.Windows.Controls.DataGridHeadersVisibility.Column;
+			formulaList.HeadersVisibility = System.Windows.Controls.DataGridHeadersVisibility.Column;
 			
 			formulaList.ItemsSource = m_formulas;
 			formulaList.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", System.ComponentModel.ListSortDirection.Ascending));
@@ -214,7 +214,7 @@ namespace LE2.View.Grid.GridList
 
 		IEnumerable<FormulaViewModel> enumerateAllFormulas()
 		{
-			foreach (var f in FormulaEnumerator.enumerateAllFormulas<FormulaViewModel>(m_overallControl, f => { return f.Formula == "" || f.InputModeData.Mode == FormulaMode.Off ? null : new FormulaViewModel(f); }))
+			foreach (var f in FormulaEnumerator.enumerateAllFormulas<FormulaViewModel>(m_overallControl, f => { return f.Formula == "" || f.InputModeData.Mode == LE.Model.FormulaInputModeType.manual ? null : new FormulaViewModel(f); }))
 			{
 				yield return f;
 			}
