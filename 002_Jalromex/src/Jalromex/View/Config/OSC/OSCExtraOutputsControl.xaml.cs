@@ -1,13 +1,9 @@
-using Acn;
 using LE2.Model.OSC;
-using LE2.Model.Property;
-using LE2.ViewModel.PropertyEditor;
 using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
-using ValueType = Acn.ValueType;
 
 namespace LE2.View.Config.OSC
 {
@@ -42,8 +38,8 @@ namespace LE2.View.Config.OSC
                 all.Add(new OSCExtraOutputViewModel(m_manager, extra));
 
             grid.ItemsSource = all;
-            grid.SelectionMode = Microsoft.Windows.Controls.DataGridSelectionMode.Single;
-            grid.HeadersVisibility = Microsoft.Windows.Controls.DataGridHeadersVisibility.Column;
+            grid.SelectionMode = System.Windows.Controls.DataGridSelectionMode.Single;
+            grid.HeadersVisibility = System.Windows.Controls.DataGridHeadersVisibility.Column;
             grid.CanUserAddRows = false;
             grid.CanUserDeleteRows = false;
         }

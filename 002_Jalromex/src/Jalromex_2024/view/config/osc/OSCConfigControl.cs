@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using LE.Model;
 using LE.View;
 using LE2.Model.OSC;
-using LE2.Util;
 using LE2.View.Config.OSC;
 namespace LE2.View.Config
 {
