@@ -93,7 +93,7 @@ namespace LE2.View.Grid
         {
             foreach (MidiChannelControl control in m_controls)
             {
-                if (m_messageType == MidiManager.MessageType.NOTE)
+                if (m_messageType == MidiManager.MessageType.notes)
                 {
                     control.Value = m_manager.getNoteIntensity(Channel, control.Id);
                 }
@@ -172,7 +172,7 @@ namespace LE2.View.Grid
                 return;
             }
 
-            if (m_messageType == MidiManager.MessageType.NOTE)
+            if (m_messageType == MidiManager.MessageType.notes)
             {
                 m_manager.setNoteIntensity(Channel, (byte)ctrl.Id, (byte)window.Value);
             }
