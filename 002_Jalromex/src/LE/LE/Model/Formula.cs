@@ -273,19 +273,19 @@ namespace LE.Model
             string funcTemplate = Function;
             if (PhaseShift.HasValue && PhaseShift.Value != 0)
             {
-                if (Function.StartsWith("sin"))
+                if (Function.StartsWith("map.sin"))
                 {
                     funcTemplate = "map.sin(sawtooth({0})+75+{1})";
                 }
-                else if (Function.StartsWith("cos"))
+                else if (Function.StartsWith("map.cos"))
                 {
                     funcTemplate = "map.cos(sawtooth({0})+75+{1})";
                 }
-                else if (Function.StartsWith("triangle"))
+                else if (Function.StartsWith("map.triangle"))
                 {
                     funcTemplate = "map.triangle(sawtooth({0})+50+{1})";
                 }
-                else if (Function.StartsWith("square"))
+                else if (Function.StartsWith("isbetween"))
                 {
                     funcTemplate = "isbetween((sawtooth({0})+{1})%100,25,75)";
                 }
@@ -293,7 +293,7 @@ namespace LE.Model
                 {
                     funcTemplate = "(sawtooth({0})+{1})%100";
                 }
-                else if (Function.StartsWith("pulse"))
+                else if (Function.StartsWith("trigger"))
                 {
                     funcTemplate = "trigger(onbeat(delta((sawtooth({0})+{1})%100)<-50), 0.05,0,100,0)";
                 }
