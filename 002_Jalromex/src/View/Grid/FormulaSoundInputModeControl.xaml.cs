@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using LE.Model;
 using LE2.View.Inputs;
 using FluidKit.Controls;
-using LE2.View.Menu;
 
 namespace LE2.View.Grid
 {

@@ -120,7 +120,7 @@ namespace LE2.View.Config
                 doLateInit();
                 asioBorder.Visibility = Visibility.Collapsed;
                 waveInBorder.Visibility = Visibility.Collapsed;
-                if (m_console.SoundManager.InputType == InputDeviceType.WaveIn)
+                if (m_console.SoundManager.InputType == SoundAnalyserManager.InputTypeEnum.waveIn)
                 {
                     waveInBorder.Visibility = Visibility.Visible;
                 }
@@ -186,7 +186,7 @@ namespace LE2.View.Config
 
         void waveInBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (m_console.SoundManager.InputType != InputDeviceType.WaveIn)
+            if (m_console.SoundManager.InputType != SoundAnalyserManager.InputTypeEnum.waveIn)
             {
                 m_console.SoundManager.connectWaveIn();
             }
