@@ -63,6 +63,11 @@ namespace LE2.View.Config
             speechControl.setModel(m_console.SpeechRecognitionManager);
             addItem("Speech", speechControl);
 
+            // WEBJAMS
+            WebJamsConfigControl webJamsControl = new WebJamsConfigControl(m_mainView);
+            webJamsControl.setModel(m_console.WebJamsManager);
+            addItem("WebJams", webJamsControl);
+
             // WII
             WiiConfigControl wiiControl = new WiiConfigControl(m_console);
             wiiControl.WiiManager = m_console.WiiManager;
