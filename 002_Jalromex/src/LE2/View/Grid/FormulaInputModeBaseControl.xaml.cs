@@ -366,6 +366,7 @@ namespace LE2.View.Grid
             addInputModeControl(new FormulaOSCInputModeControl(m_console.OSCInputManager));
             addInputModeControl(new FormulaMidiInputModeControl(m_console.MidiManager));
             addInputModeControl(new FormulaDMXInputModeControl(m_console.DMXInputBuffer));
+            addInputModeControl(new FormulaTUIOInputModeControl(m_console.TuioManager));
             
        
             addInputModeControl(new FormulaVideoInputModeControl(m_console.MediaManager));
