@@ -205,6 +205,20 @@ namespace Jalromex.Tests
         }
 
         [Fact]
+        public void AShapeWithAPhaseShiftKeepsItsShape()
+        {
+            BaseFormula formula = newFormula("f", "42");
+            var shape = new FormulaShapeInputMode();
+            shape.Formulas = new List<BaseFormula> { formula };
+            shape.set("map.sin(sawtooth({0})+75)", 2, 10);
+            Assert.Equal("map.sin(sawtooth(2)+75+10)", shape.FormulaExpression);
+            shape.set("isbetween(sawtooth({0})%100,25,75)", 2, 10);
+            Assert.Equal("isbetween((sawtooth(2)+10)%100,25,75)", shape.FormulaExpression);
+            shape.set("trigger(onbeat(delta(sawtooth({0}))<-50), 0.05,0,100,0)", 2, 10);
+            Assert.Equal("trigger(onbeat(delta((sawtooth(2)+10)%100)<-50), 0.05,0,100,0)", shape.FormulaExpression);
+        }
+
+        [Fact]
         public void DraggingAValueIsUndoneAtOnce()
         {
             CommandKeeper.reset();
