@@ -33,11 +33,13 @@ namespace LE2.View.Grid
         private ConsoleViewModel m_consoleViewModel;
         private GridSimulation m_visibleSimulation;
         private FormulaSliderControl m_selectedSlider;
+        private readonly FormulaInputModeBaseControl m_formulaEditor = new FormulaInputModeBaseControl();
 
         public OverallControl()
         {
             InitializeComponent();
             gridContainer.Child = m_gridControl;
+            formulaPanel.Content = m_formulaEditor;
             m_gridControl.RequestChangeEditMode += mode => EditMode = mode;
             gridList.ActiveGroupChange += group => ActiveGroupChange?.Invoke(group);
         }
@@ -54,6 +56,7 @@ namespace LE2.View.Grid
                 m_console = value;
                 m_consoleViewModel = new ConsoleViewModel(value, this);
                 MainView.KeyboardHandler = this;
+                m_formulaEditor.init(value, MainView);
                 emitterConfig.Console = value;
                 emitterConfig.OverallControl = this;
                 receptorConfig.OverallControl = this;
@@ -172,6 +175,7 @@ namespace LE2.View.Grid
             if (m_selectedSlider != null && m_selectedSlider != slider) m_selectedSlider.IsSelected = false;
             m_selectedSlider = slider;
             if (slider != null) slider.IsSelected = true;
+            m_formulaEditor.Formulas = slider?.Formulas;
         }
 
         public IntPoint getBestPositionToInsertEmitter() { return m_gridControl.getBestPositionToInsertItem(); }
@@ -199,9 +203,10 @@ namespace LE2.View.Grid
             gridContainer.Visibility = isExpanded ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        /// <summary>Keys of the editor: the emitter panel's shortcuts, then the grid view's arrows and pages.</summary>
+        /// <summary>Keys of the editor: the formula editor's input modes, the emitter panel's shortcuts, then the grid view's arrows and pages.</summary>
         public bool onKeyDown(KeyEventArgs e)
         {
+            if (m_formulaEditor.IsVisible && m_formulaEditor.onKeyDown(e)) return true;
             if (emitterConfig.IsVisible && emitterConfig.onKeyDown(e)) return true;
             return m_gridControl.onKeyDown(e);
         }
@@ -222,6 +227,7 @@ namespace LE2.View.Grid
             masterIntensitySliderControl.refreshValues();
             masterSpeedSliderControl.refreshValues();
             boardSlidersControl.refreshValues();
+            m_formulaEditor.refreshValues();
         }
 
         /// <summary>A new or loaded project: the first grid is shown.</summary>
