@@ -95,5 +95,33 @@ namespace Jalromex.Tests
                 manager.stop();
             }
         }
+
+        /// <summary>A licence as LicenceManager makes one from a checked file, from the given day for a number of days.</summary>
+        private static TimeLicence timeLicence(SystemInfo info, System.DateTime from, int days)
+        {
+            XmlElement data = new XmlDocument().CreateElement("data");
+            data.SetAttribute("type", "Full");
+            data.SetAttribute("maxChannels", "512");
+            data.SetAttribute("createdAt", from.AddDays(-1).ToString("yyyy-MM-dd"));
+            data.SetAttribute("from", from.ToString("yyyy-MM-dd"));
+            data.SetAttribute("days", days.ToString());
+            data.SetAttribute("canChangeFrom", "false");
+            return new TimeLicence(data, "", null, info, true);
+        }
+
+        [Fact]
+        public void ALicenceOutsideItsDatesIsNotInUseEvenWithTheClockSetBack()
+        {
+            var info = new SystemInfo();
+            TimeLicence notStarted = timeLicence(info, System.DateTime.Today.AddDays(10), 30);
+            Assert.False(notStarted.IsInUse);
+            Assert.StartsWith("(starts on", notStarted.Status);
+
+            // within its dates by the computer's clock, but the program has already seen a day past its end
+            TimeLicence ended = timeLicence(info, System.DateTime.Today.AddDays(-5), 30);
+            info.MinDate = System.DateTime.Today.AddDays(40);
+            Assert.False(ended.IsInUse);
+            Assert.StartsWith("(expired on", ended.Status);
+        }
     }
 }
