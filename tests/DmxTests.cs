@@ -23,7 +23,7 @@ namespace Jalromex.Tests
             return new NetworkAdapter { ip = ip, mac = ip, name = "test", broadcastIp = "127.255.255.255", type = NetworkInterfaceType.Ethernet };
         }
 
-        private static UdpClient listen(string ip, int port)
+        internal static UdpClient listen(string ip, int port)
         {
             var socket = new UdpClient();
             socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -32,7 +32,7 @@ namespace Jalromex.Tests
             return socket;
         }
 
-        private static byte[] receive(UdpClient socket)
+        internal static byte[] receive(UdpClient socket)
         {
             IPEndPoint source = null;
             return socket.Receive(ref source);

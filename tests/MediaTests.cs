@@ -22,14 +22,14 @@ namespace Jalromex.Tests
 
         /// <summary>
         /// Gives a slot the path and returns the media source type it built. Every path here names a media that
-        /// cannot open (missing file, unknown live string, no screen, no Spout/NDI), so the source records an error on
-        /// its status, and the status's dispatcher call cannot run here: that exception leaves the source's
-        /// constructor, and its stack says which source the slot created.
+        /// cannot open (missing file, unknown live string, no screen, no Spout/NDI): the slot holds the source with its
+        /// error, or, where the source's constructor throws, the exception's stack says which source the slot created.
         /// </summary>
         private static Type sourceTypeBuiltFor(string path)
         {
             var slot = new MediaSlot(0, new object(), null, null, null);
             Exception e = Record.Exception(() => slot.setSourceFromPath(path, "media"));
+            if (slot.Source != null) return slot.Source.GetType();
             Assert.NotNull(e);
             Type built = null;
             foreach (StackFrame frame in new StackTrace(e).GetFrames())

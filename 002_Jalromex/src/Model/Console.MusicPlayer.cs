@@ -37,7 +37,11 @@ namespace LE.Model
         /// <summary>Listens on the adapter of the preferences, else on the first one (this computer only).</summary>
         private void startMusicPlayer()
         {
-            if (m_musicPlayerAdapters == null) m_musicPlayerAdapters = new NetworkAdapterManager();
+            if (m_musicPlayerAdapters == null)
+            {
+                m_musicPlayerAdapters = new NetworkAdapterManager();
+                m_musicPlayerAdapters.scanForAdapters();
+            }
             m_musicPlayerManager.CurNetworkAdapter = NetworkAdapter.findSuitableFromList(m_musicPlayerAdapters.NetworkAdapters,
                 m_musicPlayerManager.PreferredNetworkAdapterMAC, m_musicPlayerManager.PreferredNetworkAdapterIP);
         }

@@ -82,6 +82,7 @@ namespace LE.Model
             if (m_oscNetworkAdapters == null)
             {
                 m_oscNetworkAdapters = new NetworkAdapterManager();
+                m_oscNetworkAdapters.scanForAdapters();
                 m_oscNetworkAdapters.AdaptersChange += setupOscAdapters;
             }
             setupOscAdapters(m_oscNetworkAdapters.NetworkAdapters);

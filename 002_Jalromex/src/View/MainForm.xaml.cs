@@ -45,8 +45,8 @@ namespace LE2
             if (args.Contains("-minimized")) WindowState = WindowState.Minimized;
 
             m_manager = new ConsoleViewManager(this, overallControl);
+            m_manager.ConsoleCreated += console => console.EventHandler.Event += desc => Dispatcher.BeginInvoke(new Action(() => notification.Event = desc));
             m_manager.start();
-            EventHandler.Event += desc => Dispatcher.BeginInvoke(new Action(() => notification.Event = desc));
             statusControl.setup(this, overallControl.ConsoleViewModel);
             patchPanel.Console = overallControl.ConsoleViewModel;
             fixtureEditor.setup(this, m_manager.Console.Registrar.FixtureLibrary);
@@ -331,6 +331,12 @@ namespace LE2
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (KeyboardHandler != null && KeyboardHandler.onKeyDown(e)) e.Handled = true;
+        }
+
+        /// <summary>The window's shortcuts, for keys that no focused control (text box, grid tree, formula box) took.</summary>
+        private void Window_KeyDown(object sender, KeyEventArgs e)
+        {
+            handleShortcutKey(e.KeyboardDevice.Modifiers, e.Key);
         }
 
         private void newMenu_Click(object sender, RoutedEventArgs e) { m_manager.newProject(); }

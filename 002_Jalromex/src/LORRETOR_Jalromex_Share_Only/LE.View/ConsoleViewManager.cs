@@ -35,6 +35,9 @@ namespace LE.View
 
 		public bool SaveBackups { get; set; } = true;
 
+		/// <summary>Raised when init makes the Console, before it loads the settings and starts: the main view hears its events from there.</summary>
+		public event Action<Console> ConsoleCreated;
+
 		public ConsoleViewManager( IMainView mainView, OverallControl overallControl )
 		{
             m_mainView = mainView;
@@ -1168,6 +1171,7 @@ namespace LE.View
 				Settings settings = Settings.Default;
 
 				m_console = new Console( settings.outputRate, settings.simulationMultiplier );
+				ConsoleCreated?.Invoke( m_console );
 
 				m_updater = new AppUpdater( m_console.SystemInfo, m_console.EventHandler );
 

@@ -136,8 +136,8 @@ namespace LE2.View.Grid
 
         public bool GridNoteVisible
         {
-            get { return m_gridControl.IsNoteVisible; }
-            set { m_gridControl.IsNoteVisible = value; }
+            get { return m_visibleSimulation != null && m_gridControl.IsNoteVisible; }
+            set { if (m_visibleSimulation != null) m_gridControl.IsNoteVisible = value; }
         }
 
         public bool BoardSlidersVisible
@@ -263,8 +263,8 @@ namespace LE2.View.Grid
             BoardSlidersVisible = node.getOptionalChildAsBool("boardSlidersVisible", BoardSlidersVisible);
         }
 
-        public bool canCopy() { return m_gridControl.Controller.canCopy(); }
-        public bool canPaste() { return m_gridControl.Controller.canPaste(); }
+        public bool canCopy() { return m_gridControl.Controller != null && m_gridControl.Controller.canCopy(); }
+        public bool canPaste() { return m_gridControl.Controller != null && m_gridControl.Controller.canPaste(); }
         public void copyToClipboard() { m_gridControl.Controller.copyToClipboard(); }
 
         public void pasteFromClipboard()

@@ -1,0 +1,39 @@
+using System.Linq;
+using LE.Model.Fixtures;
+using LE2.Controller.Command;
+using LE2.Model.Artnet;
+using Xunit;
+
+namespace Jalromex.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void TheProgramsStartRunsThePlayerWhichSendsAPatchedUniverseOverArtnet()
+        {
+            using (new TemporaryDataDirectory())
+            using (var node = DmxTests.listen("127.0.0.6", 16470))
+            {
+                LE.Model.Console console = RealConsole.start(c =>
+                {
+                    c.ArtnetManager.OutputServer.Port = 16470;
+                    c.ArtnetManager.addNode(new ArtnetServer.ArtnetServerNode { ip = "127.0.0.6" });
+                });
+                try
+                {
+                    int artnet1 = console.DMXUniverses.FindIndex(u => u.LogicalId == "artnet.1");
+                    var template = console.Registrar.FixtureLibrary.getFixtureTemplate("GENERIC-DIMMER");
+                    var config = new NewFixtureConfiguration { modeId = "8bit", dmxUniverseId = artnet1, dmxAddress = 0, useNextAvailableAddress = false, alignment = 1 };
+                    CommandKeeper.execute(new NewFixtureCommand(console.Registrar, template, config, 1));
+                    console.Registrar.Fixtures.Single().getAttributeById("dimmer").addValue(50, 1, 1);
+                    byte[] packet;
+                    do packet = DmxTests.receive(node); while (packet[18] == 0);   // the frames before the value was set
+                    Assert.Equal("Art-Net\0", System.Text.Encoding.ASCII.GetString(packet, 0, 8));
+                    Assert.Equal(0, packet[14]);                                       // universe 0 of subnet 0
+                    Assert.Equal(128, packet[18]);
+                }
+                finally { console.stop(); }
+            }
+        }
+    }
+}
