@@ -66,8 +66,9 @@ namespace Jalromex.Tests
                 manager.load();
                 string path = writeSelfSignedLicence(data.Root, info);
 
-                // refused: the error goes to the status (whose WPF dispatcher can't run here) and the import throws
+                // refused: the import throws, and the installed licence's status keeps no error
                 Assert.ThrowsAny<System.Exception>(() => manager.importFile(path));
+                Assert.False(manager.Status.HasErrors);
                 Assert.Equal(Licence.LicenceType.Demo, manager.Licence.Type);
                 Assert.False(manager.HasLicenceFile);
                 Assert.Empty(manager.Licences);

@@ -63,18 +63,41 @@ namespace Jalromex.Tests
         private static void ExceptionDispatchInfoThrow(Exception e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw(); }
 
         /// <summary>
-        /// The program's own start of the model: ConsoleViewManager.init on a manager without views (it stops where it
-        /// first touches one, once the Console and the licence manager are made), then the Console's start.
+        /// ConsoleViewManager.init, the program's own start of the model, on a manager without views: it stops where it
+        /// first touches one, once the Console and the licence manager are made.
         /// </summary>
-        public static LE.Model.Console start(Action<LE.Model.Console> beforeStart = null)
+        public static ConsoleViewManager init()
         {
             var manager = (ConsoleViewManager)RuntimeHelpers.GetUninitializedObject(typeof(ConsoleViewManager));
-            try { typeof(ConsoleViewManager).GetMethod("init", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null); }
+            try { call(manager, "init"); }
             catch (TargetInvocationException) { }
-            LE.Model.Console console = manager.Console;
+            return manager;
+        }
+
+        /// <summary>init, then the Console's start, which runs the Player.</summary>
+        public static LE.Model.Console start(Action<LE.Model.Console> beforeStart = null)
+        {
+            LE.Model.Console console = init().Console;
             beforeStart?.Invoke(console);
             console.start();
             return console;
+        }
+
+        /// <summary>A private method of the manager (its save and load of the model).</summary>
+        public static object call(ConsoleViewManager manager, string name, params object[] args)
+        {
+            return typeof(ConsoleViewManager).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, args);
+        }
+
+        /// <summary>A main view that does nothing, for the commands that show their result in it.</summary>
+        public static IMainView MainView { get; } = DispatchProxy.Create<IMainView, NoView>();
+
+        public class NoView : DispatchProxy
+        {
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
         }
     }
 }

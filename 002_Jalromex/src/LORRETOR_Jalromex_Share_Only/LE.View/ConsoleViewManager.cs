@@ -129,7 +129,7 @@ namespace LE.View
 					{
 						// build the command line
 						// add the mode if that is not the default option
-						string runValue = "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\" -loadLastProject";
+						string runValue = "\"" + Environment.ProcessPath + "\" -loadLastProject";
 
 						if ( mode == ERunAtStartupMode.minimized )
 						{

@@ -174,9 +174,8 @@ namespace LE2.Model.Licence
             }
             catch (LicenceRefusedException e)
             {
-                m_status.Error = new SubsystemStatus.Event(SubsystemStatus.EventClass.licence, e.Message,
-                    "The licence in force stays " + m_licence + " Hardware id of this computer: " + m_info.UniqueID2 + ".");
-                throw;
+                // the import's refusal, not the installed licence's: the caller reports it, the status stays
+                throw new Exception(e.Message + " The licence in force stays " + m_licence + " Hardware id of this computer: " + m_info.UniqueID2 + ".", e);
             }
 
             int count = 0;

@@ -31,7 +31,7 @@ namespace LE2.Model
             rule.Protocol = (int)protocol;
             rule.LocalPorts = ports;
             rule.Name = name;
-            if (!allApps) rule.ApplicationName = Assembly.GetEntryAssembly().Location;
+            if (!allApps) rule.ApplicationName = Environment.ProcessPath;
             if (add) firewallPolicy.Rules.Add(rule); //exception if exists
         }
 

@@ -86,6 +86,9 @@ namespace LE2.Controller.Command
         private void restoreReceptors()
         {
             m_deleteFixturesCommand.DeleteReceptorsCommands.ForEach(c => c.undo());
+            // the receptors find the fixture of their id among the ones now patched
+            foreach (GridSimulation grid in m_masterSimulations)
+                foreach (var receptor in grid.Receptors) receptor.relinkToAttribute(m_registrar);
         }
 
         public string Name

@@ -529,7 +529,7 @@ namespace LE.Model.Fixtures
         /// <returns></returns>
         public string getRawXML()
         {
-            return XmlDocument.OuterXml;
+            return XmlDocument.DocumentElement.OuterXml;
         }
 
         public XmlDocument XmlDocument
