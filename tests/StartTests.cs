@@ -26,8 +26,8 @@ namespace Jalromex.Tests
                     var config = new NewFixtureConfiguration { modeId = "8bit", dmxUniverseId = artnet1, dmxAddress = 0, useNextAvailableAddress = false, alignment = 1 };
                     CommandKeeper.execute(new NewFixtureCommand(console.Registrar, template, config, 1));
                     console.Registrar.Fixtures.Single().getAttributeById("dimmer").addValue(50, 1, 1);
-                    byte[] packet;
-                    do packet = DmxTests.receive(node); while (packet[18] == 0);   // the frames before the value was set
+                    byte[] packet = DmxTests.receive(node);
+                    for (int i = 0; i < 100 && packet[18] == 0; i++) packet = DmxTests.receive(node);   // the frames before the value was set
                     Assert.Equal("Art-Net\0", System.Text.Encoding.ASCII.GetString(packet, 0, 8));
                     Assert.Equal(0, packet[14]);                                       // universe 0 of subnet 0
                     Assert.Equal(128, packet[18]);

@@ -75,6 +75,7 @@ namespace LE.Model
             m_timeMultiplierFormula = newMasterFormula("master.speed", "speed", 20, 0, 5, "x", "Master speed of time.");
             m_boardManager = new BoardManager(this);
             m_gridManager = new GridManager(this);
+            m_mediaManager.GridManager = m_gridManager;   // grid media sources read its grids
 
             m_player = new Player(this);
             m_player.Status.Parent = m_status;

@@ -387,6 +387,7 @@ namespace LE2
         private void notesMenu_Click(object sender, RoutedEventArgs e) { GridNoteVisible = !GridNoteVisible; }
         private void formulaStatusMenu_Click(object sender, RoutedEventArgs e) { FormulaStatusFormVisible = !FormulaStatusFormVisible; }
         private void overviewMenu_Click(object sender, RoutedEventArgs e) { GridOverviewFormVisible = !GridOverviewFormVisible; }
+        private void boardSlidersMenu_Click(object sender, RoutedEventArgs e) { overallControl.BoardSlidersVisible = !overallControl.BoardSlidersVisible; }
         private void newTemplateMenu_Click(object sender, RoutedEventArgs e) { createNewFixtureTemplate(); }
 
         private void runAtStartupMenu_Click(object sender, RoutedEventArgs e) { RunAtStartup = runAtStartupMenu.IsChecked; }

@@ -84,7 +84,7 @@ namespace LE.Model
 
         public override void evaluate()
         {
-            if (m_isCompiled && m_error == null)
+            if (m_isCompiled && m_error == null && !IsManual)
             {
                 try
                 {
@@ -118,7 +118,13 @@ namespace LE.Model
 
         public bool CanManuallyChangeValue
         {
-            get { return ActAsVariable && m_formula.Trim().Length == 0; }
+            get { return ActAsVariable && (m_formula.Trim().Length == 0 || IsManual); }
+        }
+
+        /// <summary>In Manual input mode the value is the one given by hand: the mode's expression ("0") is not evaluated.</summary>
+        private bool IsManual
+        {
+            get { return m_inputModeData.Mode == FormulaInputModeType.manual; }
         }
 
         /// <summary>True while something else (a linked master, an input) drives the formula.</summary>

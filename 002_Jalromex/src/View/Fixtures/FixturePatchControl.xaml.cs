@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using LE.Model;
 using LE.Model.Fixtures;
 using LE2.Controller.Command;
 
@@ -10,7 +12,8 @@ namespace LE2.View.Fixtures
 {
     /// <summary>
     /// The patch grid hosted by FixturePatchOverallControl: the registrar's fixtures in a data grid, selection kept in
-    /// the registrar view model's SelectedItems, deletion of the selected fixtures through DeleteFixturesCommand.
+    /// the registrar view model's SelectedItems, deletion of the selected fixtures through DeleteFixturesCommand; the context
+    /// menu also changes their universe (the universe menu) or mode, re-gaps their addresses and duplicates them.
     /// </summary>
     public partial class FixturePatchControl : UserControl
     {
@@ -38,6 +41,7 @@ namespace LE2.View.Fixtures
         {
             m_universeMenu = menu;
             m_universeMenuItems = universeMenuItems;
+            m_universeMenuItems.ForEach(i => i.Click += universeItem_Click);
         }
 
         public void deselectAll()
@@ -70,9 +74,31 @@ namespace LE2.View.Fixtures
             m_registrar.SelectedItems = fixtureGrid.SelectedItems.Cast<FixtureViewModel>().ToList();
         }
 
+        private List<Fixture> selectedFixtures()
+        {
+            return fixtureGrid.SelectedItems.Cast<FixtureViewModel>().Select(vm => vm.Fixture).ToList();
+        }
+
+        /// <summary>Runs a command on the selected fixtures; a refusal (address conflict, full universe) is told to the user.</summary>
+        private void execute(Command command, string errorTitle)
+        {
+            try
+            {
+                CommandKeeper.execute(command);
+            }
+            catch (ValidationException ex)
+            {
+                m_registrar.Model.Console.EventHandler.onInfo(ex.Message, "");
+            }
+            catch (Exception ex)
+            {
+                m_registrar.Model.Console.EventHandler.onError(errorTitle, ex);
+            }
+        }
+
         private void deleteSelectedFixtures()
         {
-            List<Fixture> fixtures = fixtureGrid.SelectedItems.Cast<FixtureViewModel>().Select(vm => vm.Fixture).ToList();
+            List<Fixture> fixtures = selectedFixtures();
             if (m_registrar == null || fixtures.Count == 0) return;
             CommandKeeper.execute(new DeleteFixturesCommand(m_registrar.Model, fixtures));
         }
@@ -80,6 +106,57 @@ namespace LE2.View.Fixtures
         private void deleteMenuItem_Click(object sender, RoutedEventArgs e)
         {
             deleteSelectedFixtures();
+        }
+
+        private void universeMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (m_universeMenu == null || fixtureGrid.SelectedItems.Count == 0) return;
+            m_universeMenu.IsOpen = true;
+        }
+
+        private void universeItem_Click(object sender, RoutedEventArgs e)
+        {
+            FixturePatchOverallControl.DMXUniversePatchInfo patchInfo = (sender as MenuItem).Tag as FixturePatchOverallControl.DMXUniversePatchInfo;
+            List<Fixture> fixtures = selectedFixtures();
+            if (m_registrar == null || fixtures.Count == 0) return;
+            execute(new SetFixtureDMXUniverseCommand(fixtures, patchInfo.universe, patchInfo.part.addressOffset), "Error changing DMX universe");
+        }
+
+        /// <summary>The modes of the first selected fixture's template, applied to the selected fixtures of that template.</summary>
+        private void changeModeMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            List<Fixture> fixtures = selectedFixtures();
+            if (m_registrar == null || fixtures.Count == 0) return;
+            fixtures = fixtures.Where(f => f.FixtureTemplateDescriptor.Id == fixtures[0].FixtureTemplateDescriptor.Id).ToList();
+            ChangeModeWindow window = new ChangeModeWindow(fixtures[0].Modes, fixtures[0].Mode);
+            if (window.ShowDialog() != true || window.Mode == null) return;
+            execute(new ChangeFixturesModeCommand(m_registrar.Model, fixtures, window.Mode.Id), "Error changing fixture mode");
+        }
+
+        private void reGapMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            List<Fixture> fixtures = selectedFixtures();
+            if (m_registrar == null || fixtures.Count == 0) return;
+            ReGapWindow window = new ReGapWindow();
+            if (window.ShowDialog() != true) return;
+            execute(new ReGapDMXAddressCommand(fixtures, window.Gap), "Error re-gapping DMX addresses");
+        }
+
+        /// <summary>Proposes the copies right after the selection in its universe, or in the next universe of its group when they don't fit.</summary>
+        private void duplicateMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            List<Fixture> fixtures = selectedFixtures();
+            if (m_registrar == null || fixtures.Count == 0) return;
+            List<DMXUniverse> universes = m_registrar.Model.Console.DMXUniverses;
+            DMXUniverse last = fixtures.Select(f => f.DMXUniverse).OrderBy(u => u.Id).Last();
+            int maxUniverseOffset = universes.Skip(last.Id + 1).TakeWhile(u => u.Group == last.Group).Count();
+            int end = fixtures.Max(f => f.DMXAddress + f.NbChannels);
+            int span = end - fixtures.Min(f => f.DMXAddress);
+            bool fits = end + span <= 512 || maxUniverseOffset == 0;
+            DuplicateFixturesWindow window = new DuplicateFixturesWindow();
+            window.setUniverseAndAddressOffsets(fits ? 0 : 1, 0, maxUniverseOffset, fits ? span : 0, 511);
+            if (window.ShowDialog() != true) return;
+            execute(new DuplicateFixturesCommand(m_registrar.Model, fixtures, window.UniverseOffset, window.AddressOffset), "Error duplicating fixtures");
         }
 
         private void fixtureGrid_PreviewKeyDown(object sender, KeyEventArgs e)

@@ -188,7 +188,7 @@ namespace LE2.View.Grid
 
         public void showGridMonitor()
         {
-            new MonitorWindow(MainView) { Owner = MainView.MainWindow }.Show();
+            new MonitorWindow(MainView) { Owner = MainView.MainWindow, Simulation = m_gridControl.Simulation }.Show();
         }
 
         public void showGridsUsingAttributes(Attribute[] attributes)

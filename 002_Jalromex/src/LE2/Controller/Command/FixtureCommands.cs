@@ -227,4 +227,105 @@ namespace LE2.Controller.Command
 
         public override string Name { get { return "Change DMX address"; } }
     }
+
+    /// <summary>Moves fixtures to a part of a DMX universe, each at the same address within its part.</summary>
+    public class SetFixtureDMXUniverseCommand : SetFixturesPropertyCommand<Tuple<DMXUniverse, int>>
+    {
+        private readonly DMXUniverse m_universe;
+        private readonly int m_addressOffset;
+
+        public SetFixtureDMXUniverseCommand(List<Fixture> fixtures, DMXUniverse universe, int addressOffset) : base(fixtures)
+        {
+            m_universe = universe;
+            m_addressOffset = addressOffset;
+        }
+
+        protected override Tuple<DMXUniverse, int> get(Fixture fixture) { return Tuple.Create(fixture.DMXUniverse, fixture.DMXAddress); }
+        protected override void set(Fixture fixture, Tuple<DMXUniverse, int> value) { fixture.setUniverseAndAddress(value.Item1, value.Item2); }
+
+        protected override Tuple<DMXUniverse, int> computeNewValue(Fixture fixture)
+        {
+            return Tuple.Create(m_universe, fixture.DMXAddress - fixture.computeDMXUniverseLogicialPart().addressOffset + m_addressOffset);
+        }
+
+        public override string Name { get { return "Change DMX universe"; } }
+    }
+
+    /// <summary>
+    /// Changes the mode of fixtures: each is unpatched and patched again in the new mode with its id, universe, address,
+    /// position and group (all or none). The master grids' receptors on these fixtures are relinked by id to the new
+    /// fixtures' attributes, and to the old ones on undo.
+    /// </summary>
+    public class ChangeFixturesModeCommand : Command
+    {
+        private readonly FixtureRegistrar m_registrar;
+        private readonly List<Fixture> m_fixtures;
+        private readonly string m_modeId;
+        private List<Fixture> m_newFixtures = new List<Fixture>();
+
+        public ChangeFixturesModeCommand(FixtureRegistrar registrar, List<Fixture> fixtures, string modeId)
+        {
+            m_registrar = registrar;
+            m_fixtures = fixtures.Where(f => f.Mode.Id != modeId).ToList();
+            m_modeId = modeId;
+        }
+
+        public bool execute()
+        {
+            if (m_fixtures.Count == 0) return false;
+            m_registrar.deleteFixtures(m_fixtures);
+            try
+            {
+                foreach (Fixture fixture in m_fixtures)
+                {
+                    NewFixtureConfiguration configuration = new NewFixtureConfiguration
+                    {
+                        id = fixture.Id, group = fixture.Group, position = fixture.Position, modeId = m_modeId,
+                        dmxUniverseId = fixture.DMXUniverse.Id, dmxAddress = fixture.DMXAddress, useNextAvailableAddress = false
+                    };
+                    Fixture newFixture = m_registrar.newFixtures(fixture.FixtureTemplateDescriptor, configuration, 1, new WorkProgress())[0];
+                    newFixture.Mode.copyPanTilt(fixture.Mode);
+                    m_newFixtures.Add(newFixture);
+                }
+            }
+            catch (Exception)
+            {
+                undo();
+                throw;
+            }
+            relinkReceptors();
+            return true;
+        }
+
+        public void undo()
+        {
+            m_registrar.deleteFixtures(m_newFixtures);
+            m_registrar.newFixtures(m_fixtures);
+            relinkReceptors();
+        }
+
+        public void redo()
+        {
+            m_registrar.deleteFixtures(m_fixtures);
+            m_registrar.newFixtures(m_newFixtures);
+            relinkReceptors();
+        }
+
+        private void relinkReceptors()
+        {
+            HashSet<Fixture> fixtures = new HashSet<Fixture>(m_fixtures.Concat(m_newFixtures));
+            foreach (LE2.Model.Grid.GridSimulation grid in m_registrar.Console.GridManager.MasterGrids)
+            {
+                foreach (LE2.Model.Grid.Receptor receptor in grid.Receptors.Where(r => fixtures.Contains(r.Attribute.Fixture)))
+                {
+                    receptor.relinkToAttribute(m_registrar);
+                }
+            }
+        }
+
+        public string Name
+        {
+            get { return "Change fixture mode"; }
+        }
+    }
 }

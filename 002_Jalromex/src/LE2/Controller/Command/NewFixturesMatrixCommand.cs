@@ -9,7 +9,7 @@ namespace LE2.Controller.Command
 {
     /// <summary>
     /// Patches width x height fixtures of a template at consecutive addresses (the universe breaks every gapNbFixtures
-    /// fixtures), then makes a grid named after the matrix where each fixture's first attribute has a receptor in its
+    /// fixtures), then makes a grid named after the matrix where each fixture's dimmer or intensity (else first) attribute has a receptor in its
     /// cell: the fixtures fill the rows (horizontal) or the columns (vertical) from the start corner, every other line
     /// backwards when snake. All or none; undo removes the grid and the fixtures.
     /// </summary>
@@ -53,7 +53,10 @@ namespace LE2.Controller.Command
                 {
                     int x, y;
                     cell(i, out x, out y);
-                    if (m_fixtures[i].Attributes.Count > 0) m_grid.addReceptor(x, y, m_fixtures[i].Attributes[0]);
+                    // the dimmer, else the intensity, lights the fixture; else its first attribute
+                    var attribute = m_fixtures[i].Attributes.Find(a => a.Type == LE.Model.Fixtures.Attribute.EAttributeType.dimmer)
+                        ?? m_fixtures[i].Attributes.Find(a => a.Type == LE.Model.Fixtures.Attribute.EAttributeType.intensity);
+                    if (m_fixtures[i].Attributes.Count > 0) m_grid.addReceptor(x, y, attribute ?? m_fixtures[i].Attributes[0]);
                 }
             }
             catch (Exception)
