@@ -56,11 +56,9 @@ namespace Jalromex.Tests
                 else if (!(arg is TimeSpan || arg is DispatcherPriority || arg is CancellationToken)) args.Add(arg);
             }
             try { method.DynamicInvoke(args.Take(method.GetType().GetMethod("Invoke").GetParameters().Length).ToArray()); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfoThrow(e.InnerException); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
             return false;
         }
-
-        private static void ExceptionDispatchInfoThrow(Exception e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw(); }
 
         /// <summary>
         /// ConsoleViewManager.init, the program's own start of the model, on a manager without views: it stops where it

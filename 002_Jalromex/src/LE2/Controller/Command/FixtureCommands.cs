@@ -314,13 +314,8 @@ namespace LE2.Controller.Command
         private void relinkReceptors()
         {
             HashSet<Fixture> fixtures = new HashSet<Fixture>(m_fixtures.Concat(m_newFixtures));
-            foreach (LE2.Model.Grid.GridSimulation grid in m_registrar.Console.GridManager.MasterGrids)
-            {
-                foreach (LE2.Model.Grid.Receptor receptor in grid.Receptors.Where(r => fixtures.Contains(r.Attribute.Fixture)))
-                {
-                    receptor.relinkToAttribute(m_registrar);
-                }
-            }
+            LE2.Model.Grid.GridManager manager = m_registrar.Console.GridManager;
+            ActivableItemReceptors.relink(manager.MasterGrids.SelectMany(g => g.Receptors).Where(r => fixtures.Contains(r.Attribute.Fixture)).ToList(), manager);
         }
 
         public string Name
