@@ -58,6 +58,7 @@ namespace LE.Model
             set
             {
                 value.Level = EventLevel.error;
+                m_hasError = true;
                 onChildEvent(m_id, value);
             }
         }
@@ -100,6 +101,7 @@ namespace LE.Model
             set
             {
                 value.Level = EventLevel.warning;
+                m_hasWarning = true;
                 onChildEvent(m_id, value);
             }
         }
@@ -180,7 +182,7 @@ namespace LE.Model
             os2l,
             // names the tree uses; formula errors of grids, groups and emitters are one class, which StatusControl reads
             GridFormula = formula, UserErrors = formula, runtime_error = formula, warning = formula,
-            Error, ALERT, CFGERROR, Failed, CONFIG, OSC, Internal, Device, MUSIC, MediaError, Highest, ERROR_CLASS_OSC,
+            Error = os2l + 1, ALERT, CFGERROR, Failed, CONFIG, OSC, Internal, Device, MUSIC, MediaError, Highest, ERROR_CLASS_OSC,
             ERROR_CLASS_SOUND, OS2L_ERROR, AUDIO_INPUT, ExceptionError, mediaLoadError, UnpluggedAudioInput, RANGE_CHECK,
             PARSING_ERROR, LIGHTTURTLE_LISTENER_ERROR
         }
