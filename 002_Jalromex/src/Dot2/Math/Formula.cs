@@ -92,6 +92,7 @@ namespace LE.Model
             set
             {
                 string lastName = m_name;
+                MTDouble lastVariable = m_variable;
                 if (string.Compare(m_name, value, true) == 0) return;
                 try
                 {
@@ -103,6 +104,7 @@ namespace LE.Model
                 {
                     m_error = e.Message;
                     m_name = lastName;
+                    m_variable = lastVariable;
                     throw new Exception(m_error, e);
                 }
             }
@@ -112,7 +114,7 @@ namespace LE.Model
         {
             m_name = name;
             m_variable = new MTDouble();
-            m_variable.create(name.ToLower(), 0);
+            m_variable.create(name.ToLower(), m_value);
         }
 
         public override void evaluate()
