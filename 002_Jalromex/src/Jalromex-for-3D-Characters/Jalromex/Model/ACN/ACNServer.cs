@@ -67,8 +67,8 @@ namespace LE2.Model.ACN
 
         public void savePreferences(XmlNode node)
         {
-            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter.mac);
-            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter.ip);
+            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter != null ? CurNetworkAdapter.mac : m_preferredNetworkAdapterMAC);
+            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter != null ? CurNetworkAdapter.ip : m_preferredNetworkAdapterIP);
         }
 
         public void save(XmlNode node)
