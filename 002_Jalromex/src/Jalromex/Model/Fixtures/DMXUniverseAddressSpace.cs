@@ -97,6 +97,10 @@ namespace LE.Model.Fixtures
                 {
                     m_nbUsedChannels -= fixture.NbChannels - (failAddress - address); // the channels that were not filled
                     clearAddresses(fixture);
+                    if (failAddress < 0 || failAddress > m_addressFixtures.Count - 1)
+                    {
+                        throw new ValidationException(string.Format("Address {0} is outside the universe.", failAddress + 1), "");
+                    }
                     var otherFixtureId = m_addressFixtures[failAddress].Id;
                     throw new ValidationException(string.Format("Address {0} is already assigned to fixture {1}.", failAddress + 1, otherFixtureId), "");
                 }
