@@ -39,6 +39,25 @@ namespace Jalromex.Tests
             }
         }
 
+        /// <summary>The patch menu's "Change universe": a dimmer moved to another universe, at 100 in it, is sent there.</summary>
+        [Fact]
+        public void AFixtureMovedToAnotherUniverseIsSentAtItsNewAddress()
+        {
+            using (new TemporaryDataDirectory())
+            {
+                CommandKeeper.reset();
+                var console = new TestConsole();
+                var config = new NewFixtureConfiguration { modeId = "8bit", dmxUniverseId = 0, dmxAddress = 0, useNextAvailableAddress = false, alignment = 1 };
+                CommandKeeper.execute(new NewFixtureCommand(console.Registrar, console.Registrar.FixtureLibrary.getFixtureTemplate("GENERIC-DIMMER"), config, 1));
+                Fixture dimmer = console.Registrar.Fixtures.Single();
+
+                CommandKeeper.execute(new SetFixtureDMXUniverseCommand(new List<Fixture> { dimmer }, console.DMXUniverses[1], 100));
+                dimmer.getAttributeById("dimmer").addValue(50, 1, 1);
+                console.frame();
+                Assert.Equal(128, console.Writers[1].LastFrame[100]);
+            }
+        }
+
         private static void assertPatchAndReceptors(FixtureRegistrar registrar, GridSimulation grid, string patch, string modeId)
         {
             Assert.Equal(patch, string.Join(" ", registrar.Fixtures.OrderBy(f => f.Id).Select(f => f.Id + "@" + f.DMXAddress)));

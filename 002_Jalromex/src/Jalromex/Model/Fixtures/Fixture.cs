@@ -408,6 +408,9 @@ namespace LE.Model.Fixtures
                 m_dmxAddress = prevAddress;
                 throw new Exception("Unable to change universe: " + universe.ToString(), e);
             }
+            Mode.DMXAddress = newAddress;
+            if (prevAddress != newAddress && DMXAddressChange != null)
+                DMXAddressChange(this);
             if (DMXUniverseChange != null)
                 DMXUniverseChange(this);
         }
