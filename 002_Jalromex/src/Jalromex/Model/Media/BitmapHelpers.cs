@@ -59,13 +59,10 @@ namespace LE2.Model.Media
             using (FileStream stream = File.OpenRead(path))
             {
                 Bitmap bitmap = (Bitmap)Image.FromStream(stream);
-                if (bitmap.PixelFormat != desiredFormat)
-                {
-                    Bitmap framedBitmap = convertToFormat(bitmap, desiredFormat);
-                    bitmap.Dispose();
-                    bitmap = framedBitmap;
-                }
-                return bitmap;
+                // copied even in the desired format: the image reads its stream, which closes here
+                Bitmap framedBitmap = convertToFormat(bitmap, desiredFormat);
+                bitmap.Dispose();
+                return framedBitmap;
             }
         }
 
