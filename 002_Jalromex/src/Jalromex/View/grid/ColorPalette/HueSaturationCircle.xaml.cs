@@ -49,7 +49,7 @@ namespace LE2.View.Grid.ColorPalette
         {
             get  
             {
-                var colors = m_markers.Select(x => x.HSL);
+                var colors = m_markers.Select(x => new HSL(x.HSL)).ToList();
                 return m_isLoop ? new List<HSL>(colors) {new HSL(colors.First())} : colors;
             }
             set 
