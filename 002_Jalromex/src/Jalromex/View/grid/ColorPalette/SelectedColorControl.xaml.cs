@@ -30,7 +30,8 @@ namespace LE2.View.Grid.ColorPalette
 
         private void AddTofavoriteBtn_Click(object sender, RoutedEventArgs e)
         {
-            AddToFavorite?.Invoke(this, m_selectedMarker.HSL);
+            if (m_selectedMarker != null)
+                AddToFavorite?.Invoke(this, m_selectedMarker.HSL);
         }
 
         public void setCircle(HueSaturationCircle circle)
@@ -111,6 +112,9 @@ namespace LE2.View.Grid.ColorPalette
                 refreshHSL(hsl);
             }
             
+            if (m_selectedMarker == null)
+                return;
+
             m_isUpdateSuspended = true;
             m_circle.setMarkerHSL(m_selectedMarker, hsl);
             m_isUpdateSuspended = false;
