@@ -48,6 +48,9 @@ namespace LE2.View.Grid
 
         public void show()
         {
+            if (m_fadeAnim != null)
+                m_fadeAnim.Completed -= new EventHandler(anim_Completed);
+            this.BeginAnimation(UserControl.OpacityProperty, null);
             this.Opacity = 1f;
             this.Visibility = System.Windows.Visibility.Visible;
         }
