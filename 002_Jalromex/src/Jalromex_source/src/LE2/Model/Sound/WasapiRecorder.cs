@@ -59,7 +59,7 @@ namespace LE2.Model.Sound
                 if(format==null) {
                     throw new Exception("Unable to find a suitable sound format");
                 }
-                format = device.AudioClient.MixFormat;
+                format = WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels);
                 m_sampleRate        = format.SampleRate;
                 m_format            = format;
 
