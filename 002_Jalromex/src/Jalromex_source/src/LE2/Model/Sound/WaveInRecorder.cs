@@ -77,6 +77,7 @@ namespace LE2.Model.Sound
                 Status.clearError();
             }
             catch (Exception ex) {
+                stop(channel);
                 var err = new Event(EventClass.ERROR_CLASS_SOUND, "Error statring music recording (WaveIn)" ,ex);
                 Status.Error = err;
             }
