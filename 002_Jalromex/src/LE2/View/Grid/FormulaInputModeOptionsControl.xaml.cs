@@ -237,8 +237,6 @@ namespace LE2.View.Grid
                 MaxBox_ValueChanged(maxBox);
             else
             {
-                m_inputMode.Max = null;
-
                 CommandKeeper.execute(new SetFormulaInputModeOptionsCommand(this.m_inputMode, o => o.Max = null));
             }
         }
