@@ -84,7 +84,7 @@ namespace LE2.View.Grid
 
                     foreach (Button child in presetButtons.Children)
                     {
-                        double preset = ((max - min) / (n - 1)) * i;
+                        double preset = min + ((max - min) / (n - 1)) * i;
                         //rounding to 2 decimal if its an integer value = increment is at least 1
                         preset = valueBox.Increment>=1 ? (int)(preset + 0.5) : Math.Round(preset, 2);
 
