@@ -69,7 +69,7 @@ namespace LE.Model.DmxDevice
         private IntPtr m_unmanagedBuffer;
 
         private const UInt32 HEADER_SIZE = 1;
-        private static byte[] m_buffer = new byte[513];
+        private byte[] m_buffer = new byte[513];
         private const byte BITS_8 = 8;
         private const byte STOP_BITS_2 = 2;
         private const byte PARITY_NONE = 0;
