@@ -399,6 +399,7 @@ namespace LE.View
 
 		public bool saveAs( string path )
 		{
+			bool wasModified = CommandKeeper.IsModified;
 			try
 			{
 				saveApplicationSettings();
@@ -435,6 +436,7 @@ namespace LE.View
 				Console.EventHandler.onError( "Save Error", e );
 			}
 
+			CommandKeeper.IsModified = wasModified;
 			return false;
 		}
 
