@@ -204,6 +204,7 @@ namespace LE2.Model.ColorPalette
 
         public double colorPosition(int colorIndex)
         {
+            if (m_colors.Length == 1) return 0; // Special case: 1 color
             GradientPoint[] points = m_points;
             if (colorIndex < 0) colorIndex = 0;
             else if (colorIndex >= points.Length) colorIndex = points.Length - 1;
