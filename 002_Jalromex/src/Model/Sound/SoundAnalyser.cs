@@ -381,10 +381,12 @@ namespace LE.Model.Sound
             }
             AutoGain = XmlHelpers.getOptionalChildAsBool(node, "autoGain", true);
             AutoGainUpDelaySeconds = XmlHelpers.getOptionalChildAsDouble(node, "autoGainUpDelaySeconds", AutoGainUpDelaySeconds);
-            IsEnabled = XmlHelpers.getOptionalChildAsBool(node, "isEnabled", true);
-            UserIndex = XmlHelpers.getOptionalChildAsInt(node, "userIndex", UserIndex);
             m_upperFrequencyHz = XmlHelpers.getOptionalAttributeAsInt(node, "upperFrequencyHz", m_upperFrequencyHz);
             m_lowerFrequencyHz = XmlHelpers.getOptionalAttributeAsInt(node, "lowerFrequencyHz", m_lowerFrequencyHz);
+            assignFrequenciesToSubBands();
+            FrequencyRangeChanged?.Invoke(this, new EventArgs());
+            IsEnabled = XmlHelpers.getOptionalChildAsBool(node, "isEnabled", true);
+            UserIndex = XmlHelpers.getOptionalChildAsInt(node, "userIndex", UserIndex);
         }
         /// <summary>
         /// The sound level is multiplied by this value before levels are computed.
