@@ -47,7 +47,7 @@ namespace LE2.View.Grid
 
         protected override void OnPreviewKeyDown(KeyEventArgs e)
         {
-            if (e.Key == Key.Tab)
+            if (e.Key == Key.Tab && m_formulaControl != null)
             {
                 m_formulaControl.onTabCharacter();
                 e.Handled = true;
