@@ -317,7 +317,7 @@ namespace LE2.View.Board
 
         private void updateTooltip()
         {
-            if (m_isMouseOver)
+            if (m_isMouseOver && m_firstFormula != null)
             {
                 if (m_firstFormula.LogicalValue != double.MinValue)
                 {
