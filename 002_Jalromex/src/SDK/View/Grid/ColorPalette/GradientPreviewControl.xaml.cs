@@ -81,7 +81,7 @@ namespace LE2.View.Grid.ColorPalette
         private static void onGradientColorsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
             var self = d as GradientPreviewControl;
             if (self == null) { return; }
-            self.onGradientColorsChanged((e.NewValue as IList<HSL>).ToArray());
+            self.onGradientColorsChanged(e.NewValue == null ? null : (e.NewValue as IList<HSL>).ToArray());
         }
 
         private static void onEquidistantColorsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
