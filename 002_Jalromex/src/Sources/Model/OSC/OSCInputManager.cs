@@ -319,8 +319,8 @@ namespace LE2.Model.OSC
 
         public void savePreferences(XmlNode node)
         {
-            node.setChildValue("networkAdapter", CurNetworkAdapter.mac);
-            node.setChildValue("networkAdapterIP", CurNetworkAdapter.ip);
+            node.setChildValue("networkAdapter", CurNetworkAdapter?.mac ?? m_preferredNetworkAdapterMAC);
+            node.setChildValue("networkAdapterIP", CurNetworkAdapter?.ip ?? m_preferredNetworkAdapterIP);
             node.setChildValue("port", this.Port);
         }
 
