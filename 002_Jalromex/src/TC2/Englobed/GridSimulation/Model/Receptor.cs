@@ -36,8 +36,8 @@ namespace LE2.Model.Grid
             double height = (max - min) / 2 * mult;
             if (height < 0.01 && mult > 1)
                 height = 1;
-            ScaleMinimum = Constants.restrainValue(mid - height, 0, 100);
-            ScaleMaximum = Constants.restrainValue(mid + height, 0, 100);
+            ScaleMinimum = Constants.restrainValue(mid - height, IsAbsolute ? 0 : -100, 100);
+            ScaleMaximum = Constants.restrainValue(mid + height, IsAbsolute ? 0 : -100, 100);
         }
 
         public void offsetScales(double offset)
@@ -45,15 +45,16 @@ namespace LE2.Model.Grid
             double min = ScaleMinimum;
             double max = ScaleMaximum;
             double height = max - min;
-            min = Constants.restrainValue(min + offset, 0, 100);
-            max = Constants.restrainValue(max + offset, 0, 100);
+            double lower = IsAbsolute ? 0 : -100;
+            min = Constants.restrainValue(min + offset, lower, 100);
+            max = Constants.restrainValue(max + offset, lower, 100);
             if (max - min < height)
             {
                 if (min + height <= 100)
                 {
                     max = min + height;
                 }
-                else if (max - height >= 0)
+                else if (max - height >= lower)
                 {
                     min = max - height;
                 }
