@@ -153,7 +153,7 @@ namespace LE2.View.Grid
         {
             clearTraces();
 
-            double Z = Math.Min(e.NewSize.Width, e.NewSize.Height - 150);
+            double Z = Math.Max(0, Math.Min(e.NewSize.Width, e.NewSize.Height - 150));
             canvas.Height = canvas.Width = Z;
             double mx = Z / 2;
             Canvas.SetLeft(vLine,mx);
