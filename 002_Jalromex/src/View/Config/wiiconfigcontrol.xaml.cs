@@ -119,13 +119,16 @@ namespace LE2.View.Config
             try
             {
                 m_manager.scanForDevices(m_newWiimoteIndex);
-                Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() => {
-                    afterRefresh();
-                }));
             }
             catch (Exception x)
             {
                 m_console.EventHandler.onError("Error resfreshing Wiimotes", x);
+            }
+            finally
+            {
+                Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() => {
+                    afterRefresh();
+                }));
             }
         }
 
