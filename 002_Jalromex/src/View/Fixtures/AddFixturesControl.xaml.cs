@@ -245,7 +245,9 @@ namespace LE2.View.Fixtures
 
         private void enableUserDmx()
         {
-            stepBox.Value = (modeBox.SelectedItem as Mode).NbChannels;
+            Mode mode = modeBox.SelectedItem as Mode;
+            if (mode != null)
+                stepBox.Value = mode.NbChannels;
         }
 
 
