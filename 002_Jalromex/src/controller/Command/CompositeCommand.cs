@@ -31,9 +31,21 @@ namespace LE2.Controller.Command
 
         public void undo()
         {
-            for (int i = m_executed.Count - 1; i >= 0; i--)
+            int i = m_executed.Count - 1;
+            try
             {
-                m_executed[i].undo();
+                for (; i >= 0; i--)
+                {
+                    m_executed[i].undo();
+                }
+            }
+            catch
+            {
+                for (int j = i + 1; j < m_executed.Count; j++)
+                {
+                    m_executed[j].redo();
+                }
+                throw;
             }
         }
 
