@@ -163,7 +163,7 @@ namespace LE2.View.Grid
 
 		public bool onKeyDown(KeyEventArgs e)
 		{
-            if((e.KeyboardDevice.Modifiers&ModifierKeys.Control)>0)
+            if((e.KeyboardDevice.Modifiers&ModifierKeys.Control)>0 && m_sliders.Count > 0)
             {
                 switch(e.Key)
                 {
@@ -300,7 +300,9 @@ namespace LE2.View.Grid
 
         public void clearEmitters()
         {
-            m_emitters.Clear();
+            List<Emitter> emitters = m_emitters;
+            Emitters = new List<Emitter>();
+            emitters.Clear();
         }
 
         public IConsole Console
