@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Xml;
+using LE.Model;
 using LE.Model.Fixtures;
 using LE2.Controller.Command;
 using LE2.Model.Artnet;
@@ -33,6 +35,33 @@ namespace Jalromex.Tests
                     Assert.Equal(128, packet[18]);
                 }
                 finally { console.stop(); }
+            }
+        }
+
+        /// <summary>
+        /// The settings saved at exit keep the network adapter chosen for each network input and output, also when the
+        /// start found none of them (here the Console is not started).
+        /// </summary>
+        [Fact]
+        public void TheSettingsKeepTheNetworkAdaptersThatTheStartDidNotFind()
+        {
+            using (new TemporaryDataDirectory())
+            {
+                string[] sections = { "artnet/output", "acn", "kiNetV1", "kiNet", "oscIn", "oscOut", "tuio", "musicPlayer" };
+                var settings = new XmlDocument();
+                XmlNode model = settings.createChild("model");
+                foreach (string section in sections)
+                {
+                    XmlNode node = model;
+                    foreach (string name in section.Split('/')) node = node.getOrCreateChild(name);
+                    node.setChildValue("networkAdapterIP", "10.9.8.7");
+                }
+                LE.Model.Console console = RealConsole.init().Console;
+                console.loadPreferences(model);
+
+                var saved = new XmlDocument();
+                console.savePreferences(saved.createChild("model"));
+                Assert.All(sections, section => Assert.Equal("10.9.8.7", saved.SelectSingleNode("model/" + section + "/networkAdapterIP")?.InnerText));
             }
         }
     }

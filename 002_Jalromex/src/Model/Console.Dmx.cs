@@ -139,9 +139,9 @@ namespace LE.Model
         partial void savePreferencesDmx(XmlNode model)
         {
             m_artnetManager.savePreferences(model.createChild("artnet"));
-            if (m_acnServer.CurNetworkAdapter != null) m_acnServer.savePreferences(model.createChild("acn"));
-            if (m_kiNetV1Server.CurNetworkAdapter != null) m_kiNetV1Server.savePreferences(model.createChild("kiNetV1"));
-            if (m_kiNetV2Server.CurNetworkAdapter != null) m_kiNetV2Server.savePreferences(model.createChild("kiNet"));
+            m_acnServer.savePreferences(model.createChild("acn"));
+            m_kiNetV1Server.savePreferences(model.createChild("kiNetV1"));
+            m_kiNetV2Server.savePreferences(model.createChild("kiNet"));
             m_usbDmxWriter.savePreferences(model.createChild("usbDmx"));
         }
 

@@ -48,7 +48,7 @@ namespace LE.Model
 
         private void savePreferencesMusicPlayer(XmlNode model)
         {
-            if (m_musicPlayerManager.CurNetworkAdapter != null) m_musicPlayerManager.savePreferences(model.createChild("musicPlayer"));
+            m_musicPlayerManager.savePreferences(model.createChild("musicPlayer"));
         }
 
         private void loadPreferencesMusicPlayer(XmlNode model)

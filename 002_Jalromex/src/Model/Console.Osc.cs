@@ -151,9 +151,9 @@ namespace LE.Model
 
         partial void savePreferencesOsc(XmlNode model)
         {
-            if (m_oscInputManager.CurNetworkAdapter != null) m_oscInputManager.savePreferences(model.createChild("oscIn"));
-            if (m_oscOutputManager.Universe.CurNetworkAdapter != null) m_oscOutputManager.savePreferences(model.createChild("oscOut"));
-            if (m_tuioManager.CurNetworkAdapter != null) m_tuioManager.savePreferences(model.createChild("tuio"));
+            m_oscInputManager.savePreferences(model.createChild("oscIn"));
+            m_oscOutputManager.savePreferences(model.createChild("oscOut"));
+            m_tuioManager.savePreferences(model.createChild("tuio"));
             XmlNode os2l = model.createChild("os2l");
             os2l.setChildValue("port", m_os2lManager.Port);
             os2l.setChildValue("processBeats", m_os2lManager.ProcessBeats);

@@ -195,9 +195,8 @@ namespace LE2.Model.Artnet
 
         private static void savePreferences(XmlNode node, ArtnetServer server)
         {
-            if (server.CurNetworkAdapter == null) return;
-            node.setChildValue("networkAdapter", server.CurNetworkAdapter.mac);
-            node.setChildValue("networkAdapterIP", server.CurNetworkAdapter.ip);
+            node.setChildValue("networkAdapter", server.CurNetworkAdapter?.mac ?? server.PreferredNetworkAdapterMAC);
+            node.setChildValue("networkAdapterIP", server.CurNetworkAdapter?.ip ?? server.PreferredNetworkAdapterIP);
             node.setChildValue("port", server.Port);
         }
 

@@ -19,8 +19,8 @@ namespace LE2.Model.OSC
 
 		public void savePreferences(XmlNode node)
 		{
-			XmlHelpers.setChildValue(node, "networkAdapter", Universe.CurNetworkAdapter.mac);
-			XmlHelpers.setChildValue(node, "networkAdapterIP", Universe.CurNetworkAdapter.ip);
+			XmlHelpers.setChildValue(node, "networkAdapter", Universe.CurNetworkAdapter != null ? Universe.CurNetworkAdapter.mac : m_preferredNetworkAdapterMAC);
+			XmlHelpers.setChildValue(node, "networkAdapterIP", Universe.CurNetworkAdapter != null ? Universe.CurNetworkAdapter.ip : m_preferredNetworkAdapterIP);
 			XmlHelpers.setChildValue(node, "port", Universe.Port);
 			XmlHelpers.setChildValue(node, "destinationIp", Universe.DestinationIp);
 			XmlHelpers.setChildValue(node, "broadcast", Universe.Broadcast);

@@ -63,8 +63,8 @@ namespace LE2.Model.MP
 
         public void savePreferences(System.Xml.XmlNode node)
         {
-            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter.mac);
-            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter.ip);
+            XmlHelpers.setChildValue(node, "networkAdapter", CurNetworkAdapter != null ? CurNetworkAdapter.mac : m_preferredNetworkAdapterMAC);
+            XmlHelpers.setChildValue(node, "networkAdapterIP", CurNetworkAdapter != null ? CurNetworkAdapter.ip : m_preferredNetworkAdapterIP);
             XmlHelpers.setChildValue(node, "port", (double)Port);
             save(node);
         }
