@@ -6,7 +6,7 @@ using MTPARSERCOMLib;
 namespace LE.Model
 {
     /// <summary>
-    /// The link with the music player (OSC on this computer, issue 7), which needs the sound analysers (issue 8): it is
+    /// The link with the music player (OSC on this computer), which needs the sound analysers: it is
     /// joined through the Midi hooks, after the sound manager exists.
     /// </summary>
     public partial class Console
