@@ -119,7 +119,7 @@ namespace Jalromex.Tests
         public TemporaryDataDirectory()
         {
             Environment.SetEnvironmentVariable("ProgramData", Root);
-            string templates = Path.Combine(AppContext.BaseDirectory, "../../../../002_Jalromex/src/fixtures/default");
+            string templates = Path.Combine(AppContext.BaseDirectory, "../../../../src/fixtures/default");
             string fixtures = Path.Combine(Constants.getDataDirectory(), "Fixtures");
             Directory.CreateDirectory(fixtures);
             foreach (string file in Directory.GetFiles(templates, "*.xml")) File.Copy(file, Path.Combine(fixtures, Path.GetFileName(file)));

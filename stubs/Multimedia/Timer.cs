@@ -1,6 +1,6 @@
 // Stand-in for the multimedia timer library (namespace Multimedia, a winmm timer wrapper), which is not served:
 // a managed periodic timer on its own thread with only the members the program calls. TimerMode and TimerCaps come from
-// the first commit's leftover of that library (002_Jalromex/src/Multimedia/TimerCaps.cs), compiled here.
+// the first commit's leftover of that library (src/Multimedia/TimerCaps.cs), compiled here.
 using System;
 using System.Diagnostics;
 using System.Threading;
