@@ -3,16 +3,16 @@ using System;
 using System.Linq;
 
 namespace LE.Model.DmxDevice {
-	class KinetDmxWriter : IDMXWriter {
+	class KinetV1DmxWriter : IDMXWriter {
 		private byte[] m_header;
 		private byte[] m_datagram;
-		private KiNetServer m_server;
+		private KiNetV1Server m_server;
 		private ushort m_universe;
 
 		#region IDMXWriter Implementation
 		private SubsystemStatus m_status = new SubsystemStatus();
 
-		public KinetDmxWriter(ushort universe, KiNetServer server) {
+		public KinetV1DmxWriter(ushort universe, KiNetV1Server server) {
 			m_server = server;
 			Universe = universe;
 		}
@@ -24,7 +24,7 @@ namespace LE.Model.DmxDevice {
 		}
 
 		public string Group {
-			get { return "KiNET v2"; }
+			get { return "KiNET v1"; }
 		}
 
 		public ushort Universe {
@@ -54,7 +54,7 @@ namespace LE.Model.DmxDevice {
 			} catch (Exception e) {
 				this.setError(new SubsystemStatus.Event(
 					SubsystemStatus.EventClass.Failed,
-					string.Format("Error writing KiNet universe {0}", Universe),
+					string.Format("Error writing KiNet V1 universe {0}", Universe),
 					e));
 			}
 		}
