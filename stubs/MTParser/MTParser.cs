@@ -187,8 +187,7 @@ namespace MTPARSERCOMLib
         {
             m_expr = null;
             List<string> used = new List<string>();
-            Node n = new Compiler(this, expression ?? "", null, -1, 0, used, new HashSet<string>()).CompileAll();
-            m_expr = n;
+            m_expr = new Compiler(this, expression ?? "", null, -1, 0, used, new HashSet<string>()).CompileAll();
         }
 
         /// <summary>Evaluates the last compiled expression (0 if none compiled successfully).</summary>

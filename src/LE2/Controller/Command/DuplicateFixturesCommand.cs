@@ -100,8 +100,7 @@ namespace LE2.Controller.Command
             {
                 var dlg = new View.DoYouWantToWindow(string.Format("Do you want to undo the duplication of {0} fixtures?", m_fixtures.Count), "Undo", "Cancel");
                 dlg.Owner = Application.Current.MainWindow;
-                var res = dlg.show();
-                if (res != System.Windows.Forms.DialogResult.Yes)
+                if (dlg.show() != System.Windows.Forms.DialogResult.Yes)
                     throw new CommandKeeper.CancelledException();
             }
             m_registrar.deleteFixtures(m_fixtures);

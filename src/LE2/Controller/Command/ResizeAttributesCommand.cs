@@ -41,40 +41,40 @@ namespace LE2.Controller.Command
             int lengthX = bottomRight.X - topLeft.X + 1;
             int lengthY = topLeft.Y - bottomRight.Y + 1;
 
-            int rotatedLengthX = (lengthX - 1) * m_scaleX + 1;
-            int rotatedLengthY = (lengthY - 1) * m_scaleY + 1;
+            int scaledLengthX = (lengthX - 1) * m_scaleX + 1;
+            int scaledLengthY = (lengthY - 1) * m_scaleY + 1;
             
-            if(rotatedLengthX < lengthX)
+            if(scaledLengthX < lengthX)
             {
-                rotatedLengthX = lengthX;
+                scaledLengthX = lengthX;
             }
 
-            if(rotatedLengthY < lengthY)
+            if(scaledLengthY < lengthY)
             {
-                rotatedLengthY = lengthY;
+                scaledLengthY = lengthY;
             }
 
             int topX = topLeft.X;
             int topY = bottomRight.Y;
 
-            if(topX + rotatedLengthX > m_grid.Width) {
-                topX -= topX + rotatedLengthX - m_grid.Width;
+            if(topX + scaledLengthX > m_grid.Width) {
+                topX -= topX + scaledLengthX - m_grid.Width;
             }
 
             if (topX < 0)
             {
-                m_grid.Console.EventHandler.onInfo("Not enough horizontal space", "Please resize the grid to have a width of at least " + rotatedLengthX + ".");
+                m_grid.Console.EventHandler.onInfo("Not enough horizontal space", "Please resize the grid to have a width of at least " + scaledLengthX + ".");
                 return false;
             }
 
-            if (topY + rotatedLengthY > m_grid.Height)
+            if (topY + scaledLengthY > m_grid.Height)
             {
-                topY -= topY + rotatedLengthY - m_grid.Height;
+                topY -= topY + scaledLengthY - m_grid.Height;
             }
 
             if (topY < 0)
             {
-                m_grid.Console.EventHandler.onInfo("Not enough vertical space", "Please resize the grid to have a height of at least " + rotatedLengthY + ".");
+                m_grid.Console.EventHandler.onInfo("Not enough vertical space", "Please resize the grid to have a height of at least " + scaledLengthY + ".");
                 return false;
             }
              
@@ -82,9 +82,9 @@ namespace LE2.Controller.Command
 
             foreach (var item in m_items)
             {
-                int rotatedX = (item.Position.X - topLeft.X) * m_scaleX + topX;
-                int rotatedY = (item.Position.Y - bottomRight.Y) * m_scaleY + topY;
-                m_newPositions.Add(new IntPoint(rotatedX, rotatedY));
+                int scaledX = (item.Position.X - topLeft.X) * m_scaleX + topX;
+                int scaledY = (item.Position.Y - bottomRight.Y) * m_scaleY + topY;
+                m_newPositions.Add(new IntPoint(scaledX, scaledY));
             }
 
             try

@@ -139,8 +139,7 @@ namespace LE2.Controller.Command
 
         private IntPoint rotate45(IntPoint p, int topX, int topY)
         {
-            int dy = p.Y + p.X - topX;
-            return new IntPoint(p.X - (p.Y - topY), dy);
+            return new IntPoint(p.X - (p.Y - topY), p.Y + p.X - topX);
         }
 
         public void undo() {           

@@ -71,14 +71,14 @@ namespace LE2.Controller.Command
             restore(m_oldFixtures, m_newFixtures);
         }
 
-        private void restore(List<Fixture> oldFixtures, List<Fixture> newFixtures)
+        private void restore(List<Fixture> fixturesToRemove, List<Fixture> fixturesToAdd)
         {
             // First get rid of the new fixtures   
-            var deleteCommand = new DeleteFixturesCommand(m_registrar, oldFixtures);
+            var deleteCommand = new DeleteFixturesCommand(m_registrar, fixturesToRemove);
             deleteCommand.execute();
 
             // Set the old fixtures
-            m_registrar.newFixtures(newFixtures);
+            m_registrar.newFixtures(fixturesToAdd);
 
             restoreReceptors();
         }

@@ -218,9 +218,9 @@ namespace LE2.Controller.Grid
 		private void enterMoveMode(T item)
 		{
 			m_draggedItem = item;
-			foreach (T item2 in m_selectedItems)
+			foreach (T selectedItem in m_selectedItems)
 			{
-				item2.InitialDragPosition = item2.Position;
+				selectedItem.InitialDragPosition = selectedItem.Position;
 			}
 			m_mode = EMode.move;
 		}
@@ -248,8 +248,7 @@ namespace LE2.Controller.Grid
 			int count = m_selectedItems.Count;
 			for (int i = 0; i < count; i++)
 			{
-				T item = m_selectedItems[0];
-				setItemSelectedInternal(item, false);
+				setItemSelectedInternal(m_selectedItems[0], false);
 			}
 			m_selectedItems.Clear();
 		}
