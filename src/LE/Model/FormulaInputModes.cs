@@ -596,7 +596,7 @@ namespace LE.Model
         /// </summary>
         private void updateFormula()
         {
-            string formula = "wii.remote";
+            string formula = Wii.WiiManager.WiiDevice.VAR_PREFIX;
             formula += RemoteIndex.ToString();
             formula += ".";
             formula += Attribute;
@@ -633,8 +633,7 @@ namespace LE.Model
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xml);
 
-                XmlNode node = doc.FirstChild;
-                load(node);
+                load(doc.FirstChild);
             }
             catch (Exception ex)
             {

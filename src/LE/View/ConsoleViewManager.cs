@@ -813,59 +813,59 @@ namespace LE.View
 
 		public void importColorPalette( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/colorPalette", "Color Palette",
 						( node ) => { Console.ColorPaletteManager.mergeOverwrite( node ); } );
 		}
 
 		public void importArtNET( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/artnet", "ArtNET",
 						( node ) => { Console.ArtnetManager.load( node ); } );
 		}
 
 		public void importACN( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/acn", "sACN",
 						( node ) => { Console.ACNServer.load( node ); } );
 		}
 
 		public void importKiNETV1( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/kiNetV1", "KiNET v1",
 						( node ) => { Console.KiNetV1Server.load( node ); } );
 		}
 
 		public void importKiNETV2( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/kiNet", "KiNET v2",
 						( node ) => { Console.KiNetV2Server.load( node ); } );
 		}
 
 		public void importOSCIN( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/oscIn", "OSC Input",
 						( node ) => { Console.OSCInputManager.load( node ); } );
 		}
 
 		public void importOSCOut( string path )
 		{
-			importThing( path,
+			importModelNode( path,
 						"//console/model/oscOut", "OSC Output",
 						( node ) => { Console.OSCOutputManager.load( node ); } );
 		}
 
 		public void importSliders( string path )
 		{
-			importThing( path, "//console/model/board", "Sliders", ( node ) => { Console.BoardManager.load( node ); } );
+			importModelNode( path, "//console/model/board", "Sliders", ( node ) => { Console.BoardManager.load( node ); } );
 		}
 
-		private void importThing( string path, string nodePath, string name, Action<XmlNode> action )
+		private void importModelNode( string path, string nodePath, string name, Action<XmlNode> action )
 		{
 			try
 			{
@@ -924,7 +924,7 @@ namespace LE.View
 		private void updateWindowTitle()
 		{
 			var file = getProjectFile( m_projectPath, IsProjectReadOnly );
-			var appName = (String) MainView.MainWindow.FindResource( "applicationTitle" );
+			var appName = (String) MainView.MainWindow.FindResource( ViewConstants.RESOURCE_APP_TITLE );
 			MainView.Title = file + " - " + appName;
 		}
 

@@ -25,17 +25,17 @@ namespace LE.View
                         }
                     }
 
-                T viewModel2 = factory.Invoke( grid.Model.ActivationFormula );
-                if( viewModel2 != null )
+                T gridFormulaViewModel = factory.Invoke( grid.Model.ActivationFormula );
+                if( gridFormulaViewModel != null )
                 {
-                    viewModel2.Grid = grid;
-                    yield return viewModel2;
+                    gridFormulaViewModel.Grid = grid;
+                    yield return gridFormulaViewModel;
                 }
-                viewModel2 = factory.Invoke( grid.Model.TimeMultiplierFormula );
-                if( viewModel2 != null )
+                gridFormulaViewModel = factory.Invoke( grid.Model.TimeMultiplierFormula );
+                if( gridFormulaViewModel != null )
                 {
-                    viewModel2.Grid = grid;
-                    yield return viewModel2;
+                    gridFormulaViewModel.Grid = grid;
+                    yield return gridFormulaViewModel;
                 }
             }
 
@@ -175,7 +175,7 @@ namespace LE.View
             {
                 overallControl.GridOverviewFormVisible = true;
                 LE2.View.Grid.GridListControl.SelectionContext ctx = new LE2.View.Grid.GridListControl.SelectionContext( overallControl.GridList );
-                ctx.m_selectedGroup = (LE2.Model.Grid.GridGroup)viewModel.Group;
+                ctx.m_selectedGroup = viewModel.Group;
                 ctx.m_formula = viewModel.Formula;
                 overallControl.GridList.restoreFromContext( ctx );
             }

@@ -111,7 +111,7 @@ namespace LE.View
         }
 
 
-        public static Visibility visibilityToBool( bool isVisible )
+        public static Visibility boolToVisibility( bool isVisible )
         {
             if( isVisible == false )
                 return Visibility.Collapsed;

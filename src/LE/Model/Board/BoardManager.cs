@@ -21,18 +21,18 @@ namespace LE.Model.Board
 
         public void save(XmlNode node)
         {
-            XmlNode node2 = XmlHelpers.createChild(node, "users");
-            int num = 0;
+            XmlNode usersNode = XmlHelpers.createChild(node, "users");
+            int sliderIndex = 0;
             foreach (BaseFormula baseFormula in this.Users)
             {
-                if (!baseFormula.ActAsVariable || baseFormula.Value != 0.0 || !(baseFormula.LogicalName == this.defaultNameFor(num)))
+                if (!baseFormula.ActAsVariable || baseFormula.Value != 0.0 || !(baseFormula.LogicalName == this.defaultNameFor(sliderIndex)))
                 {
-                    XmlNode node3 = XmlHelpers.createChild(node2, "slider");
-                    XmlHelpers.setAttribute(node3, "logicalName", baseFormula.LogicalName);
-                    XmlHelpers.setAttribute(node3, "name", baseFormula.Name);
-                    baseFormula.save(XmlHelpers.createChild(node3, "formula"));
+                    XmlNode sliderNode = XmlHelpers.createChild(usersNode, "slider");
+                    XmlHelpers.setAttribute(sliderNode, "logicalName", baseFormula.LogicalName);
+                    XmlHelpers.setAttribute(sliderNode, "name", baseFormula.Name);
+                    baseFormula.save(XmlHelpers.createChild(sliderNode, "formula"));
                 }
-                num++;
+                sliderIndex++;
             }
         }
 
@@ -91,13 +91,13 @@ namespace LE.Model.Board
 
         public void evaluate(bool readyToEvaluateAttributes)
         {
-            int num = 0;
+            int sliderIndex = 0;
             MTParser parser = System.Linq.Enumerable.First<BaseFormula>(this.m_users).getParser();
             foreach (SliderFixture sliderFixture in this.m_sliderFixtures)
             {
                 double sliderValue = sliderFixture.evaluate(readyToEvaluateAttributes);
-                parser.setSliderValue(num, sliderValue);
-                num++;
+                parser.setSliderValue(sliderIndex, sliderValue);
+                sliderIndex++;
             }
         }
 
@@ -147,7 +147,7 @@ namespace LE.Model.Board
         {
             try
             {
-                for (int i = 1; i <= 64; i++)
+                for (int i = 1; i <= NB_USER_SLIDERS; i++)
                 {
                     string text = this.defaultNameFor(i - 1);
                     BaseFormula baseFormula = this.m_console.newGlobalHiddenFormula();

@@ -36,33 +36,33 @@ namespace LE.Model.Color
     {
         public static void RGB2HSL(byte red, byte green, byte blue, out float hue, out float saturation, out float luminance)
         {
-            float num = red / 255f;
-            float num2 = green / 255f;
-            float num3 = blue / 255f;
-            float val = Math.Min(Math.Min(num, num2), num3);
-            float val2 = Math.Max(Math.Max(num, num2), num3);
-            float num4 = val2 - val;
-            luminance = (val2 + val) / 2f;
+            float r = red / 255f;
+            float g = green / 255f;
+            float b = blue / 255f;
+            float min = Math.Min(Math.Min(r, g), b);
+            float max = Math.Max(Math.Max(r, g), b);
+            float delta = max - min;
+            luminance = (max + min) / 2f;
             hue = 0f;
             saturation = 0f;
-            if (num4 != 0f)
+            if (delta != 0f)
             {
-                saturation = ((luminance < 0.5) ? (num4 / (val2 + val)) : (num4 / (2f - val2 - val)));
-                if (num == val2)
+                saturation = ((luminance < 0.5) ? (delta / (max + min)) : (delta / (2f - max - min)));
+                if (r == max)
                 {
-                    hue = (num2 - num3) / num4;
+                    hue = (g - b) / delta;
                 }
                 else
                 {
-                    if (num2 == val2)
+                    if (g == max)
                     {
-                        hue = 2f + (num3 - num) / num4;
+                        hue = 2f + (b - r) / delta;
                     }
                     else
                     {
-                        if (num3 == val2)
+                        if (b == max)
                         {
-                            hue = 4f + (num - num2) / num4;
+                            hue = 4f + (r - g) / delta;
                         }
                     }
                 }
@@ -76,33 +76,33 @@ namespace LE.Model.Color
 
         public static void RGBPercent2HSL(double red, double green, double blue, out float hue, out float saturation, out float luminance)
         {
-            float num = (float)(red / 100.0);
-            float num2 = (float)(green / 100.0);
-            float num3 = (float)(blue / 100.0);
-            float val = Math.Min(Math.Min(num, num2), num3);
-            float val2 = Math.Max(Math.Max(num, num2), num3);
-            float num4 = val2 - val;
-            luminance = (val2 + val) / 2f;
+            float r = (float)(red / 100.0);
+            float g = (float)(green / 100.0);
+            float b = (float)(blue / 100.0);
+            float min = Math.Min(Math.Min(r, g), b);
+            float max = Math.Max(Math.Max(r, g), b);
+            float delta = max - min;
+            luminance = (max + min) / 2f;
             hue = 0f;
             saturation = 0f;
-            if (num4 != 0f)
+            if (delta != 0f)
             {
-                saturation = ((luminance < 0.5) ? (num4 / (val2 + val)) : (num4 / (2f - val2 - val)));
-                if (num == val2)
+                saturation = ((luminance < 0.5) ? (delta / (max + min)) : (delta / (2f - max - min)));
+                if (r == max)
                 {
-                    hue = (num2 - num3) / num4;
+                    hue = (g - b) / delta;
                 }
                 else
                 {
-                    if (num2 == val2)
+                    if (g == max)
                     {
-                        hue = 2f + (num3 - num) / num4;
+                        hue = 2f + (b - r) / delta;
                     }
                     else
                     {
-                        if (num3 == val2)
+                        if (b == max)
                         {
-                            hue = 4f + (num - num2) / num4;
+                            hue = 4f + (r - g) / delta;
                         }
                     }
                 }
@@ -118,14 +118,14 @@ namespace LE.Model.Color
         {
             if (hsl.Saturation > 0f)
             {
-                float num2;
-                float num4;
-                float num = hsl.Hue / 360f;
-                num2 = ((hsl.Luminance < 0.5f) ? (hsl.Luminance * (1f + hsl.Saturation)) : (hsl.Luminance + hsl.Saturation - hsl.Luminance * hsl.Saturation));
-                num4 = 2f * hsl.Luminance - num2;
-                rgb.Red = (byte)(255f * Hue_2_RGB(num4, num2, num + 0.33333334f) + 0.5);
-                rgb.Green = (byte)(255f * Hue_2_RGB(num4, num2, num) + 0.5);
-                rgb.Blue = (byte)(255f * Hue_2_RGB(num4, num2, num - 0.33333334f) + 0.5);
+                float q;
+                float p;
+                float h = hsl.Hue / 360f;
+                q = ((hsl.Luminance < 0.5f) ? (hsl.Luminance * (1f + hsl.Saturation)) : (hsl.Luminance + hsl.Saturation - hsl.Luminance * hsl.Saturation));
+                p = 2f * hsl.Luminance - q;
+                rgb.Red = (byte)(255f * Hue_2_RGB(p, q, h + 0.33333334f) + 0.5);
+                rgb.Green = (byte)(255f * Hue_2_RGB(p, q, h) + 0.5);
+                rgb.Blue = (byte)(255f * Hue_2_RGB(p, q, h - 0.33333334f) + 0.5);
                 return;
             }
             rgb.Red = (rgb.Green = (rgb.Blue = (byte)(hsl.Luminance * 255f + 0.5)));
@@ -135,14 +135,14 @@ namespace LE.Model.Color
         {
             if (hsl.Saturation > 0f)
             {
-                float num2;
-                float num4;
-                float num = hsl.Hue / 360f;
-                num2 = ((hsl.Luminance < 0.5f) ? (hsl.Luminance * (1f + hsl.Saturation)) : (hsl.Luminance + hsl.Saturation - hsl.Luminance * hsl.Saturation));
-                num4 = 2f * hsl.Luminance - num2;
-                r = 100.0 * Hue_2_RGB(num4, num2, num + 0.33333334f);
-                g = 100.0 * Hue_2_RGB(num4, num2, num);
-                b = 100.0 * Hue_2_RGB(num4, num2, num - 0.33333334f);
+                float q;
+                float p;
+                float h = hsl.Hue / 360f;
+                q = ((hsl.Luminance < 0.5f) ? (hsl.Luminance * (1f + hsl.Saturation)) : (hsl.Luminance + hsl.Saturation - hsl.Luminance * hsl.Saturation));
+                p = 2f * hsl.Luminance - q;
+                r = 100.0 * Hue_2_RGB(p, q, h + 0.33333334f);
+                g = 100.0 * Hue_2_RGB(p, q, h);
+                b = 100.0 * Hue_2_RGB(p, q, h - 0.33333334f);
                 return;
             }
             r = (g = (b = 100.0 * hsl.Luminance));

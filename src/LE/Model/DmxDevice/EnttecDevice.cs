@@ -45,7 +45,7 @@ namespace LE.Model.DmxDevice
         [DllImport("FTD2XX.dll")]
         public static extern FT_STATUS FT_Read(IntPtr ftHandle, IntPtr lpBuffer, UInt32 dwBytesToRead, ref UInt32 lpdwBytesReturned);
         [DllImport("FTD2XX.dll")]
-        public static extern FT_STATUS FT_Write(IntPtr ftHandle, IntPtr lpBuffer, UInt32 dwBytesToRead, ref UInt32 lpdwBytesWritten);
+        public static extern FT_STATUS FT_Write(IntPtr ftHandle, IntPtr lpBuffer, UInt32 dwBytesToWrite, ref UInt32 lpdwBytesWritten);
         [DllImport("FTD2XX.dll")]
         public static extern FT_STATUS FT_SetDataCharacteristics(IntPtr ftHandle, Byte uWordLength, Byte uStopBits, Byte uParity);
         [DllImport("FTD2XX.dll")]

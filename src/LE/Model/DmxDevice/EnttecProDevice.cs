@@ -109,8 +109,7 @@ namespace LE.Model.DmxDevice
                 int serial = usb.getSerial();
 
                 uint usbbits = (uint)serial;
-                string serialstring = String.Format("{0:x}.{1:x2}.{2:x2}.{3:x2}", usbbits >> 24, (usbbits >> 16) & 0xff, (usbbits >> 8) & 0xff, (usbbits) & 0xff);
-                m_serial = serialstring;
+                m_serial = String.Format("{0:x}.{1:x2}.{2:x2}.{3:x2}", usbbits >> 24, (usbbits >> 16) & 0xff, (usbbits >> 8) & 0xff, (usbbits) & 0xff);
                 return true;
             }
             catch (Exception)

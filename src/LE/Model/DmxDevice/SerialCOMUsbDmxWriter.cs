@@ -41,10 +41,10 @@ namespace LE.Model.DmxDevice
 
             int dataLength = buffer.Length + 1;
 
-            byte[] header = new byte[]{ 0x7e, 0x06, (byte)(dataLength & 0xff), (byte)((dataLength >> 8) & 0xff), 0x00 };
+            byte[] header = new byte[]{ startCode, labelTxModel, (byte)(dataLength & 0xff), (byte)((dataLength >> 8) & 0xff), dmxStart };
             m_device.Write(header, 0, header.Length);
             m_device.Write(buffer, 0, buffer.Length);
-            m_device.Write(new byte[] { 0xe7 }, 0, 1);
+            m_device.Write(new byte[] { endCode }, 0, 1);
         }
 
         private void sendRequest(byte label)
@@ -53,7 +53,7 @@ namespace LE.Model.DmxDevice
                 return;
             }
 
-            byte[] header = new byte[] { 0x7e, label, 0x00, 0x00, 0xe7 };
+            byte[] header = new byte[] { startCode, label, 0x00, 0x00, endCode };
             m_device.Write(header, 0, header.Length);
         }
 
@@ -139,11 +139,11 @@ namespace LE.Model.DmxDevice
             try {
                 while (m_device.BytesToRead > 0) {
                     int b = m_device.ReadByte();
-                    if (b == 0x7e) {
+                    if (b == startCode) {
                         m_isInMessage = true;
                         m_currentMessage.Clear();
                     }
-                    else if (b == 0xe7) {
+                    else if (b == endCode) {
                         m_isInMessage = false;
 
                         //Process the message:
@@ -169,7 +169,7 @@ namespace LE.Model.DmxDevice
 			int dataLength = message[1] + (message[2] << 8);
 
             switch (label) {
-				case 0x0a:
+				case labelGetSerialRes:
 					if (dataLength == 4) { //serial number
 						int serial = 0;
 						foreach (byte b in message.Skip(3).Take(4).Reverse()) {
@@ -181,9 +181,8 @@ namespace LE.Model.DmxDevice
 					}
                     break;
 
-                case 0x4e: //device name
-                    string name = Encoding.ASCII.GetString(message.ToArray(), 1 + 3 + 1, message.Count - 1 - 3 - 1);
-                    PrettyName = name;
+                case labelGetDeviceNameRes: //device name
+                    PrettyName = Encoding.ASCII.GetString(message.ToArray(), 1 + 3 + 1, message.Count - 1 - 3 - 1);
                     break;
 
                 default:

@@ -330,13 +330,13 @@ namespace LE.Model.Fixtures
         /// <param name="node">XML Node pointing to the "actions" element</param>
         private void loadActions(XmlNode node)
         {
-            foreach (XmlNode channel in node.ChildNodes)
+            foreach (XmlNode actionNode in node.ChildNodes)
             {
-                if (channel.Name == "action")
+                if (actionNode.Name == "action")
                 {
-                    string id = XmlHelpers.getMandatoryAttributeAsString(channel, "name");
+                    string id = XmlHelpers.getMandatoryAttributeAsString(actionNode, "name");
                     FixtureAction action = getOrCreateAction(id);
-                    action.load(channel);
+                    action.load(actionNode);
                     action.NbChannels = NbChannels;
                 }
             }

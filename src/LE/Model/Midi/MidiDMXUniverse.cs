@@ -63,10 +63,10 @@ namespace LE.Model.Midi
             {
                 List<LogicalPart> parts = new List<LogicalPart>();
             
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < MidiManager.NB_CHANNELS; i++)
                 {
-                    LogicalPart part = new LogicalPart(this, String.Format("C{0}", (i + 1)), i * 128);
-                    part.nbAddresses = 128;
+                    LogicalPart part = new LogicalPart(this, String.Format("C{0}", (i + 1)), i * MidiManager.NB_NOTES);
+                    part.nbAddresses = MidiManager.NB_NOTES;
                     parts.Add(part);
                 }
                 return parts;
@@ -209,8 +209,8 @@ namespace LE.Model.Midi
                     m_lastBuffer[i] = b;
 
 
-                    int ch = i / 128;
-                    int dataIndex = i - (ch * 128);
+                    int ch = i / MidiManager.NB_NOTES;
+                    int dataIndex = i - (ch * MidiManager.NB_NOTES);
 
                     int data = (int)(Constants.scale(b, 0, 255, 0, 127)+0.5);
 

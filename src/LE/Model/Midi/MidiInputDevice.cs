@@ -142,8 +142,7 @@ namespace LE.Model.Midi
                         return;
                     }
                     Status.clear();
-                    int deviceId = m_midiDeviceIndex;
-                    m_device = new MidiIn(deviceId);
+                    m_device = new MidiIn(m_midiDeviceIndex);
                     m_device.MessageReceived += m_device_MessageReceived;
                     m_device.Reset();
                     m_device.Start();
@@ -349,7 +348,7 @@ namespace LE.Model.Midi
                                         m_mtc.FPS = 25;
                                         if( rate == 0)
                                         {
-                                            m_mtc.FPS = NB_TIMING_MSG_PER_BEAT;
+                                            m_mtc.FPS = 24;
                                         }
                                         if (rate == 1)
                                         {
@@ -387,7 +386,7 @@ namespace LE.Model.Midi
 
         void sendAllNotesOffOnAllChannels()
         {
-            for( int ch = 0; ch < 16; ch++)
+            for( int ch = 0; ch < MidiManager.NB_CHANNELS; ch++)
             {
                 m_manager.onAllNotesOff(ch);
             }
@@ -395,7 +394,7 @@ namespace LE.Model.Midi
 
         void sendAllControlsOffOnAllChannels()
         {
-            for (int ch = 0; ch < 16; ch++)
+            for (int ch = 0; ch < MidiManager.NB_CHANNELS; ch++)
             {
                 m_manager.onAllControlsOff(ch);
             }

@@ -561,8 +561,7 @@ namespace LE.Model.Sound
                 throw new Exception(m_recorder.Status.ToString());
             }
             // Ensure we have enough audio samples per event.
-            int newSize = (int)Math.Pow(2, Math.Floor(Math.Log(m_recorder.SamplesPerEvent, 2)));
-            m_fftLength = newSize;
+            m_fftLength = (int)Math.Pow(2, Math.Floor(Math.Log(m_recorder.SamplesPerEvent, 2)));
             initSoundAnalysis();
             m_subBandAveragerDown = 1.95 * m_fftLength / m_recorder.SampleRate;
             m_subBandAveragerUp = 1.8 * m_fftLength / m_recorder.SampleRate;
@@ -622,8 +621,8 @@ namespace LE.Model.Sound
             double sr = m_recorder.SampleRate;
             double freqMult = sr / m_fftLength;
             int firstBin = Math.Min((int)(m_lowerFrequencyHz / freqMult) + 1, (m_fftLength / 2 - 1 - nbSubBands));
-            int desiredUpperFrequencyBin = (int)(m_upperFrequencyHz);
-            int maxDesirableFFTBins = (int)Math.Max(nbSubBands, Math.Ceiling(desiredUpperFrequencyBin / freqMult));
+            int desiredUpperFrequencyHz = m_upperFrequencyHz;
+            int maxDesirableFFTBins = (int)Math.Max(nbSubBands, Math.Ceiling(desiredUpperFrequencyHz / freqMult));
             maxDesirableFFTBins = Math.Min(m_fftLength / 2 - 1 - firstBin, maxDesirableFFTBins - firstBin + 1);
             double subBandSizeMult = findSubBandSizeMult(maxDesirableFFTBins);
             int fftBin = firstBin;

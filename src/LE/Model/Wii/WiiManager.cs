@@ -328,12 +328,12 @@ namespace LE.Model.Wii
 					btdev.SetServiceState( BluetoothService.HumanInterfaceDevice, true );
 
 					int timeout = 0;
-					int siz        = 300;
+					int pollIntervalMs        = 300;
 					while ( timeout < connectTimeout  &&  !btdev.Connected )
 					{
 						btdev.Refresh();
-						Thread.Sleep( siz );
-						timeout += siz;
+						Thread.Sleep( pollIntervalMs );
+						timeout += pollIntervalMs;
 						btdev.Refresh();
 					}
 
