@@ -62,13 +62,13 @@ namespace LE2.View.Grid
             set
             {
                 m_inputMode.Formulas = value;
-                useCurrentDMXConfigFromFormula();
+                useCurrentConfigFromFormula();
             }
         }
 
         public void use()
         {
-            useCurrentDMXConfigFromFormula();
+            useCurrentConfigFromFormula();
         }
 
         public void refreshValues()
@@ -91,7 +91,7 @@ namespace LE2.View.Grid
         }
 
 
-        private void useCurrentDMXConfigFromFormula()
+        private void useCurrentConfigFromFormula()
         {
             deselectAllButtons();
 

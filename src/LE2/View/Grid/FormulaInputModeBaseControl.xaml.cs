@@ -187,7 +187,7 @@ namespace LE2.View.Grid
 
             if (m_currentVisibleControl != null && m_currentVisibleControl.IsVisible)
             {
-                ((m_currentVisibleControl as FormulaInputModeControl) as FormulaInputModeControl).refreshValues();
+                (m_currentVisibleControl as FormulaInputModeControl).refreshValues();
             }
         }
 

@@ -22,7 +22,7 @@ namespace LE2.View.Grid {
 
             midiChannelsControl.OnSelected += midiChannelsControl_OnSelected;
 
-            for (int i = 0; i < 16; ++i) {
+            for (int i = 0; i < MidiManager.NB_CHANNELS; ++i) {
                 channelBox.Items.Add(i + 1);
             }
             channelBox.SelectedIndex = 0;

@@ -66,7 +66,7 @@ namespace LE2.View.Grid {
             get { return m_inputMode.Formulas; }
             set {
                 m_inputMode.Formulas = value;
-                useCurrentDMXConfigFromFormula();
+                useCurrentConfigFromFormula();
             }
         }
 
@@ -75,14 +75,14 @@ namespace LE2.View.Grid {
         public string Name => m_inputMode.Name;
 
         public void use() {
-            useCurrentDMXConfigFromFormula();            
+            useCurrentConfigFromFormula();            
         }
 
         public void refreshValues() {
             
         }
 
-        private void useCurrentDMXConfigFromFormula() {
+        private void useCurrentConfigFromFormula() {
             deselectAllButtons();
 
             if (m_inputMode.Function == "") {

@@ -73,10 +73,10 @@ namespace LE2.View.Grid
 			// cursors have ids 0 to 127, objects 128 to 255
 			int localId = itemId;
 			FormulaTUIOInputMode.TUIOType type = FormulaTUIOInputMode.TUIOType.cursor;
-			if ( itemId >= 128 )
+			if ( itemId >= TuioManager.MAX_CURSORS )
 			{
 				type = FormulaTUIOInputMode.TUIOType.obj;
-				localId -= 128;
+				localId -= TuioManager.MAX_CURSORS;
 			}
 
 			m_inputMode.set( type, localId, (FormulaTUIOInputMode.TUIOParam)paramId );
@@ -184,7 +184,7 @@ namespace LE2.View.Grid
 				int idx = 0;
 				if ( m_inputMode.Type == FormulaTUIOInputMode.TUIOType.obj )
 				{
-					idx = 128;// object has ids starting at 128->255
+					idx = TuioManager.MAX_CURSORS;// object has ids starting at 128->255
 					optionsControl.Mode = OBJECTS;
 				}
 				else
@@ -216,7 +216,7 @@ namespace LE2.View.Grid
 				return;
 
 			// 128 cursors
-			for ( int idx = 0; idx < 128; ++idx )
+			for ( int idx = 0; idx < TuioManager.MAX_CURSORS; ++idx )
 			{
 				var selector = new TUIOSelectorControl( idx, idx + 1, 3, this );
 				m_selectorControls.Add( selector );
@@ -225,9 +225,9 @@ namespace LE2.View.Grid
 			}
 			
 			// 128 objects
-			for ( int idx = 0; idx < 128; ++idx )
+			for ( int idx = 0; idx < TuioManager.MAX_OBJECTS; ++idx )
 			{
-				var selector = new TUIOSelectorControl( idx + 128, idx + 1, 4, this );
+				var selector = new TUIOSelectorControl( idx + TuioManager.MAX_CURSORS, idx + 1, 4, this );
 				m_selectorControls.Add( selector );
 				m_objectControls.Add( selector );
 				objectList.Children.Add( selector );

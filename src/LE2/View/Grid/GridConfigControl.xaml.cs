@@ -180,7 +180,7 @@ namespace LE2.View.Grid
             {
                 try
                 {
-                    CommandKeeper.execute(new SetGridFadeoutDelayCommand(Grid, (double)(double)fadeOutUpDownBtn.Value));
+                    CommandKeeper.execute(new SetGridFadeoutDelayCommand(Grid, (double)fadeOutUpDownBtn.Value));
                 }
                 catch (Exception ex)
                 {
@@ -195,7 +195,7 @@ namespace LE2.View.Grid
             {
                 try
                 {
-                    CommandKeeper.execute(new SetGridFadeinDelayCommand(Grid, (double)(double)fadeInUpDownBtn.Value));
+                    CommandKeeper.execute(new SetGridFadeinDelayCommand(Grid, (double)fadeInUpDownBtn.Value));
                 }
                 catch (Exception ex)
                 {

@@ -315,8 +315,7 @@ namespace LE2.View.Grid
 
         private void updateVisibleGridsInfo()
         {
-            List<GridSimulation> vs = gridTree.VisibleSimulationsForActiveGroup.ToList();
-            updateVisibleSimulationsForActiveGroup(vs);
+            updateVisibleSimulationsForActiveGroup(gridTree.VisibleSimulationsForActiveGroup.ToList());
 
             emptyListBox.Visibility = m_visibleGrids.Count == 0 && gridTree.AtLeastOneItemVisibleAfterFilter ? Visibility.Visible : Visibility.Collapsed;
 

@@ -310,14 +310,14 @@ namespace LE2.View.Grid
             base.OnMouseEnter(e);
         }
 
-        public void refreshValues(int isQuarterRefreshTime)
+        public void refreshValues(int quarterRefreshIndex)
         {
             if (m_position != Receptor.Position)
                 updatePosition();
 
             if (m_isValueVisible)
             {
-                updateValue(isQuarterRefreshTime);
+                updateValue(quarterRefreshIndex);
             }
         }
 
@@ -328,14 +328,14 @@ namespace LE2.View.Grid
             m_gridControl.setSquarePositionFromModelPosition(this, Receptor.Position.X, Receptor.Position.Y);
         }
 
-        private void updateValue(int isQuarterRefreshTime)
+        private void updateValue(int quarterRefreshIndex)
         {
-            if (m_receptor.Attribute.Type == Attribute.EAttributeType.hue && isQuarterRefreshTime == 2)
-                isQuarterRefreshTime = 0;
+            if (m_receptor.Attribute.Type == Attribute.EAttributeType.hue && quarterRefreshIndex == 2)
+                quarterRefreshIndex = 0;
 
             if (m_isActive == false || m_receptor.Attribute.Type != Attribute.EAttributeType.hue)
             {
-                if (isQuarterRefreshTime > 0)
+                if (quarterRefreshIndex > 0)
                     return;
             }
 

@@ -38,13 +38,13 @@ namespace LE2.View.Grid
             grid
         };
 
-        public static readonly DependencyProperty ContentHeightProperty = DependencyProperty.Register("ContentHeight", typeof(double), typeof(GridSimulationControl), new FrameworkPropertyMetadata((double)800.0, new PropertyChangedCallback(ContentHeightChanged)));
+        public static readonly DependencyProperty ContentHeightProperty = DependencyProperty.Register("ContentHeight", typeof(double), typeof(GridSimulationControl), new FrameworkPropertyMetadata(800.0, new PropertyChangedCallback(ContentHeightChanged)));
 
-        public static readonly DependencyProperty ContentWidthProperty = DependencyProperty.Register("ContentWidth", typeof(double), typeof(GridSimulationControl), new FrameworkPropertyMetadata((double)800.0));
+        public static readonly DependencyProperty ContentWidthProperty = DependencyProperty.Register("ContentWidth", typeof(double), typeof(GridSimulationControl), new FrameworkPropertyMetadata(800.0));
 
         static Stack<GridReceptorControl> m_receptorControls = new Stack<GridReceptorControl>();
 
-        double m_squareWidth = 40.0;
+        double m_squareWidth = LE.View.ViewConstants.GRID_SQUARE_WIDTH;
 
         double m_zoomFactor = 1.0;
 
@@ -89,14 +89,14 @@ namespace LE2.View.Grid
                     return;
                 }
                 int zIndex = 0;
-                int num = 1;
+                int receptorsZIndex = 1;
                 if (value == GridSimulationControl.EEditMode.emitters)
                 {
                     zIndex = 1;
-                    num = 0;
+                    receptorsZIndex = 0;
                 }
                 Panel.SetZIndex(this.emittersPanel, zIndex);
-                Panel.SetZIndex(this.receptorsPanel, num);
+                Panel.SetZIndex(this.receptorsPanel, receptorsZIndex);
                 foreach (GridEmitterControl gridEmitterControl in this.m_emitters)
                 {
                     gridEmitterControl.Active = (value == GridSimulationControl.EEditMode.emitters);
@@ -120,7 +120,7 @@ namespace LE2.View.Grid
 
         private Image m_activationImage;
 
-        private int m_isQuarterRefreshTime;
+        private int m_quarterRefreshIndex;
 
         private bool m_isOverview;
 
@@ -255,11 +255,11 @@ namespace LE2.View.Grid
 
         private void RowSelectorGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            int x;
             int y;
-            int num;
             System.Windows.Point mousePoint = e.GetPosition(this.panel);
-            this.convertMousePointToGridPoint(mousePoint, out y, out num);
-            this.Controller.selectRow(num, false, true);
+            this.convertMousePointToGridPoint(mousePoint, out x, out y);
+            this.Controller.selectRow(y, false, true);
             (sender as System.Windows.FrameworkElement).CaptureMouse();
             this.m_isSelectingRowCol = true;
         }
@@ -267,9 +267,9 @@ namespace LE2.View.Grid
         private void ColumnSelectorGrid_MouseDown(object sender, MouseButtonEventArgs e)
         {
             int x;
-            int num;
+            int y;
             System.Windows.Point mousePoint = e.GetPosition(this.panel);
-            this.convertMousePointToGridPoint(mousePoint, out x, out num);
+            this.convertMousePointToGridPoint(mousePoint, out x, out y);
             this.Controller.selectColumn(x, false, true);
             (sender as System.Windows.FrameworkElement).CaptureMouse();
             this.m_isSelectingRowCol = true;
@@ -325,7 +325,7 @@ namespace LE2.View.Grid
         private string randomNewNodeText()
         {
             Random random = new Random();
-            string[] array = new string[]
+            string[] texts = new string[]
             {
                 "Brighter please",
                 "What is HSL?",
@@ -340,7 +340,7 @@ namespace LE2.View.Grid
                 "I'm hungry",
                 "Time for a break"
             };
-            return array[random.Next(array.Length)];
+            return texts[random.Next(texts.Length)];
         }
 
         public GridSimulationViewModel Simulation
@@ -587,8 +587,7 @@ namespace LE2.View.Grid
         {
             if ((Keyboard.Modifiers & ModifierKeys.Control) > ModifierKeys.None)
             {
-                double zoomFactor = (double)e.Delta / 1800.0;
-                this.ZoomFactor += zoomFactor;
+                this.ZoomFactor += e.Delta / 1800.0;
                 e.Handled = true;
             }
             base.OnMouseWheel(e);
@@ -654,17 +653,17 @@ namespace LE2.View.Grid
 
         public LE.Model.IntPoint getBestPositionToInsertItem()
         {
-            double num = ((double)this.gridView.HorizontalOffset + this.gridView.ViewportWidth / 2.0) / this.m_squareWidth;
-            double num2 = (double)this.gridView.VerticalOffset + this.gridView.ViewportHeight / 2.0;
-            num2 /= this.m_squareWidth;
-            return new LE.Model.IntPoint((int)num, (int)((double)this.m_simulation.Height - num2));
+            double x = (this.gridView.HorizontalOffset + this.gridView.ViewportWidth / 2.0) / this.m_squareWidth;
+            double y = this.gridView.VerticalOffset + this.gridView.ViewportHeight / 2.0;
+            y /= this.m_squareWidth;
+            return new LE.Model.IntPoint((int)x, (int)((double)this.m_simulation.Height - y));
         }
 
         private System.Windows.Point getBestPositionToInsertNote()
         {
-            double num = (double)this.gridView.HorizontalOffset + this.gridView.ViewportWidth / 3.0;
-            double num2 = (double)this.gridView.VerticalOffset + this.gridView.ViewportHeight / 2.5;
-            return new System.Windows.Point(num / this.m_zoomFactor, ((double)this.m_simulation.Height * this.m_squareWidth - num2) / this.m_zoomFactor);
+            double x = this.gridView.HorizontalOffset + this.gridView.ViewportWidth / 3.0;
+            double y = this.gridView.VerticalOffset + this.gridView.ViewportHeight / 2.5;
+            return new System.Windows.Point(x / this.m_zoomFactor, ((double)this.m_simulation.Height * this.m_squareWidth - y) / this.m_zoomFactor);
         }
 
         public void refreshValues()
@@ -699,7 +698,7 @@ namespace LE2.View.Grid
             {
                 return;
             }
-            this.scrollToPos((double)note.X * this.m_zoomFactor, (40.0 * (double)this.m_simulation.Height - (double)note.Y) * this.m_zoomFactor, center);
+            this.scrollToPos(note.X * this.m_zoomFactor, (LE.View.ViewConstants.GRID_SQUARE_WIDTH * (double)this.m_simulation.Height - note.Y) * this.m_zoomFactor, center);
         }
 
         private void m_simulationViewModel_ScrollToSquareRequest(int x, int y)
@@ -714,7 +713,7 @@ namespace LE2.View.Grid
 
         private void scrollToPos(double x, double y, bool center)
         {
-            Rect rect = new Rect((double)this.gridView.HorizontalOffset, (double)this.gridView.VerticalOffset, (double)this.gridView.ViewportWidth, (double)this.gridView.ViewportHeight);
+            Rect rect = new Rect(this.gridView.HorizontalOffset, this.gridView.VerticalOffset, this.gridView.ViewportWidth, this.gridView.ViewportHeight);
             if (center || !rect.IntersectsWith(new Rect(x, y, this.m_squareWidth, this.m_squareWidth)))
             {
                 this.gridView.scrollTo(x + this.m_squareWidth / 2.0 - this.gridView.ViewportWidth / 2.0, y + this.m_squareWidth / 2.0 - this.gridView.ViewportHeight / 2.0);
@@ -751,14 +750,14 @@ namespace LE2.View.Grid
             int stride = this.m_activationBitmap.Stride;
             int width = this.m_simulation.Width;
             int height = this.m_simulation.Height;
-            int num = 0;
+            int offset = 0;
             for (int i = 0; i < height; i++)
             {
-                num = i * stride;
+                offset = i * stride;
                 for (int j = 0; j < width; j++)
                 {
-                    data[num + 3] = 0;
-                    num += 4;
+                    data[offset + 3] = 0;
+                    offset += 4;
                 }
             }
         }
@@ -775,30 +774,30 @@ namespace LE2.View.Grid
             int stride = this.m_activationBitmap.Stride;
             int width = this.m_simulation.Width;
             int height = this.m_simulation.Height;
-            int num = 0;
+            int offset = 0;
             for (int i = y1; i <= y2; i++)
             {
-                num = stride * height - stride * (i + 1) + x1 * 4;
+                offset = stride * height - stride * (i + 1) + x1 * 4;
                 for (int j = x1; j <= x2; j++)
                 {
-                    double num2 = values[i, j];
-                    if (num2 == double.MinValue)
+                    double value = values[i, j];
+                    if (value == double.MinValue)
                     {
-                        bytes[num + 3] = 0;
+                        bytes[offset + 3] = 0;
                     }
-                    else if (num2 > 0.0)
+                    else if (value > 0.0)
                     {
-                        bytes[num + 1] = byte.MaxValue;
-                        bytes[num + 2] = 0;
-                        bytes[num + 3] = (byte)LE.Model.Constants.scale(num2, 0.0, 100.0, 0.0, (double)max);
+                        bytes[offset + 1] = byte.MaxValue;
+                        bytes[offset + 2] = 0;
+                        bytes[offset + 3] = (byte)LE.Model.Constants.scale(value, 0.0, 100.0, 0.0, (double)max);
                     }
                     else
                     {
-                        bytes[num + 1] = 0;
-                        bytes[num + 2] = byte.MaxValue;
-                        bytes[num + 3] = (byte)LE.Model.Constants.scale(-num2, 0.0, 100.0, 0.0, (double)max);
+                        bytes[offset + 1] = 0;
+                        bytes[offset + 2] = byte.MaxValue;
+                        bytes[offset + 3] = (byte)LE.Model.Constants.scale(-value, 0.0, 100.0, 0.0, (double)max);
                     }
-                    num += 4;
+                    offset += 4;
                 }
             }
             this.m_activationBitmap.commit(new Int32Rect(x1, height - y2 - 1, x2 - x1 + 1, y2 - y1 + 1));
@@ -835,7 +834,7 @@ namespace LE2.View.Grid
                     this.m_needToUpdateVisibleReceptors = false;
                 }
                 this.updateActivationOverviewBitmap(x, y, x2, y2);
-                int num = this.m_isQuarterRefreshTime;
+                int quarter = this.m_quarterRefreshIndex;
                 for (int i = y; i <= y2; i++)
                 {
                     int height = this.m_simulation.Height;
@@ -844,11 +843,11 @@ namespace LE2.View.Grid
                         GridReceptorControl gridReceptorControl = this.m_receptorGrid[j, i];
                         if (gridReceptorControl != null)
                         {
-                            gridReceptorControl.refreshValues(num);
-                            num++;
-                            if (num == 4)
+                            gridReceptorControl.refreshValues(quarter);
+                            quarter++;
+                            if (quarter == 4)
                             {
-                                num = 0;
+                                quarter = 0;
                             }
                         }
                     }
@@ -859,7 +858,7 @@ namespace LE2.View.Grid
                 bool hasAssociatedReceptor = this.m_simulation.getReceptorAtPoint(gridEmitterControl.Emitter.Position.X, gridEmitterControl.Emitter.Position.Y) != null;
                 gridEmitterControl.refreshValues(hasAssociatedReceptor);
             }
-            this.m_isQuarterRefreshTime = (this.m_isQuarterRefreshTime + 1) % 4;
+            this.m_quarterRefreshIndex = (this.m_quarterRefreshIndex + 1) % 4;
         }
 
         private void updateVisibleReceptorControls()
@@ -902,8 +901,8 @@ namespace LE2.View.Grid
             GridEmitterControl gridEmitterControl = new GridEmitterControl(this, this.m_isOverview);
             if (this.m_isOverview)
             {
-                double num = (base.Width > 0.0 && this.ContentWidth > 0.0) ? Math.Max(this.ContentWidth / base.Width, this.ContentHeight / base.Height) : 1.0;
-                gridEmitterControl.Height = (gridEmitterControl.Width = Math.Max(5.0 * num, this.m_squareWidth));
+                double scale = (base.Width > 0.0 && this.ContentWidth > 0.0) ? Math.Max(this.ContentWidth / base.Width, this.ContentHeight / base.Height) : 1.0;
+                gridEmitterControl.Height = (gridEmitterControl.Width = Math.Max(5.0 * scale, this.m_squareWidth));
             }
             else
             {
@@ -1070,16 +1069,10 @@ namespace LE2.View.Grid
                     this.containerBorder.Child = this.panel;
                 }
                 this.gridView.Visibility = Visibility.Collapsed;
-                ScrollViewer scrollViewer = this.topColumnSelectorScrollBox;
-                ScrollViewer scrollViewer2 = this.bottomColumnSelectorScrollBox;
-                ScrollViewer scrollViewer3 = this.rightRowSelectorScrollBox;
-                ScrollViewer scrollViewer4 = this.leftRowSelectorScrollBox;
-                Visibility visibility;
-                Visibility visibility2 = visibility = System.Windows.Visibility.Collapsed;
-                scrollViewer4.Visibility = System.Windows.Visibility.Collapsed;
-                scrollViewer3.Visibility = visibility2;
-                scrollViewer2.Visibility = visibility;
-                scrollViewer.Visibility = visibility;
+                this.leftRowSelectorScrollBox.Visibility = Visibility.Collapsed;
+                this.rightRowSelectorScrollBox.Visibility = Visibility.Collapsed;
+                this.bottomColumnSelectorScrollBox.Visibility = Visibility.Collapsed;
+                this.topColumnSelectorScrollBox.Visibility = Visibility.Collapsed;
                 this.panel.Children.Remove(this.noteOverlay);
             }
             this.m_activationImage = new Image();
@@ -1107,12 +1100,12 @@ namespace LE2.View.Grid
             {
                 if (this.m_simulation.Height > this.m_simulation.Width)
                 {
-                    double num = (double)(3 * this.m_simulation.Height);
-                    if (num + 5.0 < base.Height)
+                    double contentHeight = (double)(3 * this.m_simulation.Height);
+                    if (contentHeight + 5.0 < base.Height)
                     {
-                        num = Math.Min(base.Height - 5.0, (double)(8 * this.m_simulation.Height));
+                        contentHeight = Math.Min(base.Height - 5.0, (double)(8 * this.m_simulation.Height));
                     }
-                    this.ContentWidth = num / (double)this.m_simulation.Height * (double)this.m_simulation.Width;
+                    this.ContentWidth = contentHeight / (double)this.m_simulation.Height * (double)this.m_simulation.Width;
                 }
                 else
                 {
@@ -1125,17 +1118,17 @@ namespace LE2.View.Grid
             }
             else
             {
-                this.ContentWidth = (double)((int)(40.0 * this.m_zoomFactor)) * (double)this.m_simulation.Width;
+                this.ContentWidth = (double)((int)(LE.View.ViewConstants.GRID_SQUARE_WIDTH * this.m_zoomFactor)) * (double)this.m_simulation.Width;
             }
-            double num2 = this.ContentWidth / (double)this.m_simulation.Width;
-            this.ContentHeight = num2 * (double)this.m_simulation.Height;
-            double scale = num2 / 40.0;
+            double squareWidth = this.ContentWidth / (double)this.m_simulation.Width;
+            this.ContentHeight = squareWidth * (double)this.m_simulation.Height;
+            double scale = squareWidth / LE.View.ViewConstants.GRID_SQUARE_WIDTH;
             this.noteOverlay.setScale(scale);
-            this.m_squareWidth = num2;
+            this.m_squareWidth = squareWidth;
             if (this.m_isOverview)
             {
-                double num3 = Math.Max(this.ContentWidth / base.Width, this.ContentHeight / base.Height);
-                this.SelectionRangeControl.BorderThickness = Math.Max(2.0, num3 * 2.0);
+                double overviewScale = Math.Max(this.ContentWidth / base.Width, this.ContentHeight / base.Height);
+                this.SelectionRangeControl.BorderThickness = Math.Max(2.0, overviewScale * 2.0);
             }
         }
 
@@ -1215,8 +1208,8 @@ namespace LE2.View.Grid
             {
                 return;
             }
-            double horizontalOffset = (double)e.HorizontalOffset;
-            double verticalOffset = (double)e.VerticalOffset;
+            double horizontalOffset = e.HorizontalOffset;
+            double verticalOffset = e.VerticalOffset;
             this.m_simulationViewModel.setVisibleWorkZone(horizontalOffset / this.panel.Width, verticalOffset / this.panel.Height, this.gridView.RenderSize.Width / this.panel.Width, this.gridView.RenderSize.Height / this.panel.Height);
             this.leftRowSelectorScrollBox.ScrollToVerticalOffset(verticalOffset);
             this.bottomColumnSelectorScrollBox.ScrollToHorizontalOffset(horizontalOffset);
@@ -1282,24 +1275,24 @@ namespace LE2.View.Grid
         private void drawBackground(DrawingContext drawingContext)
         {
             drawingContext.PushOpacity(0.6);
-            System.Windows.Media.Brush[] array = new System.Windows.Media.Brush[]
+            System.Windows.Media.Brush[] brushes = new System.Windows.Media.Brush[]
             {
                 new SolidColorBrush(System.Windows.Media.Color.FromArgb(byte.MaxValue, 70, 70, 70)),
                 new SolidColorBrush(System.Windows.Media.Color.FromArgb(byte.MaxValue, 20, 20, 20))
             };
-            array[0].Freeze();
-            array[1].Freeze();
+            brushes[0].Freeze();
+            brushes[1].Freeze();
             if (!this.m_isOverview)
             {
-                int num = 0;
+                int colorIndex = 0;
                 for (int i = 0; i < 2; i++)
                 {
-                    num++;
+                    colorIndex++;
                     for (int j = 0; j < 2; j++)
                     {
                         Rect rect = new Rect((double)i * this.m_squareWidth, (double)j * this.m_squareWidth, this.m_squareWidth, this.m_squareWidth);
-                        drawingContext.DrawRectangle(array[num % 2], null, rect);
-                        num++;
+                        drawingContext.DrawRectangle(brushes[colorIndex % 2], null, rect);
+                        colorIndex++;
                     }
                 }
             }
@@ -1344,9 +1337,9 @@ namespace LE2.View.Grid
         {
             if (this.m_isOverview && element.Width > this.m_squareWidth)
             {
-                double num = (element.Width - this.m_squareWidth) / 2.0;
-                Canvas.SetLeft(element, (double)x * this.m_squareWidth - num);
-                Canvas.SetTop(element, (double)(this.m_simulation.Height - y - 1) * this.m_squareWidth - num);
+                double offset = (element.Width - this.m_squareWidth) / 2.0;
+                Canvas.SetLeft(element, (double)x * this.m_squareWidth - offset);
+                Canvas.SetTop(element, (double)(this.m_simulation.Height - y - 1) * this.m_squareWidth - offset);
                 return;
             }
             this.setSquarePositionFromModelPosition(element, x, y);
@@ -1460,10 +1453,10 @@ namespace LE2.View.Grid
         private void GridSimulationControl_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             int x;
-            int num;
+            int y;
             System.Windows.Point mousePoint = e.GetPosition(this.panel);
-            this.convertMousePointToGridPoint(mousePoint, out x, out num);
-            LE2.Model.Grid.Receptor receptorAtPoint = this.m_simulation.getReceptorAtPoint(x, num);
+            this.convertMousePointToGridPoint(mousePoint, out x, out y);
+            LE2.Model.Grid.Receptor receptorAtPoint = this.m_simulation.getReceptorAtPoint(x, y);
             if (this.EditMode == GridSimulationControl.EEditMode.receptors && receptorAtPoint != null && receptorAtPoint.Attribute.Fixture.AssociatedActivableItem != null)
             {
                 LE2.Model.Grid.GridSimulation model = (receptorAtPoint.Attribute.Fixture.AssociatedActivableItem as LE2.Model.Grid.GridSimulation);
@@ -1474,7 +1467,7 @@ namespace LE2.View.Grid
                 }
             }
             GridSimulationControl.EEditMode newEditMode;
-            if (!e.Handled && this.doWeSwitchEditModeWhenDoubleClickingAtThisPoint(x, num, out newEditMode))
+            if (!e.Handled && this.doWeSwitchEditModeWhenDoubleClickingAtThisPoint(x, y, out newEditMode))
             {
                 GridSimulationControl.RequestChangeEditModeHandler requestChangeEditModeHandler = this.RequestChangeEditMode;
                 if (requestChangeEditModeHandler != null)
@@ -1483,7 +1476,7 @@ namespace LE2.View.Grid
                 }
                 if (this.EditMode == newEditMode)
                 {
-                    this.m_controller.onMouseDown(x, num);
+                    this.m_controller.onMouseDown(x, y);
                     e.Handled = true;
                 }
             }
@@ -1524,9 +1517,9 @@ namespace LE2.View.Grid
                 this.m_isSelecting = true;
                 this.m_lastMouseDownPos = e.GetPosition(this.panel);
                 int x;
-                int num;
-                this.convertMousePointToGridPoint(this.m_lastMouseDownPos, out x, out num);
-                this.Controller.onMouseDown(x, num);
+                int y;
+                this.convertMousePointToGridPoint(this.m_lastMouseDownPos, out x, out y);
+                this.Controller.onMouseDown(x, y);
                 this.panel.CaptureMouse();
             }
             this.updatePositionTooltip(e);
@@ -1553,9 +1546,9 @@ namespace LE2.View.Grid
         private void requestScrollTo(System.Windows.Point p)
         {
             int x;
-            int num;
-            this.convertMousePointToGridPoint(p, out x, out num);
-            this.m_simulationViewModel.scrollToSquare(x, num);
+            int y;
+            this.convertMousePointToGridPoint(p, out x, out y);
+            this.m_simulationViewModel.scrollToSquare(x, y);
         }
 
         protected override void OnMouseRightButtonDown(MouseButtonEventArgs e)
@@ -1569,8 +1562,8 @@ namespace LE2.View.Grid
             this.m_startScrollPosition = e.GetPosition(this.gridView);
             this.m_isScrolling = true;
             this.updateCursor();
-            this.m_startScrollHorizontalOffset = (double)this.gridView.HorizontalOffset;
-            this.m_startScrollVerticalOffset = (double)this.gridView.VerticalOffset;
+            this.m_startScrollHorizontalOffset = this.gridView.HorizontalOffset;
+            this.m_startScrollVerticalOffset = this.gridView.VerticalOffset;
             if (!this.m_isSelecting)
             {
                 this.panel.CaptureMouse();
@@ -1722,22 +1715,22 @@ namespace LE2.View.Grid
         private void handleScrollMouseMove(MouseEventArgs e)
         {
             System.Windows.Point position = e.GetPosition(this.gridView);
-            double num = position.X - this.m_startScrollPosition.X;
-            double num2 = position.Y - this.m_startScrollPosition.Y;
-            double x = this.m_startScrollHorizontalOffset - num;
-            double y = this.m_startScrollVerticalOffset - num2;
+            double dx = position.X - this.m_startScrollPosition.X;
+            double dy = position.Y - this.m_startScrollPosition.Y;
+            double x = this.m_startScrollHorizontalOffset - dx;
+            double y = this.m_startScrollVerticalOffset - dy;
             this.gridView.scrollTo(x, y, false, true);
         }
 
         private System.Windows.Point getGridPointFromPanelMousePosition(MouseEventArgs e)
         {
             int x;
-            int num;
+            int y;
             System.Windows.Point mousePoint = e.GetPosition(this.panel);
             mousePoint.X = LE.Model.Constants.restrainValue(mousePoint.X, 0.0, this.panel.RenderSize.Width);
             mousePoint.Y = LE.Model.Constants.restrainValue(mousePoint.Y, 0.0, this.panel.RenderSize.Height);
-            this.convertMousePointToGridPoint(mousePoint, out x, out num);
-            return new System.Windows.Point((double)x, (double)num);
+            this.convertMousePointToGridPoint(mousePoint, out x, out y);
+            return new System.Windows.Point((double)x, (double)y);
         }
 
         private void handleScrollSelection(MouseEventArgs e)

@@ -137,7 +137,7 @@ namespace LE2.View.Grid
         }
         private void initGrid()
         {
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < MidiManager.NB_NOTES; i++)
             {
                 MidiChannelControl control = new MidiChannelControl(0, 127);
                 control.Id = i;

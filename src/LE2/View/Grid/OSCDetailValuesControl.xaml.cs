@@ -79,7 +79,7 @@ namespace LE2.View.Grid
 
         private void initGrid()
         {
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < OSCInputManager.MAX_VALUES; i++)
             {
                 DetailChannelControl control = new DetailChannelControl();
                 control.Id = i;
@@ -97,7 +97,7 @@ namespace LE2.View.Grid
         private void updateMappings()
         {
             bool mapping = false;
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < OSCInputManager.MAX_VALUES; i++)
             {
                 m_controls[i].Text = m_manager.getMappingAddressForIndex(i);
                 var tempMapping = m_controls[i].Text != "";

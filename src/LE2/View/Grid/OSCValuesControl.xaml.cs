@@ -73,7 +73,7 @@ namespace LE2.View.Grid
 
         private void initGrid()
         {
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < OSCInputManager.MAX_VALUES; i++)
             {
                 MidiChannelControl control = new MidiChannelControl(0,100);
                 control.Id = i;

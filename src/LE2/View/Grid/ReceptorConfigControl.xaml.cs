@@ -798,9 +798,9 @@ namespace LE2.View.Grid
                 List<AttributeViewModel> selected = attributes.ToList();
                 List<AttributeViewModel> toUnselect = getSelectedAttributes().Except(selected).ToList();
 
-                foreach(var some in toUnselect)
+                foreach(var attribute in toUnselect)
                 {
-                    some.IsSelected = false;
+                    attribute.IsSelected = false;
                 }
 
                 if(toUnselect.Any())
@@ -808,9 +808,9 @@ namespace LE2.View.Grid
                     attributeList.UnselectAllCells();
                 }
 
-                foreach(var some in selected)
+                foreach(var attribute in selected)
                 {
-                    some.IsSelected = true;
+                    attribute.IsSelected = true;
                 }
             }
             else

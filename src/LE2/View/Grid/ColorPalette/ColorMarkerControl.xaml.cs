@@ -25,9 +25,9 @@ namespace LE2.View.Grid.ColorPalette
             {
                 rawSetRGB(value);
 
-                float pr, pg, pb;
-                LE.Model.Color.ColorConverter.RGB2HSL(m_rgb.R, m_rgb.G, m_rgb.B, out pr, out pg, out pb);
-                this.m_hsl = new HSL(pr, pg, pb);
+                float h, s, l;
+                LE.Model.Color.ColorConverter.RGB2HSL(m_rgb.R, m_rgb.G, m_rgb.B, out h, out s, out l);
+                this.m_hsl = new HSL(h, s, l);
                 if (ColorChanged != null)
                 {
                     ColorChanged(this);

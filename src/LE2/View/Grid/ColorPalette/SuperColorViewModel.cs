@@ -31,7 +31,7 @@ namespace LE2.View.Grid.ColorPalette
 
         bool m_isChangingColor = false;
         HSL[] m_colorsBeforeChange = null;
-        bool m_equivalentColorsBeforeChange = false;
+        bool m_equidistantColorsBeforeChange = false;
         bool m_snapTransitionsBeforeChange = false;
         bool m_isUpdateSuspended;
         SuperColor m_color;
@@ -169,7 +169,7 @@ namespace LE2.View.Grid.ColorPalette
         public void startColorChange()
         {
             m_colorsBeforeChange = this.GradientColors.ToArray().Clone() as HSL[];
-            m_equivalentColorsBeforeChange = this.EquidistantColors;
+            m_equidistantColorsBeforeChange = this.EquidistantColors;
             m_snapTransitionsBeforeChange = this.SnapTransitions;
             m_isChangingColor = true;
         }
@@ -179,7 +179,7 @@ namespace LE2.View.Grid.ColorPalette
             if (m_isChangingColor)
             {
                 GradientColors = m_colorsBeforeChange;
-                EquidistantColors = m_equivalentColorsBeforeChange;
+                EquidistantColors = m_equidistantColorsBeforeChange;
                 SnapTransitions = m_snapTransitionsBeforeChange;
                 m_isChangingColor = false;
             }
@@ -190,7 +190,7 @@ namespace LE2.View.Grid.ColorPalette
             if (m_isChangingColor)
             {
                 m_isChangingColor = false;
-                return new SetSuperColorGradientCommand(SuperColor, GradientColors.ToArray(), EquidistantColors, SnapTransitions, m_colorsBeforeChange, m_equivalentColorsBeforeChange, m_snapTransitionsBeforeChange);
+                return new SetSuperColorGradientCommand(SuperColor, GradientColors.ToArray(), EquidistantColors, SnapTransitions, m_colorsBeforeChange, m_equidistantColorsBeforeChange, m_snapTransitionsBeforeChange);
             }
             return null;
         }

@@ -122,8 +122,8 @@ namespace LE2.View.Grid.GridList
 		void applyFilter()
 		{
 			formulaList.Items.Filter = isFormulaVisible;
-			noFixtureMatch.Visibility = ViewConstants.visibilityToBool(formulaList.Items.Count == 0);
-			formulaList.Visibility = ViewConstants.visibilityToBool(formulaList.Items.Count > 0);
+			noFixtureMatch.Visibility = ViewConstants.boolToVisibility(formulaList.Items.Count == 0);
+			formulaList.Visibility = ViewConstants.boolToVisibility(formulaList.Items.Count > 0);
 			formulaCountBox.Text = ViewConstants.pluralizeAndPrepend("formula", formulaList.Items.Count);
 		}
 

@@ -42,7 +42,7 @@ namespace LE2.View.Grid.GridList
 
         protected override void delete()
         {
-            GridGroup group = Data.group as GridGroup;
+            GridGroup group = Data.group;
             group.NameChanged -= group_NameChanged;
             group.ParentChange -= group_ParentChange;
             group.GridAdded -= group_GridAdded;

@@ -561,12 +561,12 @@ namespace LE2.View.Grid.Monitor
             {
                 _scrollViewer = scrollViewer;
                 _content = content;
-                content.MouseRightButtonDown += Content_MouseLeftButtonDown;
+                content.MouseRightButtonDown += Content_MouseRightButtonDown;
                 content.PreviewMouseMove += Content_PreviewMouseMove;
-                content.PreviewMouseRightButtonUp += Content_PreviewMouseLeftButtonUp;
+                content.PreviewMouseRightButtonUp += Content_PreviewMouseRightButtonUp;
             }
 
-            private void Content_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+            private void Content_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
             {
                 _content.ReleaseMouseCapture();
             }
@@ -583,7 +583,7 @@ namespace LE2.View.Grid.Monitor
                 }
             }
 
-            private void Content_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+            private void Content_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
             {
                 _scrollMousePoint = e.GetPosition(_scrollViewer);
                 _hOffY = _scrollViewer.VerticalOffset;

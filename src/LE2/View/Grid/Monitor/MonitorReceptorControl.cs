@@ -152,8 +152,8 @@ namespace LE2.View.Grid.Monitor
             }
             if (m_panElement != null)
             {
-                double maxValue = (m_panAttribute.MonitorOffsetDegrees / m_panAttribute.LogicalMaximum) * 100;
-                updateNeeded |= computeNeedToUpdate(ref m_panValue, m_panAttribute.Value + maxValue, 0.1);
+                double offsetValue = (m_panAttribute.MonitorOffsetDegrees / m_panAttribute.LogicalMaximum) * 100;
+                updateNeeded |= computeNeedToUpdate(ref m_panValue, m_panAttribute.Value + offsetValue, 0.1);
             }
             if (m_tiltElement != null)
             {

@@ -161,12 +161,12 @@ namespace LE2.View.Grid.NoteOverlay
 
 		private double restrainX(double x)
 		{
-			return LE.Model.Constants.restrainValue( x, 0.0, 40.0 * m_simulation.Width - 20.0);
+			return LE.Model.Constants.restrainValue( x, 0.0, LE.View.ViewConstants.GRID_SQUARE_WIDTH * m_simulation.Width - 20.0);
 		}
 
 		private double restrainY( double y )
 		{
-			return LE.Model.Constants.restrainValue( y, 20.0, 40.0 * m_simulation.Height - 20.0 );
+			return LE.Model.Constants.restrainValue( y, 20.0, LE.View.ViewConstants.GRID_SQUARE_WIDTH * m_simulation.Height - 20.0 );
 		}
 
 
