@@ -22,7 +22,7 @@ namespace LE2.Model
         /// <summary>
         /// TUIO Client.
         /// </summary>
-        private TuioClient m_tuoi;
+        private TuioClient m_tuioClient;
 
         /// <summary>
         /// The network adapter selected by the user.
@@ -116,11 +116,11 @@ namespace LE2.Model
         {
             lock (m_lockObject)
             {
-                if (m_tuoi != null)
+                if (m_tuioClient != null)
                 {
-                    m_tuoi.disconnect();
-                    m_tuoi.removeAllTuioListeners();
-                    m_tuoi = null;
+                    m_tuioClient.disconnect();
+                    m_tuioClient.removeAllTuioListeners();
+                    m_tuioClient = null;
                 }
             }
         }
@@ -163,11 +163,11 @@ namespace LE2.Model
                         lock (m_lockObject)
                         {
                             clearAllItems();
-                            IPEndPoint socket = new IPEndPoint(IPAddress.Parse(CurNetworkAdapter.ip), m_port);
+                            IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(CurNetworkAdapter.ip), m_port);
                             // Create a new client to listen for TUIO packets
-                            m_tuoi = new TuioClient(socket);
-                            m_tuoi.addTuioListener(this);
-                            m_tuoi.connect();
+                            m_tuioClient = new TuioClient(endPoint);
+                            m_tuioClient.addTuioListener(this);
+                            m_tuioClient.connect();
                         }
                         m_status.clearError();
                     }
@@ -204,7 +204,7 @@ namespace LE2.Model
         /// <summary>
         /// Gets whether we are connected and receiving data.
         /// </summary>
-        public bool IsConnected { get { return (m_tuoi != null) && (AnyActiveObjects || AnyActiveCursors); } }
+        public bool IsConnected { get { return (m_tuioClient != null) && (AnyActiveObjects || AnyActiveCursors); } }
 
         /// <summary>
         /// Gets whether we have any objects that are actively running now.

@@ -24,7 +24,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1 - 2 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -36,7 +36,7 @@ namespace LE2.Model.Fixtures
             }
 
             writeBytes(dmxAddress, m_modifiedRgb.Red, m_modifiedRgb.Blue, m_modifiedRgb.Green, writer, buffer);
-            writer.write(dmxAddress + 3 * writer.NbChannels, kelvin, buffer);
+            writer.write(dmxAddress + 3 * writer.NbChannels, whiteIntensity, buffer);
         }
     }
 
@@ -59,7 +59,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1 - 2 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -70,7 +70,7 @@ namespace LE2.Model.Fixtures
                 m_modifiedRgb.copy(m_rgb);
             }
 
-            byte b = (byte)(Constants.scaleFromPercentRange(kelvin, 0, 255) + 0.5);
+            byte b = (byte)(Constants.scaleFromPercentRange(whiteIntensity, 0, 255) + 0.5);
             writeBytes(dmxAddress, m_modifiedRgb.Red, m_modifiedRgb.Green, b, writer, buffer);
             writer.write(dmxAddress + 3 * writer.NbChannels, m_modifiedRgb.Blue / 255.0 * 100.0, buffer);
         }
@@ -95,7 +95,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1 - 2 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -106,7 +106,7 @@ namespace LE2.Model.Fixtures
                 m_modifiedRgb.copy(m_rgb);
             }
 
-            writer.write(dmxAddress, kelvin, buffer);
+            writer.write(dmxAddress, whiteIntensity, buffer);
             writeBytes(dmxAddress + writer.NbChannels, m_modifiedRgb.Red, m_modifiedRgb.Green, m_modifiedRgb.Blue, writer, buffer);
         }
     }
@@ -130,7 +130,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1 - 2 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -142,7 +142,7 @@ namespace LE2.Model.Fixtures
             }
 
             writeBytes(dmxAddress, m_modifiedRgb.Green, m_modifiedRgb.Red, m_modifiedRgb.Blue, writer, buffer);
-            writer.write(dmxAddress + 3 * writer.NbChannels, kelvin, buffer);
+            writer.write(dmxAddress + 3 * writer.NbChannels, whiteIntensity, buffer);
         }
     }
 
@@ -236,7 +236,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1.0 - 2.0 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -246,7 +246,7 @@ namespace LE2.Model.Fixtures
             writer.write(dmxAddress, r, buffer);
             writer.write(dmxAddress + 2, g, buffer);
             writer.write(dmxAddress + 4, b, buffer);
-            writer.write(dmxAddress + 6, kelvin, buffer);
+            writer.write(dmxAddress + 6, whiteIntensity, buffer);
         }
     }
 
@@ -266,7 +266,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1.0 - 2.0 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -276,7 +276,7 @@ namespace LE2.Model.Fixtures
             writer.write(dmxAddress, r, buffer);
             writer.write(dmxAddress + 2, b, buffer);
             writer.write(dmxAddress + 4, g, buffer);
-            writer.write(dmxAddress + 6, kelvin, buffer);
+            writer.write(dmxAddress + 6, whiteIntensity, buffer);
         }
     }
 
@@ -296,7 +296,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1.0 - 2.0 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -305,7 +305,7 @@ namespace LE2.Model.Fixtures
             ColorConverter.HSL2RGBPercent(m_hsl, out double r, out double g, out double b);
             writer.write(dmxAddress, r, buffer);
             writer.write(dmxAddress + 2, g, buffer);
-            writer.write(dmxAddress + 4, kelvin, buffer);
+            writer.write(dmxAddress + 4, whiteIntensity, buffer);
             writer.write(dmxAddress + 6, b, buffer);
         }
     }
@@ -326,14 +326,14 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1.0 - 2.0 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
             }
 
             ColorConverter.HSL2RGBPercent(m_hsl, out double r, out double g, out double b);
-            writer.write(dmxAddress, kelvin, buffer);
+            writer.write(dmxAddress, whiteIntensity, buffer);
             writer.write(dmxAddress + 2, r, buffer);
             writer.write(dmxAddress + 4, g, buffer);
             writer.write(dmxAddress + 6, b, buffer);
@@ -356,7 +356,7 @@ namespace LE2.Model.Fixtures
                 saturation = Math.Min(saturation, 1 - 2 * (m_hsl.Luminance - 0.5));
             }
 
-            double kelvin = (1 - saturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - saturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > saturation)
             {
                 m_hsl.Luminance = (float)saturation;
@@ -366,7 +366,7 @@ namespace LE2.Model.Fixtures
             writer.write(dmxAddress, g, buffer);
             writer.write(dmxAddress + 2, r, buffer);
             writer.write(dmxAddress + 4, b, buffer);
-            writer.write(dmxAddress + 6, kelvin, buffer);
+            writer.write(dmxAddress + 6, whiteIntensity, buffer);
         }
     }
 
@@ -397,7 +397,7 @@ namespace LE2.Model.Fixtures
                 rgbBaseFactor = (100 - amber) / 100;
             }
 
-            double kelvin = (1 - whiteSaturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - whiteSaturation) * m_hsl.Luminance * 100;
             if (m_hsl.Luminance > whiteSaturation)
             {
                 m_hsl.Luminance = (float)whiteSaturation;
@@ -410,7 +410,7 @@ namespace LE2.Model.Fixtures
 
             writeBytes(dmxAddress, (byte)(m_modifiedRgb.Red * rgbBaseFactor), (byte)(m_modifiedRgb.Green * rgbBaseFactor), m_modifiedRgb.Blue, writer, buffer);
             writer.write(dmxAddress + 3 * writer.NbChannels, amber, buffer);
-            writer.write(dmxAddress + 4 * writer.NbChannels, kelvin, buffer);
+            writer.write(dmxAddress + 4 * writer.NbChannels, whiteIntensity, buffer);
         }
     }
 
@@ -441,7 +441,7 @@ namespace LE2.Model.Fixtures
                 rgbBaseFactor = (100 - amber) / 100;
             }
 
-            double kelvin = (1 - whiteSaturation) * m_hsl.Luminance * 100;
+            double whiteIntensity = (1 - whiteSaturation) * m_hsl.Luminance * 100;
 
             if (m_hsl.Luminance > whiteSaturation)
             {
@@ -454,7 +454,7 @@ namespace LE2.Model.Fixtures
             }
 
             writeBytes(dmxAddress, (byte)(m_modifiedRgb.Red * rgbBaseFactor), (byte)(m_modifiedRgb.Green * rgbBaseFactor), m_modifiedRgb.Blue, writer, buffer);
-            writer.write(dmxAddress + 3 * writer.NbChannels, kelvin, buffer);
+            writer.write(dmxAddress + 3 * writer.NbChannels, whiteIntensity, buffer);
             writer.write(dmxAddress + 4 * writer.NbChannels, amber, buffer);
         }
     }

@@ -42,7 +42,7 @@ namespace LE2.Model.Grid
 
 		public delegate void DelaySpeedMultChangeHandler(Emitter emitter, Point mult);
 
-		public delegate void DelaySpeedProfileChangeHandler(Emitter emitter, EDelaySpeedProfile mult);
+		public delegate void DelaySpeedProfileChangeHandler(Emitter emitter, EDelaySpeedProfile profile);
 
 		public delegate void DelaySpeedTransformChangedHandler(Emitter emitter, EDelaySpeedTransform transform);
 
@@ -253,12 +253,12 @@ namespace LE2.Model.Grid
 					XmlHelpers.setAttribute(node, "interpolatePosition", InterpolatePosition);
 				}
 
-				XmlNode node2 = XmlHelpers.createChild(node, "formulas");
+				XmlNode formulasNode = XmlHelpers.createChild(node, "formulas");
 				foreach (BaseFormula formula in Formulas)
 				{
-					XmlNode node3 = XmlHelpers.createChild(node2, "formula");
-					XmlHelpers.setChildValue(node3, "name", formula.Name);
-					formula.save(node3);
+					XmlNode formulaNode = XmlHelpers.createChild(formulasNode, "formula");
+					XmlHelpers.setChildValue(formulaNode, "name", formula.Name);
+					formula.save(formulaNode);
 				}
 			}
 			catch (Exception ex)
@@ -285,20 +285,20 @@ namespace LE2.Model.Grid
 					RangeShape = ERangeShape.Fall;
 				}
 
-				XmlNode mandatoryChild = XmlHelpers.getMandatoryChild(node, "formulas");
+				XmlNode formulasNode = XmlHelpers.getMandatoryChild(node, "formulas");
 				List<BaseFormula> formulas = Formulas;
-				foreach (XmlNode childNode in mandatoryChild.ChildNodes)
+				foreach (XmlNode childNode in formulasNode.ChildNodes)
 				{
-					string mandatoryChildAsString = XmlHelpers.getMandatoryChildAsString(childNode, "name");
-					BaseFormula formulaByName = getFormulaByName(mandatoryChildAsString, formulas);
-					if (formulaByName != null)
+					string formulaName = XmlHelpers.getMandatoryChildAsString(childNode, "name");
+					BaseFormula formula = getFormulaByName(formulaName, formulas);
+					if (formula != null)
 					{
-						formulaByName.load(childNode);
+						formula.load(childNode);
 					}
 				}
-				IntPoint intPoint = new IntPoint((int)Constants.restrainValue(XmlHelpers.getMandatoryChildAsDouble(node, "x"), 0.0, m_maxX), (int)Constants.restrainValue(XmlHelpers.getMandatoryChildAsDouble(node, "y"), 0.0, m_maxY));
-				internalSetPosition(intPoint.X, intPoint.Y);
-				return intPoint;
+				IntPoint position = new IntPoint((int)Constants.restrainValue(XmlHelpers.getMandatoryChildAsDouble(node, "x"), 0.0, m_maxX), (int)Constants.restrainValue(XmlHelpers.getMandatoryChildAsDouble(node, "y"), 0.0, m_maxY));
+				internalSetPosition(position.X, position.Y);
+				return position;
 			}
 			catch (Exception ex)
 			{
@@ -626,8 +626,8 @@ namespace LE2.Model.Grid
 				this.WaveAngleChanged?.Invoke(this, m_waveAngleFormula.Value);
 			}
 			m_power = m_formula.Value;
-			m_speed = Constants.scale(m_speedMultipliedByParent ? (m_speedFormula.Value / parentTimeMultiplier) : m_speedFormula.Value, 0.0, 100.0, 0.0, 0.232);
-			m_conservationRatio = Constants.scale(m_conservationRatioFormula.Value, 0.0, 100.0, 0.0, 1.0);
+			m_speed = Constants.scale(m_speedMultipliedByParent ? (m_speedFormula.Value / parentTimeMultiplier) : m_speedFormula.Value, 0.0, 100.0, 0.0, MAX_SPEED);
+			m_conservationRatio = Constants.scale(m_conservationRatioFormula.Value, 0.0, 100.0, 0.0, MAX_CONSERVATION);
 		}
 
 		private BaseFormula getFormulaByName(string name, List<BaseFormula> formulas)
@@ -646,20 +646,20 @@ namespace LE2.Model.Grid
 		{
 			PositionXFormula.evaluate();
 			PositionYFormula.evaluate();
-			int num = (int)(PositionXFormula.Value / (100.0 / (double)(m_maxX + 1)));
-			int num2 = (int)(PositionYFormula.Value / (100.0 / (double)(m_maxY + 1)));
+			int x = (int)(PositionXFormula.Value / (100.0 / (double)(m_maxX + 1)));
+			int y = (int)(PositionYFormula.Value / (100.0 / (double)(m_maxY + 1)));
 			if (m_interpolatePosition)
 			{
-				int num3 = Math.Abs(num - Position.X);
-				if (num3 > 1)
+				int distanceX = Math.Abs(x - Position.X);
+				if (distanceX > 1)
 				{
-					if (num3 < 7)
+					if (distanceX < 7)
 					{
-						if (m_incX == 0 || num != m_targetX)
+						if (m_incX == 0 || x != m_targetX)
 						{
 							m_startX = Position.X;
-							m_targetX = num;
-							m_incX = Math.Sign(num - Position.X);
+							m_targetX = x;
+							m_incX = Math.Sign(x - Position.X);
 						}
 					}
 					else
@@ -669,24 +669,24 @@ namespace LE2.Model.Grid
 				}
 				if (m_incX != 0)
 				{
-					num = m_startX + m_incX;
+					x = m_startX + m_incX;
 					m_startX += m_incX;
-					if ((m_incX > 0 && num >= m_targetX) || (m_incX < 0 && num <= m_targetX))
+					if ((m_incX > 0 && x >= m_targetX) || (m_incX < 0 && x <= m_targetX))
 					{
 						m_incX = 0;
-						num = m_targetX;
+						x = m_targetX;
 					}
 				}
-				int num4 = Math.Abs(num2 - Position.Y);
-				if (num4 > 1)
+				int distanceY = Math.Abs(y - Position.Y);
+				if (distanceY > 1)
 				{
-					if (num4 < 7)
+					if (distanceY < 7)
 					{
-						if (m_incY == 0 || num2 != m_targetY)
+						if (m_incY == 0 || y != m_targetY)
 						{
 							m_startY = Position.Y;
-							m_targetY = num2;
-							m_incY = Math.Sign(num2 - Position.Y);
+							m_targetY = y;
+							m_incY = Math.Sign(y - Position.Y);
 						}
 					}
 					else
@@ -696,17 +696,17 @@ namespace LE2.Model.Grid
 				}
 				if (m_incY != 0)
 				{
-					num2 = m_startY + m_incY;
+					y = m_startY + m_incY;
 					m_startY += m_incY;
-					if ((m_incY > 0 && num2 >= m_targetY) || (m_incY < 0 && num2 <= m_targetY))
+					if ((m_incY > 0 && y >= m_targetY) || (m_incY < 0 && y <= m_targetY))
 					{
 						m_incY = 0;
-						num2 = m_targetY;
+						y = m_targetY;
 					}
 				}
 			}
 			m_isEvaluatingPosition = true;
-			internalSetPosition(num, num2);
+			internalSetPosition(x, y);
 			m_isEvaluatingPosition = false;
 		}
 
@@ -739,35 +739,35 @@ namespace LE2.Model.Grid
 				}
 				return;
 			}
-			IntPoint value = new IntPoint(x, y);
-			if (!m_positionController.trySetEmitterPosition(this, ref value, m_isEvaluatingPosition))
+			IntPoint newPosition = new IntPoint(x, y);
+			if (!m_positionController.trySetEmitterPosition(this, ref newPosition, m_isEvaluatingPosition))
 			{
 				return;
 			}
-			IntPoint position = m_position;
-			m_position = value;
+			IntPoint oldPosition = m_position;
+			m_position = newPosition;
 			if (!m_isEvaluatingPosition)
 			{
 				if (CanManuallyChangePositionX)
 				{
-					m_positionXFormula.Value = Constants.scaleToPercentRange(value.X, 0.0, m_maxX);
+					m_positionXFormula.Value = Constants.scaleToPercentRange(newPosition.X, 0.0, m_maxX);
 				}
 				if (CanManuallyChangePositionY)
 				{
-					m_positionYFormula.Value = Constants.scaleToPercentRange(value.Y, 0.0, m_maxY);
+					m_positionYFormula.Value = Constants.scaleToPercentRange(newPosition.Y, 0.0, m_maxY);
 				}
 			}
-			m_positionXVar.Value = value.X;
-			m_positionYVar.Value = value.Y;
+			m_positionXVar.Value = newPosition.X;
+			m_positionYVar.Value = newPosition.Y;
 			m_positionPXVar.Value = m_positionXFormula.Value;
 			m_positionPYVar.Value = m_positionYFormula.Value;
-			m_sourcePositionXVar.Value = value.X;
-			m_sourcePositionYVar.Value = value.Y;
+			m_sourcePositionXVar.Value = newPosition.X;
+			m_sourcePositionYVar.Value = newPosition.Y;
 			m_sourcePositionPXVar.Value = m_positionXFormula.Value;
 			m_sourcePositionPYVar.Value = m_positionYFormula.Value;
 			if (this.PositionChanged != null)
 			{
-				this.PositionChanged(this, value, position);
+				this.PositionChanged(this, newPosition, oldPosition);
 			}
 		}
 
@@ -831,7 +831,7 @@ namespace LE2.Model.Grid
 			m_speedFormula.setMinMax(0.0, 100.0);
 			m_speedFormula.ActAsVariable = true;
 			m_speedFormula.LogicalMinimum = 0.0;
-			m_speedFormula.LogicalMaximum = 0.232;
+			m_speedFormula.LogicalMaximum = MAX_SPEED;
 			m_speedFormula.LogicalUnit = "s.";
 			m_conservationRatioFormula = m_simulation.newHiddenFormula();
 			m_conservationRatioFormula.Name = "emitterconservationratio";
@@ -843,17 +843,17 @@ namespace LE2.Model.Grid
 			m_positionXFormula = m_simulation.newHiddenFormula();
 			m_positionXFormula.Name = "positionX";
 			m_positionXFormula.LogicalName = "x";
-			m_positionXFormula.setMinMax(0.0, 100.0);
+			m_positionXFormula.setMinMax(MIN_POSITION, MAX_POSITION);
 			m_positionXFormula.ActAsVariable = true;
-			m_positionXFormula.LogicalMinimum = 0.0;
-			m_positionXFormula.LogicalMaximum = 100.0;
+			m_positionXFormula.LogicalMinimum = MIN_POSITION;
+			m_positionXFormula.LogicalMaximum = MAX_POSITION;
 			m_positionYFormula = m_simulation.newHiddenFormula();
 			m_positionYFormula.Name = "positionY";
 			m_positionYFormula.LogicalName = "y";
-			m_positionYFormula.setMinMax(0.0, 100.0);
+			m_positionYFormula.setMinMax(MIN_POSITION, MAX_POSITION);
 			m_positionYFormula.ActAsVariable = true;
-			m_positionYFormula.LogicalMinimum = 0.0;
-			m_positionYFormula.LogicalMaximum = 100.0;
+			m_positionYFormula.LogicalMinimum = MIN_POSITION;
+			m_positionYFormula.LogicalMaximum = MAX_POSITION;
 			m_waveAngleFormula = m_simulation.newHiddenFormula();
 			m_waveAngleFormula.Name = "waveAngle";
 			m_waveAngleFormula.LogicalName = "wave angle";

@@ -392,7 +392,7 @@ namespace LE2.Model.Grid
             this.resetSquaresAfterConfigChange();
         }
 
-        private void m_emitter_DelaySpeedProfileChange(Emitter emitter, Emitter.EDelaySpeedProfile mult)
+        private void m_emitter_DelaySpeedProfileChange(Emitter emitter, Emitter.EDelaySpeedProfile profile)
         {
             this.m_needToUpdateSquares = true;
             this.resetSquaresAfterConfigChange();
@@ -650,7 +650,7 @@ namespace LE2.Model.Grid
                 }
             }
 
-            this.m_maxEmitterSpeed = 5120.0 / (this.m_width * this.m_height) * 0.232;
+            this.m_maxEmitterSpeed = 5120.0 / (this.m_width * this.m_height) * Emitter.MAX_SPEED;
         }
 
         private bool isFixedEmitter()

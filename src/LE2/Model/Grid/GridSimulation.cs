@@ -1894,8 +1894,7 @@ namespace LE2.Model.Grid
 				MediaSlotOutput.OutputType outputType = component >= 0 && component < 3 ? (MediaSlotOutput.OutputType)component : MediaSlotOutput.OutputType.intensities;
 
 				if(slot != m_simulation.Background?.Slot || m_simulation.Background?.OutputType != outputType){
-					var background = new GridBackground(slot, outputType);
-                    m_simulation.Background = background;
+					m_simulation.Background = new GridBackground(slot, outputType);
 				}
 
 				return 0;
@@ -3388,9 +3387,9 @@ namespace LE2.Model.Grid
 		private void setVarValuesToResetTime()
 		{
 			m_onActivatedVariable.Value = 100;
-			m_timeIncFct.Value = 0;
-			m_fpsOnSpeedFct.Value = 0;
-			m_speedFct.Value = 0;
+			m_timeIncFct.Value = RESET_TIME_VALUE;
+			m_fpsOnSpeedFct.Value = RESET_TIME_VALUE;
+			m_speedFct.Value = RESET_TIME_VALUE;
 		}
 
 		private void evaluateEmittersAsNotActivated()

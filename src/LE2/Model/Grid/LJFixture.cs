@@ -324,8 +324,7 @@ namespace LE2.Model.Grid
                 throw new Exception("The activable item has an invalid id", ex);
             }
 
-            var fixture = new ActivableItemFixture(item, this.Console);
-            m_itemFixtures[item] = fixture;
+            m_itemFixtures[item] = new ActivableItemFixture(item, this.Console);
         }
 
         private void removeItem(ActivableItem item)

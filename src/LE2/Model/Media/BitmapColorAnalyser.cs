@@ -42,7 +42,7 @@ namespace LE2.Model.Media
             m_source = source;
             source.DataChange += source_DataChange;
 
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < MediaSlot.NB_REGIONS; i++)
             {
                 m_regionsAnalysis.Add(new RegionAnalysis());
             }

@@ -409,7 +409,7 @@ namespace LE2.Model.Media
 
         private bool isPathAGridSource(string path)
         {
-            return path.StartsWith("@grid");
+            return path.StartsWith(GridMediaSource.GRID_PREFIX);
         }
 
         private bool isPathAScreenCaptureSource(string path)

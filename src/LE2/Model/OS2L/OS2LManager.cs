@@ -229,13 +229,13 @@ namespace LE2.Model.OS2L
 						}
 						else if (page != null)
 						{
-							float format;
-							if (float.TryParse(page, out format))
+							float pageValue;
+							if (float.TryParse(page, out pageValue))
 							{
 								m_console.OSCInputManager.logMessage("OS2L btn message, name '" + name + "', page '" + page + "' is a number");
 
 								OSCMessage msg = new OSCMessage("");
-								msg.set(name, format);
+								msg.set(name, pageValue);
 
 								m_console.OSCInputManager.processMessage(msg);
 							}

@@ -463,25 +463,25 @@ namespace LE2.Model.OSC
 
         void Mapping_AddressChanged(object sender, string oldAddress)
         {
-            var address = sender as AddressMapping;
-            if (address == null)
+            var mapping = sender as AddressMapping;
+            if (mapping == null)
             {
                 return;
             }
 
-            if (m_addressMappings.ContainsKey(address.Address))
+            if (m_addressMappings.ContainsKey(mapping.Address))
             {
-                throw new ValidationException("Adress '" + address.Address + "' already used.", "");
+                throw new ValidationException("Adress '" + mapping.Address + "' already used.", "");
             }
-            else if (address.Address.Length == 0)
+            else if (mapping.Address.Length == 0)
             {
-                throw new ValidationException("Adress '" + address.Address + "' is empty.", "");
+                throw new ValidationException("Adress '" + mapping.Address + "' is empty.", "");
             }
 
             var dico = new Dictionary<string, AddressMapping>(m_addressMappings);
             if (dico.Remove(oldAddress))
             {
-                dico.Add(address.Address, address);
+                dico.Add(mapping.Address, mapping);
             }
             m_addressMappings = dico;
         }
@@ -708,9 +708,9 @@ namespace LE2.Model.OSC
 
             if (m_ignoredMessages.ContainsKey(address))
             {
-                var message = new Dictionary<string, IgnoredMessage>(m_ignoredMessages);
-                message.Remove(address);
-                m_ignoredMessages = message;
+                var ignoredMessages = new Dictionary<string, IgnoredMessage>(m_ignoredMessages);
+                ignoredMessages.Remove(address);
+                m_ignoredMessages = ignoredMessages;
             }
 
             if (this.AddressMappingsChange != null)
@@ -941,8 +941,7 @@ namespace LE2.Model.OSC
                 return;
             }
 
-            int offset = index;
-            processOSCDataMessage(msg, offset, 0, 1);
+            processOSCDataMessage(msg, index, 0, 1);
         }
 
         private void processOSCDataMessage(OSCMessage msg, int offset, float scaleMin, float scaleMax)
@@ -1023,13 +1022,13 @@ namespace LE2.Model.OSC
             m_data[index] = (float)value;
 
             double rawValue = value;
-            var addr = m_addressMappings.FirstOrDefault(m => m.Value.channel == index).Value;
-            if (addr != null)
+            var mapping = m_addressMappings.FirstOrDefault(m => m.Value.channel == index).Value;
+            if (mapping != null)
             {
-                bool isScaled = !(addr.min == 0 && addr.max == 100) && addr.max != addr.min;
+                bool isScaled = !(mapping.min == 0 && mapping.max == 100) && mapping.max != mapping.min;
                 if (isScaled)
                 {
-                    rawValue = Constants.scaleNoRestrain(value, 0, 100, addr.min, addr.max);
+                    rawValue = Constants.scaleNoRestrain(value, 0, 100, mapping.min, mapping.max);
                 }
             }
 

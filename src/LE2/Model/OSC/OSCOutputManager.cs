@@ -416,7 +416,7 @@ namespace LE2.Model.OSC
 				if (pArgs.Length < 2)
 					return 0;
 
-				int count = Math.Min(pArgs.Length - 1, 16);
+				int count = Math.Min(pArgs.Length - 1, OSCDMXUniverse.MAX_OUTPUT_VALUES);
 
 				double channel = (double)pArgs.GetValue(0);
 				double[] values = new double[count];
@@ -458,7 +458,7 @@ namespace LE2.Model.OSC
 
 			public string getDescription()
 			{
-				return string.Format("Send OSC values (max {0}) to the specified channel (0 to {1}). At least one value needs to change for the message to be sent again. Returns the first value. You can configure the address in the OSC output panel.", 16, OSCDMXUniverse.NB_VALUES - 1);
+				return string.Format("Send OSC values (max {0}) to the specified channel (0 to {1}). At least one value needs to change for the message to be sent again. Returns the first value. You can configure the address in the OSC output panel.", OSCDMXUniverse.MAX_OUTPUT_VALUES, OSCDMXUniverse.NB_VALUES - 1);
 			}
 
 			public string getHelpString()

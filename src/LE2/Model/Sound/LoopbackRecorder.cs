@@ -163,8 +163,7 @@ namespace LE2.Model.Sound
 					throw new Exception("No default sound playback device. Go in the Windows sound panel and select a device.");
 				}
 
-				MMDevice defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
-				return defaultDevice;
+				return enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
 			}
 		}
 

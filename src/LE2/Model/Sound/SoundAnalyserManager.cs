@@ -479,8 +479,7 @@ namespace LE2.Model.Sound
 			{
 				var inputChild = XmlHelpers.getOptionalChild(node, "input");
 
-				bool useLoopback = XmlHelpers.getOptionalAttributeAsBool(inputChild, "useLoopback", UseLoopback);
-				m_useLoopback = useLoopback;
+				m_useLoopback = XmlHelpers.getOptionalAttributeAsBool(inputChild, "useLoopback", UseLoopback);
 
 				if (inputChild != null && XmlHelpers.getMandatoryAttributeAsInt(inputChild, "type") == (int)InputTypeEnum.asio)
                 {
@@ -504,11 +503,11 @@ namespace LE2.Model.Sound
 
 						var channelChildren = XmlHelpers.getMandatoryChild(asioChild, "channels");
 						
-						foreach (XmlNode node2 in channelChildren)
+						foreach (XmlNode channelNode in channelChildren)
 						{
-							if (node2.Name == "channel")
+							if (channelNode.Name == "channel")
 							{
-								channels.Add(XmlHelpers.getMandatoryAttributeAsInt(node2, "id"));
+								channels.Add(XmlHelpers.getMandatoryAttributeAsInt(channelNode, "id"));
 							}
 						}
 
@@ -522,12 +521,12 @@ namespace LE2.Model.Sound
             }
 
 			int index = 0;
-			foreach (XmlNode node2 in node.ChildNodes)
+			foreach (XmlNode soundNode in node.ChildNodes)
 			{
-				if (node2.Name == "sound")
+				if (soundNode.Name == "sound")
 				{
 					if (index < m_soundAnalysers.Count)
-						m_soundAnalysers[index].loadPreferences(node2);
+						m_soundAnalysers[index].loadPreferences(soundNode);
 					index++;
 				}
 			}

@@ -189,7 +189,7 @@ namespace LE2.Model.Sound
                     index += bytesPerSample;
                     float s2 = BitConverter.ToSingle(buffer, index);
                     index += bytesPerSample;
-                    samples[i] = (float)((s1 + s2) / 2);
+                    samples[i] = (s1 + s2) / 2;
                 }
             }
             else if(m_format.BitsPerSample == 32 && m_format.Channels == 1) {

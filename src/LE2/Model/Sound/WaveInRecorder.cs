@@ -78,8 +78,7 @@ namespace LE2.Model.Sound
             }
             catch (Exception ex) {
                 stop(channel);
-                var err = new Event(EventClass.ERROR_CLASS_SOUND, "Error statring music recording (WaveIn)" ,ex);
-                Status.Error = err;
+                Status.Error = new Event(EventClass.ERROR_CLASS_SOUND, "Error statring music recording (WaveIn)" ,ex);
             }
         }
 

@@ -451,7 +451,7 @@ namespace LE2.View.Grid
             m_isUpdateSuspended = false;
         }
 
-        void Emitter_DelaySpeedProfileChange(Emitter emitter, Emitter.EDelaySpeedProfile mult)
+        void Emitter_DelaySpeedProfileChange(Emitter emitter, Emitter.EDelaySpeedProfile profile)
         {
             m_isUpdateSuspended = true;
             updateDelaySpeedProfileFromEmitter();
