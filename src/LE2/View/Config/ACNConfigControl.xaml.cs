@@ -28,10 +28,10 @@ namespace LE2.View.Config
             this.networkSelector.Title = "Network";
 
             inputOffsetBox.MinValue = 1;
-            inputOffsetBox.MaxValue = 63999;
+            inputOffsetBox.MaxValue = ACNServer.ACN_LAST_UNIVERSE_INDEX;
 
             outputOffsetBox.MinValue = 1;
-            outputOffsetBox.MaxValue = 63999;
+            outputOffsetBox.MaxValue = ACNServer.ACN_LAST_UNIVERSE_INDEX;
 
             optimizeFrames.Click += OptimizeFrames_Click;
 
@@ -68,13 +68,13 @@ namespace LE2.View.Config
                 return;
 
             // create all the output and input indicator status controls 
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ACNServer.ACN_OUT_UNIVERSES; i++)
             {
                 this.outputStatsContainer.Children.Add(new ActiveStatusControl(i + 100, "Sending.", "Not sending.")
                         { Margin = (i < 32) ? new Thickness(2, 0, 2, 1) : new Thickness(2, 0, 2, 0) });
             }
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ACNServer.ACN_IN_UNIVERSES; i++)
             {
                 this.intputStatsContainer.Children.Add(new ActiveStatusControl(i + 1000, "Receiving.", "Not receiving."));
 
@@ -154,7 +154,7 @@ namespace LE2.View.Config
 
             updateSelectedPriority();
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ACNServer.ACN_IN_UNIVERSES; i++)
             {
                 (this.intputSubscribedContainer.Children[i] as CheckBox).IsChecked = m_server.isInputUniverseSubscribed(i);
             }
@@ -251,12 +251,12 @@ namespace LE2.View.Config
 
         private void updateStatus()
         {
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ACNServer.ACN_OUT_UNIVERSES; i++)
             {
                 ((this.outputStatsContainer.Children[i]) as ActiveStatusControl).IsActive = m_server.isOutputUniverseActive(i);
             }
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ACNServer.ACN_IN_UNIVERSES; i++)
             {
                 ((this.intputStatsContainer.Children[i]) as ActiveStatusControl).IsActive = m_server.isInputUniverseActive(i);
             }
@@ -277,7 +277,7 @@ namespace LE2.View.Config
         private void updateUniverseIndicators()
         {
             // Output indicators
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ACNServer.ACN_OUT_UNIVERSES; i++)
             {
                 ((this.outputStatsContainer.Children[i]) as ActiveStatusControl).Index = 
                     m_server.OutputUniverseOffset + i + 1;
@@ -285,7 +285,7 @@ namespace LE2.View.Config
             }
 
             // Input indicators
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ACNServer.ACN_IN_UNIVERSES; i++)
             {
                 ((this.intputStatsContainer.Children[i]) as ActiveStatusControl).Index = m_server.InputUniverseOffset + i + 1;
             }

@@ -73,10 +73,7 @@ namespace LE2.View.Config
             {
                 connectedBorder.Visibility = Visibility.Hidden;
                 notConnectedBorder.Visibility = Visibility.Visible;
-                var str = (indexBox.Text != "" ? indexBox.Text + "\r" : "") + m_desactiveText;
-                var obj = str;
-                ToolTip = str;
-                ToolTip = obj;
+                ToolTip = (indexBox.Text != "" ? indexBox.Text + "\r" : "") + m_desactiveText;
             }
         }
 

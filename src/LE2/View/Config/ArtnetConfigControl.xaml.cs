@@ -104,12 +104,12 @@ namespace LE2.View.Config
                 populateNodes();
             }
 
-            for(int i=0; i<16; i++)
+            for(int i=0; i<ArtnetManager.NB_INPUT_UNIVERSES; i++)
             {
                 (inputStatsContainer.Children[i] as ActiveStatusControl).IsActive = m_server.isInputUniverseActive(i);
             }
 
-            for(int i=0; i<128; i++)
+            for(int i=0; i<ArtnetManager.NB_OUTPUT_UNIVERSES; i++)
             {
                 (outputStatsContainer.Children[i] as ActiveStatusControl).IsActive = m_server.isOutputUniverseActive(i);
             }
@@ -160,7 +160,7 @@ namespace LE2.View.Config
             m_server = server;
             m_console = console;
 
-            for(int i=0; i<16; i++)
+            for(int i=0; i<ArtnetManager.NB_INPUT_UNIVERSES; i++)
             {
                 inputStatsContainer.Children.Add(new ActiveStatusControl(i, "Receiving.", "Not receiving."));
                 CheckBox box = new CheckBox();
@@ -176,7 +176,7 @@ namespace LE2.View.Config
             }
 
 
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ArtnetManager.NB_OUTPUT_UNIVERSES; i++)
             {
                 outputStatsContainer.Children.Add(new ActiveStatusControl(i, "Sending.", "Not sending.")
                 {
@@ -217,7 +217,7 @@ namespace LE2.View.Config
             optimizeFrames.IsChecked = !(m_server.OutputServer.AlwaysSend);
             populateNodes();
             updateUniversesTooltips();
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ArtnetManager.NB_INPUT_UNIVERSES; i++)
             {
                 (inputSubscribedUniversesContainer.Children[i] as CheckBox).IsChecked = m_server.isInputUniverseSubscribed(i);
             }
@@ -225,7 +225,7 @@ namespace LE2.View.Config
 
         void updateUniversesTooltips()
         {
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ArtnetManager.NB_INPUT_UNIVERSES; i++)
             {
                 ActiveStatusControl c = (inputStatsContainer.Children[i] as ActiveStatusControl);
                 c.ActiveText = formatUniverse(m_server.InputSubnet, i) + ", receiving";
@@ -233,7 +233,7 @@ namespace LE2.View.Config
                 c.Index = m_server.InputSubnet * 16 + i;
             }
 
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < ArtnetManager.NB_OUTPUT_UNIVERSES; i++)
             {
                 ActiveStatusControl c = (outputStatsContainer.Children[i] as ActiveStatusControl);
                 c.ActiveText = formatUniverse(m_server.OutputSubnet, i) + ", sending";
@@ -265,7 +265,7 @@ namespace LE2.View.Config
         {
             control.PreferredMAC = server.PreferredNetworkAdapterMAC;
             control.PreferredIP = server.PreferredNetworkAdapterIP;
-            control.DefaultPort = 6454;
+            control.DefaultPort = ArtnetServer.DEFAULT_PORT;
 
             control.Port = server.Port;
             control.Adapter = server.CurNetworkAdapter;

@@ -60,7 +60,7 @@ namespace LE2.View.Config
         {
             List<string> ips      = getAllAddresses();
             
-            for (int i = 0; i < 128; i ++)
+            for (int i = 0; i < KiNetServer.NB_OUTPUT_UNIVERSES; i ++)
             {
                 KiNetUniverseControl control = new KiNetUniverseControl(m_server, i, ips);
                 control.IPAddressChange += control_IPAddressChange;
@@ -90,7 +90,7 @@ namespace LE2.View.Config
         {
             List<string> ret = new List<string>();
 
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetServer.NB_OUTPUT_UNIVERSES; i++)
             {
                 System.Net.IPAddress ip;
                 byte port;
@@ -134,7 +134,7 @@ namespace LE2.View.Config
             if (m_universeControls.Count > 0)
                 return;
 
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetServer.NB_OUTPUT_UNIVERSES; i++)
             {
                 this.outputStatsContainer.Children.Add(new ActiveStatusControl(i + 100, "Sending.", "Not sending.")
                     {
@@ -162,7 +162,7 @@ namespace LE2.View.Config
 
         private void updateStatus()
         {
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetServer.NB_OUTPUT_UNIVERSES; i++)
             {
                 ((this.outputStatsContainer.Children[i]) as ActiveStatusControl).IsActive = m_server.isOutputUniverseActive(i);
             }
@@ -173,7 +173,7 @@ namespace LE2.View.Config
         private void updateUniverseIndicators()
         {
             // Output indicators
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetServer.NB_OUTPUT_UNIVERSES; i++)
             {
                 ((this.outputStatsContainer.Children[i]) as ActiveStatusControl).Index =
                     m_universeControls[i].DisplayedUniverseId = m_server.FirstOutputUniverseOffset + i + m_server.FirstUniverseDisplayOffset;

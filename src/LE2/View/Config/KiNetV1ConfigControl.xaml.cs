@@ -61,7 +61,7 @@ namespace LE2.View.Config
         void populateUniverses()
         {
             List<string> addresses = getAllAddresses();
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetV1Server.NB_OUTPUT_UNIVERSES; i++)
             {
                 KiNetV1UniverseControl control = new KiNetV1UniverseControl(m_server, i, addresses);
                 control.IPAddressChange += control_IPAddressChange;
@@ -90,7 +90,7 @@ namespace LE2.View.Config
         List<string> getAllAddresses()
         {
             List<string> ret = new List<string>();
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetV1Server.NB_OUTPUT_UNIVERSES; i++)
             {
                 IPAddress address;
                 m_server.getUniverseConfig(i, out address);
@@ -128,7 +128,7 @@ namespace LE2.View.Config
             if (m_universeControls.Count > 0)
                 return;
 
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetV1Server.NB_OUTPUT_UNIVERSES; i++)
             {
                 outputStatsContainer.Children.Add(new ActiveStatusControl(i + 100, "Sending.", "Not sending.") { Margin = (i < 32 ? new Thickness(2, 0, 2, 1) : new Thickness(2, 0, 2, 0)) });
             }
@@ -150,7 +150,7 @@ namespace LE2.View.Config
 
         void updateStatus()
         {
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetV1Server.NB_OUTPUT_UNIVERSES; i++)
             {
                 (outputStatsContainer.Children[i] as ActiveStatusControl).IsActive = m_server.isOutputUniverseActive(i);
             }
@@ -158,7 +158,7 @@ namespace LE2.View.Config
 
         void updateUniverseIndicators()
         {
-            for (int i = 0; i < 128; i++)
+            for (int i = 0; i < KiNetV1Server.NB_OUTPUT_UNIVERSES; i++)
             {
                 (outputStatsContainer.Children[i] as ActiveStatusControl).Index = 
                     (m_universeControls[i].DisplayedUniverseId = m_server.FirstOutputUniverseOffset + i + m_server.FirstUniverseDisplayOffset);

@@ -21,7 +21,7 @@ namespace LE2.View.Config
         {
             InitializeComponent();
             m_view = view;
-            for(int i=0; i < 16; i++)
+            for(int i=0; i < MidiManager.NB_CHANNELS; i++)
             {
                 activityContainer.Children.Add(new ActiveStatusControl(i+1, "Receiving.", "Not receiving."));
             }

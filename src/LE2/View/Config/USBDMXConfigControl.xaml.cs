@@ -155,7 +155,7 @@ namespace LE2.View.Config
 			}
 			catch (Exception)
 			{
-				// Swallow, nonsense might be queried by the jftdi library
+				// Swallow, nonsense might be queried by the FTD2XX library
 			}
 
 			m_isUpdatedSuspended = false;

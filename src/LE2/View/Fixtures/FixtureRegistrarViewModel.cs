@@ -81,10 +81,10 @@ public class FixtureRegistrarViewModel : DependencyObject
 
     private FixtureViewModel findViewModelForFixture(Fixture fixture)
     {
-      foreach (FixtureViewModel fixture1 in this.Fixtures)
+      foreach (FixtureViewModel viewModel in this.Fixtures)
       {
-        if (fixture1.Fixture == fixture)
-          return fixture1;
+        if (viewModel.Fixture == fixture)
+          return viewModel;
       }
       return (FixtureViewModel) null;
     }

@@ -520,8 +520,7 @@ namespace LE2.View.Fixtures
       {
         return;
       }
-      var newValue = (int) e.NewValue;
-      viewModel.onDMXAddressChanged(newValue);
+      viewModel.onDMXAddressChanged((int) e.NewValue);
     }
 
     private void onDMXAddressChanged(int address)

@@ -197,8 +197,8 @@ namespace LE2.View.Inputs
             int beatBand = SoundAnalyser.StarBand;
             for (int a = 0; a < SoundAnalyser.NbBands; a++)
             {
-                double lo = 0;
-                m_detailBands[a].setValue(SoundAnalyser.getAmplitude(a, out lo), lo, beatBand == a);
+                double avg = 0;
+                m_detailBands[a].setValue(SoundAnalyser.getAmplitude(a, out avg), avg, beatBand == a);
             }
             m_overviewBands[0].setValue(SoundAnalyser.RMS, SoundAnalyser.RMSAvg, false);
             m_overviewBands[1].setValue(SoundAnalyser.Low, SoundAnalyser.LowAvg, false);

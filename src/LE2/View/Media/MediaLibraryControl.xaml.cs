@@ -63,15 +63,15 @@ namespace LE2.View.Media {
             }
 
             try {                
-                WinForm.FolderBrowserDialog openFileDlg = new WinForm.FolderBrowserDialog();
-                openFileDlg.SelectedPath = m_manager.BaseDir;
-                if (openFileDlg.ShowDialog() != WinForm.DialogResult.OK) {
+                WinForm.FolderBrowserDialog folderDlg = new WinForm.FolderBrowserDialog();
+                folderDlg.SelectedPath = m_manager.BaseDir;
+                if (folderDlg.ShowDialog() != WinForm.DialogResult.OK) {
                     return;
                 }
 
                 WorkProgress progress = new WorkProgress();
                 WorkProgressForm prgForm = new WorkProgressForm(progress);
-                Thread processThread = new Thread(() => consolidateThread(openFileDlg.SelectedPath, progress));
+                Thread processThread = new Thread(() => consolidateThread(folderDlg.SelectedPath, progress));
                 processThread.Start();
                 prgForm.ShowDialog();
 

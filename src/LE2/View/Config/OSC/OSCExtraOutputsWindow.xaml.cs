@@ -28,7 +28,7 @@ namespace LE2.View.Config.OSC
 
             mappingControl.init(manager);
 
-            Closed += OSCMappingWindow_Closed;
+            Closed += OSCExtraOutputsWindow_Closed;
         }
 
 
@@ -53,7 +53,7 @@ namespace LE2.View.Config.OSC
         }
 
 
-        private void OSCMappingWindow_Closed(object sender, EventArgs e)
+        private void OSCExtraOutputsWindow_Closed(object sender, EventArgs e)
         {
             m_manager.MessageLog -= M_manager_MessageLog;
 

@@ -27,7 +27,7 @@ namespace LE2.View.Config.OSC
             grid.ItemsSource = m_ignoredMessages;
             grid.CanUserAddRows = false;
             grid.CanUserDeleteRows = false;
-            channelBox.MaxValue = 1023;
+            channelBox.MaxValue = OSCInputManager.MAX_VALUES - 1;
             mapBtn.Click += mapBtn_Click;
             mapBtn.IsEnabled = false;
             IsVisibleChanged += OSCIgnoredMessagesControl_IsVisibleChanged;
@@ -125,7 +125,7 @@ namespace LE2.View.Config.OSC
                 mapping.nbValues = message.NbValues;
                 mapped.Add(message);
                 channel += Math.Max(1, message.NbValues);
-                if (channel >= 1024)
+                if (channel >= OSCInputManager.MAX_VALUES)
                 {
                     break;
                 }
