@@ -47,9 +47,7 @@ namespace Jalromex.Tests
             {
                 CommandKeeper.reset();
                 var console = new TestConsole();
-                var config = new NewFixtureConfiguration { modeId = "8bit", dmxUniverseId = 0, dmxAddress = 0, useNextAvailableAddress = false, alignment = 1 };
-                CommandKeeper.execute(new NewFixtureCommand(console.Registrar, console.Registrar.FixtureLibrary.getFixtureTemplate("GENERIC-DIMMER"), config, 1));
-                Fixture dimmer = console.Registrar.Fixtures.Single();
+                Fixture dimmer = FixtureTests.patch(console, "GENERIC-DIMMER", "8bit", 0, 0, 1).Single();
 
                 CommandKeeper.execute(new SetFixtureDMXUniverseCommand(new List<Fixture> { dimmer }, console.DMXUniverses[1], 100));
                 dimmer.getAttributeById("dimmer").addValue(50, 1, 1);

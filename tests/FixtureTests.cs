@@ -11,7 +11,7 @@ namespace Jalromex.Tests
 {
     public class FixtureTests
     {
-        private static List<Fixture> patch(TestConsole console, string templateId, string modeId, int universe, int address, int nb, int alignment = 1)
+        internal static List<Fixture> patch(TestConsole console, string templateId, string modeId, int universe, int address, int nb, int alignment = 1)
         {
             var registrar = console.Registrar;
             var template = registrar.FixtureLibrary.getFixtureTemplate(templateId);
