@@ -90,6 +90,7 @@ namespace LE2.Model.Sound
 			m_startedChannels.Add(channel);
 			if (m_asio == null) refresh();
 			if (m_asio == null || m_asio.PlaybackState == PlaybackState.Playing) return;
+			int sampleRate = m_sampleRate, samplesPerEvent = m_samplesPerEvent;
 			try
 			{
 				m_sampleRate = m_asio.IsSampleRateSupported(48000) ? 48000 : DEFAULT_SAMPLE_RATE;
@@ -98,6 +99,7 @@ namespace LE2.Model.Sound
 				m_asio.AudioAvailable += asio_AudioAvailable;
 				m_asio.Play();
 				Status.clearError();
+				if (sampleRate != m_sampleRate || samplesPerEvent != m_samplesPerEvent) FormatChanged?.Invoke();
 			}
 			catch (Exception e)
 			{

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -39,7 +40,7 @@ namespace LE2.View.Fixtures.Editor
 
         private void EditRangesBtn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            RangeEditorWindow window = new RangeEditorWindow(ValueUnit, m_outputRanges);
+            RangeEditorWindow window = new RangeEditorWindow(ValueUnit, m_outputRanges.Select(r => new OutputRange() { Name = r.Name, ShortName = r.ShortName, Color = r.Color, Min = r.Min, Max = r.Max, }).ToList());
             window.Title = "Presets for " + m_capability.Name;
             if (!window.ShowDialog().Value)
             {
